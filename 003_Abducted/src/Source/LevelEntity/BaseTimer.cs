@@ -1,0 +1,30 @@
+using System;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using BSPLoader;
+using BSPLoader.Level;
+using Abducted;
+
+namespace Abducted
+{
+    class BaseTimer : LevelEntity
+    {
+        public bool Enabled = true;
+
+        public virtual void Update(TimeSpan ElapsedGameTime)
+        {
+
+        }
+
+        public override void SetCheckPoint()
+        {
+
+        }
+
+        public override void RestoreCheckPoint()
+        {
+
+        }
+
+    }
+}
