@@ -1,0 +1,7 @@
+namespace BSPLoader
+{
+    public class BrushMesh : BaseMesh
+    {
+        public BrushVertex[] Vertices;
+    }
+}
