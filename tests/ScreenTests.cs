@@ -1,0 +1,187 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+namespace Abducted.Tests
+{
+    /// <summary>
+    /// The menus driven with the keyboard: a key press is put into Input.Controller's keyboard states
+    /// (what Input.Update would read) before a screen's Update.
+    /// </summary>
+    [Collection("Screens")]
+    public class ScreenTests
+    {
+        static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+        static readonly Lazy<SoundEffect> sound = new Lazy<SoundEffect>(() => new SoundEffect(new byte[2], 22050, AudioChannels.Mono));
+        readonly MenuBase menuBase = new MenuBase();
+
+        public ScreenTests()
+        {
+            new Input(new GameServiceContainer());
+            for (int i = 0; i < 4; i++)
+                GameSettings.controllerSettings[i] = new ControllerSettings();
+            AbductedGame.playerInfo[0] = new AbductedGame.PlayerInfo { playerController = AbductedGame.PlayerController.KeyBoard, playerEnabled = true };
+            menuBase.menuSelectSound = menuBase.menuChangeSound = sound.Value;
+            Guide.SimulateTrialMode = true;
+            GameSettings.LoadedFlag = false;
+        }
+
+        static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
+        /// <summary>Runs update with key just pressed, then releases it.</summary>
+        static T Press<T>(Keys key, Func<T> update)
+        {
+            SetField(Input.Controller, "oldKeyboardState", new KeyboardState());
+            SetField(Input.Controller, "keyState", new KeyboardState(key));
+            T result = update();
+            SetField(Input.Controller, "keyState", new KeyboardState());
+            return result;
+        }
+
+        [Fact]
+        public void StartScreen_EnterMakesTheKeyboardPlayerOne()
+        {
+            StartScreen start = new StartScreen();
+            AbductedGame.playerInfo[0] = new AbductedGame.PlayerInfo();
+
+            Assert.Equal(AbductedGame.GameStates.Start, start.Update(frame, menuBase));
+            Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, () => start.Update(frame, menuBase)));
+            Assert.Equal(AbductedGame.PlayerController.KeyBoard, AbductedGame.playerInfo[0].playerController);
+            Assert.True(AbductedGame.playerInfo[0].playerEnabled);
+        }
+
+        [Fact]
+        public void ArenaPause_SkipsBuyWhenBoughtAndGoesBackToTheGame()
+        {
+            ArenaPauseScreen pause = new ArenaPauseScreen();
+            pause.Reset();
+            Guide.SimulateTrialMode = false;
+
+            for (int i = 0; i < 5; i++)
+                Assert.Equal(AbductedGame.GameStates.Paused, Press(Keys.Down, () => pause.Update(frame, menuBase, 0)));
+            Assert.Equal(AbductedGame.GameStates.ExitGame, Press(Keys.Enter, () => pause.Update(frame, menuBase, 0)));
+            Assert.Equal(AbductedGame.GameStates.Run, Press(Keys.Escape, () => pause.Update(frame, menuBase, 0)));
+        }
+
+        [Fact]
+        public void Options_ChangesAVolumeAndOpensControllerOptions()
+        {
+            OptionsMenuScreen options = new OptionsMenuScreen(null);
+            options.Reset();
+            GameSettings.MusicVolume = 50;
+            GameSettings.FullScreenResolutions = new[] { new GameSettings.Resolutions(640, 480, false) };
+
+            Assert.Equal(AbductedGame.GameStates.Options, Press(Keys.Right, () => options.Update(frame, menuBase, 0, null)));
+            Assert.Equal(60, GameSettings.MusicVolume);
+            for (int i = 0; i < 7; i++)
+                Press(Keys.Down, () => options.Update(frame, menuBase, 0, null));
+            Assert.Equal(AbductedGame.GameStates.ControllerOptions, Press(Keys.Enter, () => options.Update(frame, menuBase, 0, null)));
+        }
+
+        /// <summary>Needs a display (SDL window and GL device, e.g. under Xvfb).</summary>
+        [Fact]
+        public void VideoConfirm_KeepsOrRestoresTheAppliedResolution()
+        {
+            // not disposed: disposing a Game shuts MonoGame's audio down for the other tests
+            AbductedGame game = new AbductedGame(null);
+            GameSettings.FullScreenResolutions = new[] { new GameSettings.Resolutions(640, 480, false), new GameSettings.Resolutions(800, 600, false) };
+            GameSettings.Resolution = 0;
+            GameSettings.FullScreenSelect = 0;
+            OptionsMenuScreen options = new OptionsMenuScreen(game);
+            VideoConfirmScreen confirm = new VideoConfirmScreen();
+            SetField(confirm, "yesButton", new Button("Yes"));
+            SetField(confirm, "noButton", new Button("No"));
+
+            Func<AbductedGame.GameStates> apply = () =>
+            {
+                options.Reset();
+                for (int i = 0; i < 4; i++)
+                    Press(Keys.Down, () => options.Update(frame, menuBase, 0, game));
+                Press(Keys.Right, () => options.Update(frame, menuBase, 0, game));
+                Press(Keys.Down, () => options.Update(frame, menuBase, 0, game));
+                Press(Keys.Down, () => options.Update(frame, menuBase, 0, game));
+                return Press(Keys.Enter, () => options.Update(frame, menuBase, 0, game));
+            };
+
+            Assert.Equal(AbductedGame.GameStates.VideoConfirm, apply());
+            Assert.Equal(800, game.graphicsManager.PreferredBackBufferWidth);
+            menuBase.selectFont = new SpriteFont(new Texture2D(game.GraphicsDevice, 1, 1), new List<Rectangle> { new Rectangle(0, 0, 1, 1) },
+                new List<Rectangle> { new Rectangle(0, 0, 1, 1) }, new List<char> { ' ' }, 1, 0, new List<Vector3> { Vector3.One }, ' ');
+            confirm.Reset();
+            Assert.Equal(AbductedGame.GameStates.Options, Press(Keys.Escape, () => confirm.Update(frame, menuBase, game, 0)));
+            Assert.Equal(0, GameSettings.Resolution);
+            Assert.Equal(640, game.graphicsManager.PreferredBackBufferWidth);
+
+            Assert.Equal(AbductedGame.GameStates.VideoConfirm, apply());
+            confirm.Reset();
+            Assert.Equal(AbductedGame.GameStates.Options, Press(Keys.Enter, () => confirm.Update(frame, menuBase, game, 0)));
+            Assert.Equal(1, GameSettings.Resolution);
+        }
+
+        [Fact]
+        public void Leaderboard_GoesBackToTheMainMenu()
+        {
+            LeaderboardScreen leaderboard = new LeaderboardScreen();
+
+            Assert.Equal(AbductedGame.GameStates.Leaderboard, leaderboard.Update(frame, menuBase, null));
+            Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Escape, () => leaderboard.Update(frame, menuBase, null)));
+        }
+
+        [Fact]
+        public void BuyError_ReturnsToTheMenuOrGoesOnWithTheTrial()
+        {
+            BuyErrorScreen buyError = new BuyErrorScreen();
+            menuBase.PushState(AbductedGame.GameStates.Paused);
+
+            Assert.Equal(AbductedGame.GameStates.Paused, Press(Keys.Enter, () => buyError.Update(frame, menuBase, AbductedGame.GameStates.CantBuy)));
+            Assert.Equal(AbductedGame.GameStates.StartIntro, Press(Keys.Enter, () => buyError.Update(frame, menuBase, AbductedGame.GameStates.CantBuy2)));
+        }
+
+        [Fact]
+        public void RemoveSave_GoesOnWithoutSavesOrSelectsStorageAgain()
+        {
+            RemoveSave removed = new RemoveSave();
+            menuBase.PushState(AbductedGame.GameStates.Paused);
+
+            Assert.Equal(AbductedGame.GameStates.Signin, Press(Keys.Space, () => removed.Update(frame, menuBase, AbductedGame.GameStates.RemoveSave)));
+            AbductedGame.playerInfo[0].signedIn = true;
+            Assert.Equal(AbductedGame.GameStates.OpenSave, Press(Keys.Space, () => removed.Update(frame, menuBase, AbductedGame.GameStates.RemoveSave)));
+            Assert.Equal(AbductedGame.GameStates.Paused, Press(Keys.Enter, () => removed.Update(frame, menuBase, AbductedGame.GameStates.RemoveSave)));
+        }
+
+        [Fact]
+        public void SaveSettings_RestoresACopyNotTheLiveArrays()
+        {
+            SaveSettings saved = new SaveSettings();
+            GameSettings.Brightness = 30;
+            GameSettings.InvertY[0] = false;
+            saved.GetSettings();
+            GameSettings.Brightness = 80;
+            GameSettings.InvertY[0] = true;
+
+            saved.RestoreSettings();
+            Assert.Equal(30, GameSettings.Brightness);
+            Assert.False(GameSettings.InvertY[0]);
+        }
+
+        [Fact]
+        public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
+        {
+            GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
+            for (int i = 0; i < ControllerSettings.ButtonType.Length; i++)
+            {
+                states[4] = new GamePadState(new GamePadThumbSticks(), new GamePadTriggers(), new GamePadButtons(ControllerSettings.ButtonType[i]), new GamePadDPad());
+                Assert.Equal(i, Input.Controller.CheckButtons(PlayerIndex.One, AbductedGame.PlayerController.JoyStick));
+            }
+        }
+    }
+}
