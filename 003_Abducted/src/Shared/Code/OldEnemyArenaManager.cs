@@ -23,7 +23,7 @@ namespace Abducted
             return false;
         }
 
-        public static ArenaCommand Parse(GameMgr gameMgr, OldEnemyArenaManager eam, string command)
+        public static ArenaCommand Parse(GameMgr gameMgr, EnemyArenaManager eam, string command)
         {
             string param = command.Substring(0,command.IndexOf(" "));
             switch(param.ToLower())
@@ -41,7 +41,7 @@ namespace Abducted
             }
         }
 
-        public virtual bool Update(TimeSpan ElapsedGameTime, OldEnemyArenaManager eam)
+        public virtual bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
             return true;
         }
@@ -57,7 +57,7 @@ namespace Abducted
             messages.Add(command.Substring(index+1, index2-index-1));
         }
 
-        public override bool Update(TimeSpan ElapsedGameTime, OldEnemyArenaManager eam)
+        public override bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
             eam.gameMgr.GameMessage(messages, TimeSpan.FromSeconds(3));
             return true;
@@ -85,7 +85,7 @@ namespace Abducted
             waitTime = BSPConvert.ToInt32(time);
         }
 
-        public override bool Update(TimeSpan ElapsedGameTime, OldEnemyArenaManager eam)
+        public override bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
             if(waitTillDone)
             {
@@ -108,7 +108,7 @@ namespace Abducted
         EnemySpawner spawner;
         int type;
 
-        public SpawnCommand(GameMgr gameMgr, string command, OldEnemyArenaManager eam)
+        public SpawnCommand(GameMgr gameMgr, string command, EnemyArenaManager eam)
         {
             int index = command.IndexOf(" ");
             if(index < 0)
@@ -128,7 +128,7 @@ namespace Abducted
             
         }
 
-        public override bool Update(TimeSpan ElapsedGameTime, OldEnemyArenaManager eam)
+        public override bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
             return false;
         }
@@ -162,7 +162,7 @@ namespace Abducted
 
         }
 
-        public override bool Update(TimeSpan ElapsedGameTime, OldEnemyArenaManager eam)
+        public override bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
             eam.totalEnemies = totalEnemies;
             eam.damageScale = damageScale;
@@ -171,7 +171,7 @@ namespace Abducted
         }
     }
 
-    class OldEnemyArenaManager : LevelEntity
+    class EnemyArenaManager : LevelEntity
     {
         public int totalEnemies;
         public float damageScale;
@@ -179,7 +179,7 @@ namespace Abducted
 
         List<TriggerAction> doneActions = new List<TriggerAction>();
         public List<EnemySpawner> spawners = new List<EnemySpawner>();
-        public List<EnemySpawner> randomSpawners = new List<EnemySpawner>();
+        public List<SpawnEntity> randomSpawners = new List<SpawnEntity>();
 
         List<ArenaCommand> Commands = new List<ArenaCommand>();
 
@@ -209,7 +209,7 @@ namespace Abducted
                 foreach (string spawn in spawnCommands)
                 {
                     string[] split = spawn.Split(',');
-                    EnemySpawner newSpawner = (EnemySpawner)gameMgr.GetEntity(split[0]);
+                    SpawnEntity newSpawner = (SpawnEntity)gameMgr.GetEntity(split[0]);
                     if (newSpawner != null)
                         if (!randomSpawners.Contains(newSpawner))
                             randomSpawners.Add(newSpawner);
@@ -238,9 +238,9 @@ namespace Abducted
             catch { }
         }
 
-        public OldEnemyArenaManager(GameMgr gameMgr, Level.Entity entity, ContentManager content)
+        public EnemyArenaManager(GameMgr gameMgr, Level.Entity entity)
         {
-            entityType = (int)BaseEntity.EntityType.Trigger;
+            entityType = EntityTypes.TriggerEntity;
 
             EnemyGroup enemies0 = new EnemyGroup(new int[] { 0, 0, 1, 0 });
             EnemyGroup enemies1 = new EnemyGroup(new int[] { 1, 3, 1 });
@@ -253,6 +253,7 @@ namespace Abducted
             enemyGroups.Add(enemies2);
             enemyGroups.Add(enemies3);
             this.gameMgr = gameMgr;
+            gameMgr.enemyArenaManager = this;
             if(entity.keyvalues.ContainsKey("targetname"))
                 name = entity.keyvalues["targetname"][0];
             if (entity.keyvalues.ContainsKey("script"))
@@ -266,6 +267,10 @@ namespace Abducted
 
             entity.keyvalues.TryGetValue("OnDone", out doneCommands);
             entity.keyvalues.TryGetValue("OnSpawn", out spawnCommands);
+        }
+
+        public void LoadContent(ContentManager content, GraphicsDevice graphics)
+        {
             hudFont = content.Load<SpriteFont>("Fonts/Hud");
         }
 
@@ -280,6 +285,81 @@ namespace Abducted
         public void ZombieDied()
         {
             totalEnemies--;
+            aliveEnemies--;
+        }
+
+        // the arena runs its script while enabled; a boss spawns its underlings through it
+        public bool Enabled;
+        public int screenEnemies;
+        public float spawnDelay;
+        int commandIndex;
+        int aliveEnemies;
+        int spawnType;
+        int spawnCount;
+        float spawnTime;
+
+        public override void Enable()
+        {
+            Enabled = true;
+        }
+
+        public override void Disable()
+        {
+            Enabled = false;
+        }
+
+        public void Reset()
+        {
+            Enabled = false;
+            commandIndex = 0;
+            spawnCount = 0;
+        }
+
+        public void Update(TimeSpan ElapsedGameTime, PlayerModel[] player)
+        {
+            while (commandIndex < Commands.Count && Commands[commandIndex].Update(ElapsedGameTime, this))
+            {
+                if (++commandIndex == Commands.Count)
+                {
+                    foreach (TriggerAction action in doneActions)
+                        action.RunAction(Vector3.Zero, gameMgr);
+                    Enabled = false;
+                }
+            }
+            UpdateSpawner(ElapsedGameTime);
+        }
+
+        /// <summary>
+        /// Queues count enemies of a type, at most screenEnemies of them alive at once.
+        /// </summary>
+        public void SpawnEnemies(int type, int screenEnemies, int count)
+        {
+            spawnType = type;
+            this.screenEnemies = screenEnemies;
+            spawnCount += count;
+        }
+
+        /// <summary>
+        /// Spawns the next queued enemy at a random spawn point, one each spawnDelay seconds.
+        /// </summary>
+        public void UpdateSpawner(TimeSpan ElapsedGameTime)
+        {
+            spawnTime -= (float)ElapsedGameTime.TotalSeconds;
+            if (spawnCount <= 0 || spawnTime > 0 || aliveEnemies >= screenEnemies || randomSpawners.Count == 0)
+                return;
+            SpawnEntity spawner = randomSpawners[gameMgr.newRandom % randomSpawners.Count];
+            if (spawner.Spawn(this, spawnType, 0, 1, 1, 0))
+            {
+                spawnCount--;
+                aliveEnemies++;
+                spawnTime = spawnDelay;
+            }
+        }
+
+        public void Draw(GraphicsDevice graphics, SpriteBatch spriteBatch, bool horizontalSplit, GameTime gameTime, float scale)
+        {
+            if (Enabled)
+                Draw(graphics, spriteBatch, gameTime);
         }
 
 
