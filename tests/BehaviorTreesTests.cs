@@ -14,10 +14,10 @@ namespace Abducted.Tests
 
         static readonly TimeSpan T0 = TimeSpan.Zero;
 
-        static Action<Bot> Act(string name, params TaskResult[] results)
+        static BehaviorTrees.Action<Bot> Act(string name, params TaskResult[] results)
         {
             int i = 0;
-            return new Action<Bot>((b, t) => { b.Log.Add(name); return results[Math.Min(i++, results.Length - 1)]; });
+            return new BehaviorTrees.Action<Bot>((b, t) => { b.Log.Add(name); return results[Math.Min(i++, results.Length - 1)]; });
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Xna.Framework;
 using SkinnedModel;
-using Microsoft.Xna.Framework.Storage;
 using BSPLoader;
 
 namespace Abducted
@@ -37,7 +36,7 @@ namespace Abducted
                 zi.zombie.CurrentPathNode = newTarget;
             }
             zi.zombie.zombieState = EnemyZombie.ZombieState.Patroling;
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult MoveToNodeOrAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -61,25 +60,25 @@ namespace Abducted
                 zi.zombie.zombieState = EnemyZombie.ZombieState.Attacking;
                 if (!zi.zombie.MoveToTarget(zi, ElapsedGameTime))
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
                 else
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
             }
             else
             {
                 if (zi.zombie.zombieState == EnemyZombie.ZombieState.Attacking)
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
 
                 if (!zi.zombie.MoveToNode(zi, ElapsedGameTime))
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
                 else
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
             }
         }
@@ -90,11 +89,11 @@ namespace Abducted
             zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime);
             if (!zi.zombie.MoveToNode(zi, ElapsedGameTime))
             {
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
         }
 
@@ -113,25 +112,25 @@ namespace Abducted
                 zi.zombie.zombieState = EnemyZombie.ZombieState.Attacking;
                 if (!zi.zombie.TurnToTarget(zi, ElapsedGameTime))
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
                 else
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
             }
             else
             {
                 if (zi.zombie.zombieState == EnemyZombie.ZombieState.Attacking)
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
 
                 if (!zi.zombie.TurnToNode(zi, ElapsedGameTime))
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
                 else
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
             }
         }
@@ -142,11 +141,11 @@ namespace Abducted
             zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime);
             if (!zi.zombie.TurnToNode(zi, ElapsedGameTime))
             {
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
         }
 
@@ -159,7 +158,7 @@ namespace Abducted
                 zi.zombie.playerSeen = true;
             
             
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static int CheckHealth(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -298,10 +297,10 @@ namespace Abducted
 
             if (zi.zombie.FindNextNode(zi, ElapsedGameTime))
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
         public static int CheckWraithBehavior(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -325,16 +324,16 @@ namespace Abducted
 
         public static TaskResult IsHealthy(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult PlayerSeen(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
             
             if (zi.zombie.playerLOS)
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
         public static TaskResult IsAlive(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -342,11 +341,11 @@ namespace Abducted
 
             if (zi.zombie.Health >= 0)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             else
             {
-                return TaskResult.ERROR;
+                return TaskResult.Failure;
             }
         }
 
@@ -355,12 +354,12 @@ namespace Abducted
 
             if (zi.zombie.attackType == EnemyZombie.AttackType.Shoot)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (zi.zombie.attackType != EnemyZombie.AttackType.None)
             {
-                return TaskResult.ERROR;
+                return TaskResult.Failure;
             }
 
             if (zi.zombie.CanFly && Vector3.DistanceSquared(zi.zombie.Position,zi.zombie.CoverPosition)<20*20)
@@ -372,22 +371,22 @@ namespace Abducted
                 if (random.Next(10) > 4 || zi.zombie.playerLOS)
                 {
                     zi.zombie.attackType = EnemyZombie.AttackType.Shoot;
-                    return TaskResult.ERROR;
+                    return TaskResult.Failure;
                 }
 
                 if (CheckFlyLOS(zi.gameMgr, zi.zombie, zi.zombie.GetClosestPlayer(), true))
                 {
                     zi.zombie.attackType = EnemyZombie.AttackType.Fly;
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
 
                 zi.zombie.attackType = EnemyZombie.AttackType.Shoot;
-                return TaskResult.ERROR;
+                return TaskResult.Failure;
                 
             }
 
             zi.zombie.attackType = EnemyZombie.AttackType.Shoot;
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
         public static TaskResult StartNormalAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -417,7 +416,7 @@ namespace Abducted
                 zi.zombie.IsDucking = false;
             }
             zi.zombie.LOSTime = 0;
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult Heal(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -444,7 +443,7 @@ namespace Abducted
             
             if (zi.zombie.patient == null)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
 
@@ -496,7 +495,7 @@ namespace Abducted
                 zi.zombie.DoHeal(zi.zombie.patient, modelPosition, false, ElapsedGameTime);
             } 
                 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
         public static TaskResult StartFlyNodeAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
@@ -523,7 +522,7 @@ namespace Abducted
             }
             
 
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult FlyNodeAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -551,10 +550,10 @@ namespace Abducted
 
             if (zi.zombie.dodgeTime < 0)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
 
@@ -656,11 +655,11 @@ namespace Abducted
                         if (zi.zombie.DoAttack(player.PlayerPosition, true, ElapsedGameTime))
                         {
                             zi.zombie.attackType = EnemyZombie.AttackType.None;
-                            return TaskResult.SUCCESS;
+                            return TaskResult.Success;
                         }
                         else
                         {
-                            return TaskResult.FAILURE;
+                            return TaskResult.Failure;
                         }
                     }
             }
@@ -672,9 +671,9 @@ namespace Abducted
             }
 
             if (player == null)
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static bool IsSecondInFOVofFirst(Vector3 posFirst,float direction, Vector3 posSecond, float fov)
@@ -717,7 +716,7 @@ namespace Abducted
             if (zi.zombie.playerLOS)
             {
                 zi.zombie.playerSeen = true;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (Vector3.DistanceSquared(temp, zi.zombie.Position) < 100 * 100)
@@ -727,10 +726,10 @@ namespace Abducted
                     zi.zombie.FindClosestNode();
                     zi.zombie.Patroling = true;
                 }
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult SJFindAssault(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -742,26 +741,26 @@ namespace Abducted
 
             zi.zombie.FindSJAssault(1200*1200, zi.zombie.GetClosestPlayerPosition());
 
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult SJAttackType(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
             if (zi.zombie.standTime > 0)
             {
-                return TaskResult.ERROR;
+                return TaskResult.Failure;
             }
             if (zi.zombie.attackType == EnemyZombie.AttackType.Melee)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (Vector3.DistanceSquared(zi.zombie.GetClosestPlayerPosition(), zi.zombie.Position) < 150 * 150)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
         public static TaskResult SJMelee(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -797,7 +796,7 @@ namespace Abducted
                     zi.zombie.DoMoveAnimation((float)ElapsedGameTime.TotalSeconds);
                 }
                 
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
 
             }
             else
@@ -823,7 +822,7 @@ namespace Abducted
                         zi.zombie.ClosestPlayer.weaponsFire(forward * 1000, 500, false, zi.zombie.ClosestPlayer.PlayerPosition, WeaponBase.AttackType.Melee, zi.zombie.Position + Vector3.Up * 60);
                     }
                     
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
                 if (zi.zombie.AnimationPlayer.loopDone || zi.zombie.dodgeTime > zi.zombie.ZombieModel.attack_clip.Duration.TotalSeconds)
                 {
@@ -851,11 +850,11 @@ namespace Abducted
                     
                     zi.zombie.AnimationPlayer.StartClip(zi.zombie.ZombieModel.idle_clip, true, .3f);
                     zi.zombie.attackType = EnemyZombie.AttackType.None;
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
                 else
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
 
 
@@ -971,10 +970,10 @@ namespace Abducted
             if (zi.zombie.LOSTime < -1 || player == null)
             {
                 zi.zombie.LOSTime = 0;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
 
         }
 
@@ -1054,11 +1053,11 @@ namespace Abducted
             if (zi.zombie.LOSTime < -1)
             {
                 zi.zombie.LOSTime = 0;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult AttackWait(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1069,16 +1068,16 @@ namespace Abducted
 
             if (zi.zombie.injuryTime > 0 || zi.zombie.Health < zi.zombie.MaxHealth / 2)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (zi.zombie.CanFire())
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime);
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
  
@@ -1109,7 +1108,7 @@ namespace Abducted
                 
             }
 
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult ChargeWait(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1125,16 +1124,16 @@ namespace Abducted
                     zi.zInfo.target = zi.zombie.dodgeTarget;
                     zi.zombie.dodgeTime = 0.5f + ((float)random.NextDouble()) * .5f;
                     zi.zombie.MoveSpeed = 1.3f;
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
                 else
                 {
                     zi.zInfo.target = zi.zombie.Position;
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
             }
 
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         
         }
 
@@ -1171,11 +1170,11 @@ namespace Abducted
                 zi.zInfo.target = zi.zombie.dodgeTarget;
                 if (zi.zombie.dodgeTime < 0)
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
                 else
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
             }
 
@@ -1184,11 +1183,11 @@ namespace Abducted
 
             if (Vector3.DistanceSquared(zi.zombie.GetClosestPlayerPosition(), zi.zombie.Position) <= zi.zombie.attackDistance * zi.zombie.attackDistance)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             else
             {
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
 
 
@@ -1295,7 +1294,7 @@ namespace Abducted
             }
  
     
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
 
@@ -1310,18 +1309,18 @@ namespace Abducted
             if (!CheckFlyLOS(zi.gameMgr, zi.zombie, zi.zombie.GetClosestPlayer(), true))
             {
                 zi.zombie.attackType = EnemyZombie.AttackType.None;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             if (zi.zombie.yOffset > -40)
             {
                 zi.zombie.yOffset -= 80 * (float)ElapsedGameTime.TotalSeconds;
                 zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime);
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
                 
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
         }
@@ -1346,11 +1345,11 @@ namespace Abducted
                 if (zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), true, ElapsedGameTime))
                 {
                     zi.zombie.attackType = EnemyZombie.AttackType.None;
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
                 else
                 {
-                    return TaskResult.FAILURE;
+                    return TaskResult.Failure;
                 }
             }
             else
@@ -1358,7 +1357,7 @@ namespace Abducted
 
                 zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime);
                 zi.zombie.attackType = EnemyZombie.AttackType.None;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             
@@ -1375,11 +1374,11 @@ namespace Abducted
             {
                 zi.zombie.yOffset += 40 * (float)ElapsedGameTime.TotalSeconds;
                 zi.zombie.DoAttack(zi.zombie.GetClosestPlayerPosition(), false, ElapsedGameTime); 
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
         }
 
@@ -1389,7 +1388,7 @@ namespace Abducted
             zi.zombie.spawnTime = 15;
             zi.zombie.ghostOffset = 120;
             zi.zombie.standTime = 3;
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult TeleportWraiths(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1409,12 +1408,12 @@ namespace Abducted
             {
                 zi.zombie.TeleportWraiths();
                 zi.zombie.standTime = 3;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
                 
             }
 
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
 
         }
 
@@ -1440,11 +1439,11 @@ namespace Abducted
                     }
                 }
                 zi.zombie.standTime = 8;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult DoneHeal(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1512,13 +1511,13 @@ namespace Abducted
                     zi.zombie.Wraiths[5].Teleport(zi.gameMgr.pathNodes["spawnerw6t"].Position, false);
                 }
                 zi.zombie.zombieState = EnemyZombie.ZombieState.Idle;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
             }
       
 
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult StartDie(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1542,7 +1541,7 @@ namespace Abducted
             zi.zombie.AnimationPlayer.loopAnimation = false;
             zi.zombie.AnimationPlayer.SetPoseClip(null, 0);
 
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
 
@@ -1581,12 +1580,12 @@ namespace Abducted
             if (zi.zombie.AnimationPlayer.loopDone && zi.zombie.yOffset >= 0)
             {
 
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             else
             {
 
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
         }
 
@@ -1600,16 +1599,16 @@ namespace Abducted
 
             if (zi.zombie.FinishDeath(ElapsedGameTime))
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult Error(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
 
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
 
@@ -1827,11 +1826,11 @@ namespace Abducted
             if (zi.zombie.dodgeTime < 0 || zi.zombie.playerLOS)
             {
                 zi.zombie.FindAssault(20000, true);
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static int MeleeStatus(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1905,22 +1904,22 @@ namespace Abducted
             if (Vector3.DistanceSquared(zi.zombie.Position, zi.zombie.CoverPosition) < 20 * 20)
             {
                 zi.zombie.dodgeTime = 0;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (Vector3.DistanceSquared(zi.zombie.Position, zi.zombie.GetClosestPlayerPosition()) < 1000 * 1000 && zi.zombie.playerLOS)
             {
                 if (zi.zombie.dodgeTime < 0)
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
 
                 zi.zombie.dodgeTime -= (float)ElapsedGameTime.TotalSeconds;
                 zi.zombie.DoMoveAnimation((float)ElapsedGameTime.TotalSeconds);
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
 
             zi.zombie.DoMoveAnimation((float)ElapsedGameTime.TotalSeconds);
             zi.zombie.dodgeTime = .2f;
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult StartMeleeThreaten(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1940,7 +1939,7 @@ namespace Abducted
             {
                 zi.zombie.dodgeTime = 1;
             }
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult MeleeThreaten(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -1954,7 +1953,7 @@ namespace Abducted
             {
                 zi.zombie.dodgeTime -= (float)ElapsedGameTime.TotalSeconds;
                 if (zi.zombie.dodgeTime < 0)
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 if (zi.zombie.injuryTime > 0 || CheckMeleeDistance(zi.zombie, player) && zi.zombie.playerLOS)
                 {
                     zi.zombie.playerSeen = true;
@@ -1965,7 +1964,7 @@ namespace Abducted
                     SoundManager.Play(zi.gameMgr, zi.zombie.ZombieModel.roarSoundId, volume);
                     zi.zombie.attackType = EnemyZombie.AttackType.Threaten;
                 }
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
 
             zi.zInfo.target = zi.zombie.Position;
@@ -1983,10 +1982,10 @@ namespace Abducted
                     zi.zombie.playerSeen = true;
                     zi.zombie.attackType = EnemyZombie.AttackType.Melee;
                 }
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
         public static TaskResult MeleeCharge(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
@@ -2010,17 +2009,17 @@ namespace Abducted
                 float volume = SoundManager.Volume(player.PlayerPosition, zi.zombie.Position, 100, 1500);
                 SoundManager.Play(zi.gameMgr, zi.zombie.ZombieModel.roarSoundId, volume);
                 zi.zombie.attackType = EnemyZombie.AttackType.Threaten;
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
 
             if (zi.zombie.AnimationPlayer.loopDone)
             {
                 zi.zombie.playerSeen = true;
                 zi.zombie.attackType = EnemyZombie.AttackType.Melee;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult MeleeReturn(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -2048,10 +2047,10 @@ namespace Abducted
             if (Vector3.DistanceSquared(zi.zombie.Position, zi.zombie.StartPosition) < 20 * 20)
             {
                 zi.zombie.dodgeTime = 8.0f;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult MeleeAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -2081,7 +2080,7 @@ namespace Abducted
             zi.zombie.MoveSpeed = 1.2f;
             zi.zombie.DoMoveAnimation((float)ElapsedGameTime.TotalSeconds);
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
 
@@ -2158,18 +2157,18 @@ namespace Abducted
             if (zi.zombie.IsThrowingGrenade && zi.zombie.ActionTime > 5)
             {
                 zi.zombie.IsThrowingGrenade = false;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             if (!zi.zombie.IsThrowingGrenade && zi.zombie.ActionTime > 1)
             {
                 zi.zombie.ActionTime = 0;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (zi.zombie.coverType == EnemyZombie.CoverType.None && !CheckCover(zi.gameMgr, zi.zombie, player, LOS))
             {
                 zi.zombie.ActionTime = 0;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
 
@@ -2177,7 +2176,7 @@ namespace Abducted
             {
                 zi.zombie.yOffset += 100 * (float)ElapsedGameTime.TotalSeconds;
 
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
@@ -2189,10 +2188,10 @@ namespace Abducted
                 if (Vector3.DistanceSquared(zi.zombie.Position, zi.zombie.CoverPosition) < 20 * 20)
                 {
                     zi.zombie.ActionTime = 0;
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
 
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
         }
 
@@ -2220,7 +2219,7 @@ namespace Abducted
                 }
 
                 zi.zombie.DoIdleAnimation((float)ElapsedGameTime.TotalSeconds);
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
             else
             {
@@ -2273,7 +2272,7 @@ namespace Abducted
                 zi.zombie.TargetRetryTime -= (float)ElapsedGameTime.TotalSeconds;
                 if (zi.zombie.TargetRetryTime < 0)
                 {
-                    return TaskResult.SUCCESS;
+                    return TaskResult.Success;
                 }
             }
 
@@ -2341,12 +2340,12 @@ namespace Abducted
 
             if(!ObstructedSearch && Vector3.DistanceSquared(zi.zombie.CoverPosition, zi.zombie.Position) < 200 * 200 && zi.zombie.CheckCoverLOS(start, target, 30, false))
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
             if (zi.zombie.FindCover(target, 100 * 100, 2000 * 2000, minCoverDistanceSq,false))
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
 
@@ -2354,7 +2353,7 @@ namespace Abducted
             if (zi.zombie.FindCover(target, 100 * 100, 2000 * 2000, minCoverDistanceSq,true))
             {
                 zi.zombie.coverType = EnemyZombie.CoverType.Bad;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             
 
@@ -2362,7 +2361,7 @@ namespace Abducted
             zi.zombie.coverType = EnemyZombie.CoverType.None;
             zi.zombie.CoverPosition = target;
             
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         public static TaskResult FindAttack(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -2371,7 +2370,7 @@ namespace Abducted
             if (player == null)
             {
                 zi.zombie.CoverPosition = zi.zombie.Position;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             Vector3 target = zi.zombie.GetClosestPlayerPosition();
             target.Y = zi.zombie.Position.Y + zi.zInfo.gunOffset.Y;
@@ -2394,7 +2393,7 @@ namespace Abducted
                     zi.zombie.IsThrowingGrenade = true;
                     zi.zombie.grenadeTime = 0;
                 }
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
                 
             }
             else
@@ -2405,14 +2404,14 @@ namespace Abducted
 
             if(zi.zombie.FindCover(target, 400 * 400, 1500 * 1500, atkDistance * atkDistance, true))
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
 
             zi.zombie.CoverPosition = player.PlayerPosition;
             zi.zombie.TargetRetryTime = 1;
             
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
 
@@ -2421,13 +2420,13 @@ namespace Abducted
 
             if (zi.zombie.dodgeFlag && zi.zombie.standTime <= 0)
             {
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             else if (zi.zombie.standTime > 0)
             {
                 zi.zombie.standTime -= (float)ElapsedGameTime.TotalSeconds;
             }
-            return TaskResult.ERROR;
+            return TaskResult.Failure;
         }
 
         public static TaskResult StartDodge(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -2437,7 +2436,7 @@ namespace Abducted
             {
                 zi.zombie.dodgeTime = 0;
                 zi.zombie.dodgeFlag = false;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             Vector3 toVector = Vector3.Cross(player.PlayerPosition - zi.zombie.Position, Vector3.Up);
@@ -2500,7 +2499,7 @@ namespace Abducted
                 zi.zombie.dodgeFlag = false;
                 zi.zombie.dodgeTime = 0;
             }
-            return TaskResult.SUCCESS;
+            return TaskResult.Success;
         }
 
         
@@ -2515,7 +2514,7 @@ namespace Abducted
                 zi.zombie.dodgeTime = 0;
                 zi.zombie.standTime = 1;
                 zi.zombie.dodgeFlag = false;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (zi.zInfo.Lost)
@@ -2523,7 +2522,7 @@ namespace Abducted
                 zi.zombie.dodgeTime = 0;
                 zi.zombie.standTime = 1;
                 zi.zombie.dodgeFlag = false;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
 
@@ -2557,7 +2556,7 @@ namespace Abducted
             {
                 zi.zombie.dodgeFlag = false;
                 zi.zombie.standTime = 1;
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (zi.zombie.dodgeTime < 0)
@@ -2565,7 +2564,7 @@ namespace Abducted
                 zi.zombie.dodgeFlag = false;
                 zi.zombie.standTime = 1;
                 
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
             }
 
@@ -2575,10 +2574,10 @@ namespace Abducted
                 {
                     zi.zombie.dodgeTime = .5f;
                 }
-                return TaskResult.FAILURE;
+                return TaskResult.Failure;
             }
 
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
 
@@ -2641,7 +2640,7 @@ namespace Abducted
             if (Vector3.DistanceSquared(zi.zombie.Position, zi.zombie.CoverPosition) > 20 * 20)
             {
                 zi.zombie.DoIdleAnimation((float)ElapsedGameTime.TotalSeconds);
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
 
             }
 
@@ -2663,14 +2662,14 @@ namespace Abducted
                     zi.zombie.DoIdleAnimation((float)ElapsedGameTime.TotalSeconds);
                 }
 
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
             else if (!LOS && !CheckCover(zi.gameMgr, zi.zombie, player, LOS))
             {
                 zi.zombie.IsDucking = false;
                 zi.waitTime = -1;
                 zi.zombie.DoRiseAnimation();
-                return TaskResult.SUCCESS;
+                return TaskResult.Success;
             }
 
             if (!LOS)
@@ -2683,7 +2682,7 @@ namespace Abducted
                 zi.zombie.IsDucking = false;
             }
             //Perform the wait state process
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static TaskResult HiddenWait(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
@@ -2703,7 +2702,7 @@ namespace Abducted
         public static TaskResult Patrol(EnemyZombieInfo zi, TimeSpan ElapsedGameTime)
         {
             currentTask = "Patrol";
-            return TaskResult.FAILURE;
+            return TaskResult.Failure;
         }
 
         public static Node<EnemyZombieInfo> NewPatrolBehaviorTree()

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 
 using BSPLoader;
 
-namespace Velmeto
+namespace Abducted
 {
     class TriggerAction
     {
@@ -786,11 +786,11 @@ namespace Velmeto
                     break;
                 case TriggerCommand.AddCounter:
                     {
-                        if (targetEntity.EntityType == BaseEntity.EntityTypes.MathCounter)
+                        if (targetEntity.EntityType == EntityTypes.CounterEntity)
                         {
                             ((MathCounter)targetEntity).Add();
                         }
-                        if (targetEntity.EntityType == BaseEntity.EntityTypes.SquadTimer)
+                        if (targetEntity.EntityType == EntityTypes.SquadTimer)
                         {
                             ((SquadTimer)targetEntity).Add();
                         }
@@ -803,7 +803,7 @@ namespace Velmeto
                     break;
                 case TriggerCommand.Save:
                     {
-                        if (targetEntity.EntityType == BaseEntity.EntityTypes.LogicAutoSave)
+                        if (targetEntity.EntityType == EntityTypes.AutoSaveEntity)
                         {
                             ((LogicAutoSave)targetEntity).Save();
                         }
@@ -814,7 +814,7 @@ namespace Velmeto
                     {
                         if (!tripped)
                         {
-                            if (targetEntity.EntityType == BaseEntity.EntityTypes.GameText)
+                            if (targetEntity.EntityType == EntityTypes.GameText)
                             {
                                 ((GameText)targetEntity).Display();
                             }
@@ -839,12 +839,12 @@ namespace Velmeto
                     break;
                 case TriggerCommand.Reset:
                     {
-                        if (targetEntity.EntityType == BaseEntity.EntityTypes.EnemySpawner)
+                        if (targetEntity.EntityType == EntityTypes.SpawnerEntity)
                         {
                             ((EnemySpawner)targetEntity).ResetSpawner();
                             
                         }
-                        if (targetEntity.EntityType == BaseEntity.EntityTypes.GameSwitch)
+                        if (targetEntity.EntityType == EntityTypes.SwitchEntity)
                         {
                             ((GameSwitch)targetEntity).Reset();
 
@@ -982,7 +982,7 @@ namespace Velmeto
             }
             else if (!tripped && playerFlag && (targetCommand == TriggerCommand.Save))
             {
-                if (targetEntity != null && targetEntity.EntityType == BaseEntity.EntityTypes.LogicAutoSave)
+                if (targetEntity != null && targetEntity.EntityType == EntityTypes.AutoSaveEntity)
                 {
                     ((LogicAutoSave)targetEntity).Save();
                 }
@@ -990,7 +990,7 @@ namespace Velmeto
             }
             else if (!tripped && playerFlag && (targetCommand == TriggerCommand.Display))
             {
-                if (targetEntity != null && targetEntity.EntityType == BaseEntity.EntityTypes.GameText)
+                if (targetEntity != null && targetEntity.EntityType == EntityTypes.GameText)
                 {
                     ((GameText)targetEntity).Display();
                 }
@@ -1029,7 +1029,7 @@ namespace Velmeto
             }
             else if ((playerFlag && (targetCommand == TriggerCommand.Reset)))
             {
-                if (targetEntity.EntityType == BaseEntity.EntityTypes.ScriptedPlayer)
+                if (targetEntity.EntityType == EntityTypes.ScriptedPlayer)
                 {
                     ((ScriptedPlayer)targetEntity).Reset();
                 }
@@ -1187,7 +1187,7 @@ namespace Velmeto
             }
             else if (targetCommand == TriggerCommand.GameCompleted)
             {
-                room.Game.SetGameState(VelmetoGame.GameStates.Completing, 0, true);
+                room.Game.SetGameState(AbductedGame.GameStates.Completing, 0, true);
             }
             else if (targetCommand == TriggerCommand.LevelTeleport)
             {

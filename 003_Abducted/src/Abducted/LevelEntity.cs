@@ -1,5 +1,5 @@
 using Microsoft.Xna.Framework;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {

@@ -296,8 +296,8 @@ namespace Abducted
 						{
 							effect.CurrentTechnique.Passes[p].Apply();
 
-							VertexBuffers[0] = part.VertexBuffer;
-							VertexBuffers[1] = lightMesh[meshIndex].VertexBuffer;
+							VertexBuffers[0] = new VertexBufferBinding(part.VertexBuffer);
+							VertexBuffers[1] = new VertexBufferBinding(lightMesh[meshIndex].VertexBuffer);
 							graphics.SetVertexBuffers(VertexBuffers);
 							graphics.Indices = part.IndexBuffer;
 

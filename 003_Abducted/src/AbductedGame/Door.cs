@@ -7,8 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using BSPLoader;
-using BSPLoader.Level;
-using DeviceInput;
+using static BSPLoader.Level;
 
 namespace Abducted
 {
@@ -45,7 +44,7 @@ namespace Abducted
         float lockedValue = 0.0f;
         float lockedAmount = 0.0f;
 
-        CollisionModel collisionModel;
+        Level.CollisionModel collisionModel;
 
         SaveState CheckPointState;
         BaseMeshManager[] BaseMeshMgr;
@@ -79,7 +78,7 @@ namespace Abducted
         public GameDoor(GameMgr room)
         {
             this.room = room;
-            entityType = (int)BaseEntity.EntityType.Door;
+            entityType = EntityTypes.DoorEntity;
         }
 
         public List<TriggerAction> Actions
@@ -357,7 +356,7 @@ namespace Abducted
                     max = Vector3.Max(brushModel.Meshes[i].Tag.bounds.Max, max);
                 }
 
-                ModelInfo modelInfo = brushModel.Meshes[i].Tag;
+                Level.ModelInfo modelInfo = brushModel.Meshes[i].Tag;
 
                 if (!meshManagers.ContainsKey(modelInfo.materialIndex))
                 {

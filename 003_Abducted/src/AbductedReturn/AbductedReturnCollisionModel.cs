@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using BSPLoader;
 
 namespace Abducted
@@ -44,6 +43,7 @@ namespace Abducted
         { 
             Player,
             Enemy,
+            PlayerCollisionModel = Player, Client = Player
         }
 
         public ModelType modelType;

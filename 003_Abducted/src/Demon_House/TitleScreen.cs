@@ -7,8 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
-using Input;
 #endregion
 
 namespace Abducted
@@ -48,7 +46,7 @@ namespace Abducted
             {
                 gs= AbductedGame.GameStates.MainMenu;
             }
-            else if (Input.Controller.CheckButtonToggle(Input.Buttons.Start, 0, AbductedGame.playerInfo[0].playerController))
+            else if (Input.Controller.CheckButtonToggle(Buttons.Start, 0, AbductedGame.playerInfo[0].playerController))
             {
                 gs = AbductedGame.GameStates.MainMenu;
             }

@@ -7,8 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
-using Input;
 #endregion
 
 namespace Abducted
@@ -386,7 +384,7 @@ namespace Abducted
 
             if (UseGamePad(playerIndex))
             {
-                if (Input.Controller.CheckButtonToggle2(Input.Buttons.A, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+                if (Input.Controller.CheckButtonToggle2(Buttons.A, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
                 {
                     if (showPopup)
                     {
@@ -437,7 +435,7 @@ namespace Abducted
             if (weaponIndex <= 10)
             {
                 if ((!UseGamePad(playerIndex) && Input.Controller.CheckKeyToggle2(Keys.Down)) ||
-                    (UseGamePad(playerIndex) && Input.Controller.CheckButtonToggle2(Input.Buttons.B, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+                    (UseGamePad(playerIndex) && Input.Controller.CheckButtonToggle2(Buttons.B, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
                     || thumbStickVert == -1)
                 {
                     weaponSelect = (int)weaponIndex + 1;
@@ -448,7 +446,7 @@ namespace Abducted
             if (weaponIndex >= 1)
             {
                 if ((!UseGamePad(playerIndex) && Input.Controller.CheckKeyToggle2(Keys.Up)) ||
-                    (UseGamePad(playerIndex) && (Input.Controller.CheckButtonToggle2(Input.Buttons.X, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) || thumbStickVert == 1)))
+                    (UseGamePad(playerIndex) && (Input.Controller.CheckButtonToggle2(Buttons.X, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) || thumbStickVert == 1)))
                 {
                     if ((weaponIndex - Math.Floor(weaponIndex)) < 0.1f)
                         weaponSelect = (int)weaponIndex - 1; //This is for the shift of images
@@ -459,7 +457,7 @@ namespace Abducted
             }
 
             if ((!UseGamePad(playerIndex) && Input.Controller.CheckKeyToggle2(Keys.Escape)) ||
-                UseGamePad(playerIndex) && Input.Controller.CheckButtonToggle2(Input.Buttons.Start, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+                UseGamePad(playerIndex) && Input.Controller.CheckButtonToggle2(Buttons.Start, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
             {
                 showPopup = false;
                 gameMgr.ClearUpgrade();

@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using SkinnedModel;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 using BehaviorTrees;
 #endregion
 

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
-using DeviceInput;
 using BSPLoader;
 using SkinnedModel;
 using SpriteBatch = Microsoft.Xna.Framework.Graphics.SpriteBatch;
@@ -838,7 +837,7 @@ namespace Abducted
                             transform,
                             this,
                             brightnessEst,
-                            false);
+                            false, null);
                     }
                 }
                 else if (level.Props[Pass].modelType == BSPLoader.Level.ModelType.Prop)
@@ -874,7 +873,7 @@ namespace Abducted
                             transform,
                             this,
                             brightnessEst,
-                            false);
+                            false, null);
                     }
                 }
             }

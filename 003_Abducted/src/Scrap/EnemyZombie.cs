@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.Input;
 using BehaviorTrees;
 using BSPLoader;
 using SkinnedModel;
-using Particle3DSample;
 using GeometricIntersection;
 
 namespace Abducted
@@ -2098,7 +2097,7 @@ namespace Abducted
             CustomCollisions.Add(sphere);
         }
 
-        public enum HitType { Miss, Shield, Hit };
+        public enum HitType { Miss, Shield, Hit, None = Miss };
 
         public HitType CheckCustomCollision(Ray ray, out Vector3 hit)
         {

@@ -19,6 +19,7 @@ namespace Abducted
 
 		public const float SelectedScale = 1.0f;
 		public const float UnselectedScale = 0.75f;
+		public const float SelectScale = SelectedScale, UnSelectScale = UnselectedScale;
 
 		GraphicsDevice			graphics;
 

@@ -74,7 +74,7 @@ namespace Abducted
 
         public StaticModelInstance()
         {
-            entityType = EntityType.StaticModel;
+            entityType = EntityTypes.StaticModelEntity;
         }
         public void SetBounds(Matrix position, BoundingBox bounds)
         {

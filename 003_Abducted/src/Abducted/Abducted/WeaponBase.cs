@@ -7,7 +7,7 @@ using SkinnedModel;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {
@@ -172,7 +172,7 @@ namespace Abducted
 
         public static void Damage(GameMgr gameMgr, BSPLoader.Level.CollisionModel cModel, int damage, int objectHitId, float volume, CollisionModel player)
         {
-            if (cModel.owner != null && ((BaseEntity)cModel.owner).EntityType == (int)BaseEntity.Type.Enemy )
+            if (cModel.owner != null && ((BaseEntity)cModel.owner).EntityType == EntityTypes.StaticModelEntity )
             {
                 StaticModelInstance model = (StaticModelInstance)cModel.owner;
                 if (model.Damage(damage))

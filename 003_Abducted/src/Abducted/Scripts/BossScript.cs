@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using BSPLoader.Level;
-using BSPLoader.Loader;
+using static BSPLoader.Level;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;

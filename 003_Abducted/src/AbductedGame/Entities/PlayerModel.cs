@@ -1302,19 +1302,19 @@ namespace Abducted {
             // player model targeting is handled here
             if (levelCModel != null && levelCModel != null && levelCModel.owner != null && Vector3.DistanceSquared(worldLocationNear, hitLocation) < 15000) {
                 BaseEntity owner = (BaseEntity)levelCModel.owner;
-                if (owner.EntityType == (int)BaseEntity.EntityTypes.baseDoor) {
+                if (owner.EntityType == EntityTypes.DoorEntity) {
                     BaseDoor door = levelCModel.owner as BaseDoor;
                     if (!door.CantUse)
                         ActionModel = (BaseModel)levelCModel.owner;
                     else
                         ActionModel = null;
-                } else if (owner.EntityType == (int)BaseEntity.EntityTypes.switchEntity || owner.EntityType == (int)BaseEntity.EntityTypes.buttonEntity) {
+                } else if (owner.EntityType == EntityTypes.SwitchEntity) {
                     ActionModel = (BaseModel)levelCModel.owner;
                 }
             } else if (collision == CollisionRoutines.CollisionType.Enemy && hitModel != null && hitModel.modelType == CollisionModel.ModelType.Enemy && Vector3.DistanceSquared(worldLocationNear, hitLocation) < 1200 * 1200) {
                 EnemyZombie zombie = (EnemyZombie)hitModel;
                 CursorTargetValid = true;
-                if (zombie.EnemyModelType == (int)ZombieModel.ZombieType.Gelatin) {
+                if (zombie.EnemyModelType == EnemyManager.EnemyModelType.SteamJack) {
                     Vector3 collisionPoint;
                     Ray ray = new Ray(worldLocationNear, direction);
                     if (zombie.CheckCustomCollision(ray, out collisionPoint) != EnemyZombie.HitType.Hit) {
@@ -1920,7 +1920,7 @@ namespace Abducted {
         }
 
         public override void AddScore(int value, WeaponBase.WeaponType type, int enemyType, bool headShot) {
-            if (enemyType == (int)EnemyZombie.TriModelChoice.Mourn && !GameSettings.ArenaMode && !noAchievements) {
+            if (enemyType == EnemyManager.EnemyModelType.Skeleton && !GameSettings.ArenaMode && !noAchievements) {
                 this.gameMgr.SetAchievement(Achievements.AchievementType.skeleton);
             }
             if (GameSettings.ArenaMode) {
@@ -2772,7 +2772,7 @@ namespace Abducted {
 
             weaponDrawInfoIndex = DrawInfo.GetDrawIndex((int)BoneIndex.Gun_3);
   
-            this.drawInfoIndex = DrawInfo.GetDrawIndex((int)EnemyZombie.TriModelChoice.Hero);
+            this.drawInfoIndex = DrawInfo.GetDrawIndex(59);
 
             this.noWeapon = new WeaponBase();
             noWeapon.LoadContent(content, gameMgr, "characters/pistol");
@@ -2828,7 +2828,7 @@ namespace Abducted {
             healthbar = content.Load<Texture2D>("Graphics/hud3");
             healthbar_s = content.Load<Texture2D>("Graphics/shotgunhud3");
 #endregion
-            animationPlayer = new AnimatedCharacter((int)EnemyZombie.TriModelChoice.Hero);
+            animationPlayer = new AnimatedCharacter(59);
             animationPlayer.MaxMerge = 0.5f;
             blank = new Texture2D(graphics, 1, 1);
             blank.SetData<Color>(new Color[] { Color.White });

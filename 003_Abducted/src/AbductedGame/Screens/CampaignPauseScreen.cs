@@ -74,7 +74,7 @@ namespace Abducted
                 menuItemSelect = 0;
 
 			bool setItem = false;
-			if (AbductedGame.playerInfo[0].playerController == PlayerIndexController.Mouse)
+			if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
 			{
 				Point newMouseLocation = Input.Controller.MouseLocation;
 
@@ -291,7 +291,7 @@ namespace Abducted
             }
 
             pos.Y += lineSpacing;
-            if (AbductedGame.playerInfo[playerIndex].playerController != PlayerIndexController.Mouse)
+            if (AbductedGame.playerInfo[playerIndex].playerController != AbductedGame.PlayerController.Mouse)
             {
                 string retString = "' Return";
                 pos.X = Math.Max(GameSettings.ScreenRect.Width/2 - (int)menuBase.selectFont.MeasureString(retString).X/2, titleSafeArea.X);

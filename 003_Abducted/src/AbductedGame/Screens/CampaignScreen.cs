@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 using XnaRectangle = Microsoft.Xna.Framework.Rectangle;
 using XnaVector2 = Microsoft.Xna.Framework.Vector2;
 using System;
@@ -67,7 +66,7 @@ namespace Abducted
 
 			bool setItem = false;
 
-			if (AbductedGame.playerInfo[0].playerController == PlayerIndexController.Mouse)
+			if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
 			{
 				Point newMouseLocation = Input.Controller.MouseLocation;
 
@@ -227,7 +226,7 @@ namespace Abducted
                 pos.Y += lineSpacing;
 			}
 
-            if (AbductedGame.playerInfo[0].playerController == PlayerIndexController.Mouse)
+            if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
             {
                 menuBase.DrawMouseCursor(spriteBatch);
             }

@@ -261,6 +261,22 @@ namespace Abducted
             }
         }
 
+        public bool CheckButtonToggle(Buttons button, int index, AbductedGame.PlayerController controller)
+        {
+            return CheckButtonToggle(button, AbductedGame.playerInfo[index].playerIndex, controller);
+        }
+
+        public bool CheckButtonToggle(Buttons button, PlayerIndex playerIndex, AbductedGame.PlayerController controller)
+        {
+            int i = controller == AbductedGame.PlayerController.GamePad ? (int)playerIndex : (int)playerIndex + 4;
+            return gamePadState[i].IsButtonDown(button) && oldGamePadState[i].IsButtonUp(button);
+        }
+
+        public bool CheckButton(Buttons button, int index, AbductedGame.PlayerController controller)
+        {
+            return CheckButton(button, AbductedGame.playerInfo[index].playerIndex, controller);
+        }
+
         public bool CheckButton(Buttons button, PlayerIndex playerIndex, AbductedGame.PlayerController controller)
         {
             if (controller == AbductedGame.PlayerController.GamePad)
@@ -494,6 +510,13 @@ namespace Abducted
             {
                 return gamePadState2[(int)playerIndex + 4].IsButtonDown(button) && oldGamePadState2[(int)playerIndex + 4].IsButtonUp(button);
             }
+        }
+
+        public bool CheckButtonToggle2(Buttons button, int index, AbductedGame.PlayerController controller)
+        {
+            PlayerIndex playerIndex = AbductedGame.playerInfo[index].playerIndex;
+            int i = controller == AbductedGame.PlayerController.GamePad ? (int)playerIndex : (int)playerIndex + 4;
+            return gamePadState2[i].IsButtonDown(button) && oldGamePadState2[i].IsButtonUp(button);
         }
 
         public bool CheckButton2(int buttonType, int index, AbductedGame.PlayerController controller)

@@ -1,14 +1,13 @@
 using System;
 using System.Linq;
 
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using DeviceInput;
 
 using EasyStorage;
 

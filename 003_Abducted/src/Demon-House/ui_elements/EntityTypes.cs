@@ -27,5 +27,6 @@ namespace Abducted
         public const int GamePickup = 22;
         public const int DoorControl = 23;
         public const int SquadTimer = 24;
+        public const int InfoTarget = 25;
     }
 }

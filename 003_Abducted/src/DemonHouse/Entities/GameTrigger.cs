@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
 using Microsoft.Xna.Framework;
-using ProceduralBuildings;
 using Microsoft.Xna.Framework.Audio;
 
 namespace Abducted
@@ -115,7 +114,7 @@ namespace Abducted
 
         public GameTrigger(Vector3 min, Vector3 max, GameMgr room)
         {
-            entityType = EntityType.Game;
+            entityType = EntityTypes.TriggerEntity;
             gameMgr = room;
             this.box = new BoundingBox(min, max);
             MinPos = min;

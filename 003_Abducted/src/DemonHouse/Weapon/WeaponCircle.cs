@@ -5,7 +5,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {
@@ -313,7 +313,7 @@ namespace Abducted
                 lightEntity.falloff = 50.0f;
                 lightEntity.color = new Color(70, 120, 255);
                 lightEntity.intensity = 2.0f;
-                lightEntity.type = BSPLoader.Level.LightType.Point;
+                lightEntity.type = LightType.Point;
                 gameMgr.Level.AddLight(lightEntity);
                 lightAdded = true;
             }

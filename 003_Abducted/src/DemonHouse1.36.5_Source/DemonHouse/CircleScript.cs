@@ -281,7 +281,7 @@ namespace Abducted
                     break;
 
                 case IntroState.state5:
-                    gameMgr.player[0].SetPlayerAction(PlayerModel.PlayerAction.Standing, 0);
+                    gameMgr.player[0].SetPlayerAction(PlayerModel.PlayerAction.Standing, 0, false);
                     gameMgr.player[0].SetPlayerAnimation("raise");
                     gameMgr.player[0].SetWeapon(WeaponBase.WeaponType.Circle);
                     timer = 1;

@@ -54,7 +54,7 @@ namespace Abducted
             }
             for (int playerIndex = 0; playerIndex < 4; playerIndex++)
             {
-                if (AbductedGame.playerInfo[playerIndex].playerEnabled && Input.Controller.CheckButtonToggle(Input.Controller.Buttons.Select, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+                if (AbductedGame.playerInfo[playerIndex].playerEnabled && Input.Controller.CheckButtonToggle(Buttons.Back, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
                 {
                     MenuBase.menuChangeSound.Play();
                     return AbductedGame.GameStates.MainMenu;
@@ -69,7 +69,7 @@ namespace Abducted
                 }
                 for (int playerIndex = 0; playerIndex < 4; playerIndex++)
                 {
-                    if (AbductedGame.playerInfo[playerIndex].playerEnabled && Input.Controller.CheckButtonToggle(Input.Controller.Buttons.Start, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+                    if (AbductedGame.playerInfo[playerIndex].playerEnabled && Input.Controller.CheckButtonToggle(Buttons.Start, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
                     {
                         MenuBase.menuChangeSound.Play();
                         return AbductedGame.GameStates.Restart;
@@ -172,7 +172,7 @@ namespace Abducted
             }
 
             loc.Y = Math.Min(safeArea.Y + safeArea.Height, GameSettings.ScreenRect.Height * 0.9f) - 2.5f * lineSpacing2 * fontScale;
-            if (AbductedGame.playerInfo[0].playerController == Input.Controller.Controllers.Keyboard)
+            if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Keyboard)
             {
                 if (GameSettings.HasLeaderboard && GameSettings.DifficultySelect > 0)
                 {

@@ -2,11 +2,9 @@ namespace Abducted
 {
     using System;
     using Microsoft.Xna.Framework;
-    using BSPLoader.Level;
-    using DevUI;
+    using static BSPLoader.Level;
     using Microsoft.Xna.Framework.Audio;
     using BehaviorTrees;
-    using BehaviorTrees.Actions;
 
     /// <summary>
     /// This is a base entity class for an active game entity.

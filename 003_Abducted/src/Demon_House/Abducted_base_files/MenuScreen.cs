@@ -122,7 +122,7 @@ namespace Abducted
                     (float)gameTime.ElapsedGameTime.TotalSeconds);
 
                 if (Input.Controller.CheckKeyToggle(Keys.Down) ||
-                    Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_DPAD_DN, 0,
+                    Input.Controller.CheckButtonToggle(Buttons.DPadDown, 0,
                     AbductedGame.playerInfo[0].playerController) || v == -1)
                 {
                     if (++menuItemSelect > maxSelectItems-1)
@@ -146,7 +146,7 @@ namespace Abducted
                     }
                 }
                 if (Input.Controller.CheckKeyToggle(Keys.Up) ||
-                    Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_DPAD_UP, 0,
+                    Input.Controller.CheckButtonToggle(Buttons.DPadUp, 0,
                     AbductedGame.playerInfo[0].playerController) || v == 1)
                 {
                     if (--menuItemSelect < 0)
@@ -174,7 +174,7 @@ namespace Abducted
             if (isActive)
             {
                 if (Input.Controller.CheckKeyToggle(Keys.Escape) ||
-                    Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_B,
+                    Input.Controller.CheckButtonToggle(Buttons.B,
                     0, AbductedGame.playerInfo[0].playerController))
                 {
                     gameState = AbductedGame.GameStates.Run;
@@ -183,7 +183,7 @@ namespace Abducted
 
             if (Input.Controller.CheckKeyToggle(Keys.Enter) ||
                 (Input.Controller.LeftButtonToggle && menuItemSelect >= 0) ||
-                Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_A,
+                Input.Controller.CheckButtonToggle(Buttons.A,
                 0, AbductedGame.playerInfo[0].playerController))
             {
                 menuBase.menuChangeSound.Play();

@@ -120,20 +120,20 @@ namespace Abducted
 
             if (Input.Controller.CheckKeyToggle(Keys.Escape) || selectedQ ||
                 (currentSelect == 0 && Input.Controller.CheckKeyToggle(Keys.Enter)) ||
-                Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_B,
+                Input.Controller.CheckButtonToggle(Buttons.B,
                 0, AbductedGame.playerInfo[0].playerController))
             {
                 return MenuBase.GetMenu();
             }
             else if(selectedExit ||
                 (currentSelect == 1 && Input.Controller.CheckKeyToggle(Keys.Enter)) ||
-                Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_A,
+                Input.Controller.CheckButtonToggle(Buttons.A,
                 0, AbductedGame.playerInfo[0].playerController))
             {
                 return AbductedGame.GameStates.Exit;
             }
             else if (selectedBuy || Input.Controller.CheckButtonToggle(
-                    Input.Controller.C_BUTTON_X, 0,
+                    Buttons.X, 0,
                     AbductedGame.playerInfo[0].playerController) ||
                 (currentSelect == 2 && Input.Controller.CheckKeyToggle(Keys.Enter)))
             {

@@ -73,7 +73,7 @@ namespace Abducted
                     return MenuBase.GetMenu();
             }
 
-            if (Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_A,
+            if (Input.Controller.CheckButtonToggle(Buttons.A,
                          0, AbductedGame.playerInfo[0].playerController))
             {
                 if (gameState == AbductedGame.GameStates.SkipSave3)
@@ -95,7 +95,7 @@ namespace Abducted
                 else
                     return AbductedGame.GameStates.Signin;
             }
-            if (Input.Controller.CheckButtonToggle(Input.Controller.C_BUTTON_X,
+            if (Input.Controller.CheckButtonToggle(Buttons.X,
                     0, AbductedGame.playerInfo[0].playerController))
             {
                 if (AbductedGame.playerInfo[0].signedIn)

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 #endregion
 
 namespace Abducted
@@ -692,7 +692,7 @@ namespace Abducted
             bool success = InitializeEnemy(type, enemy, 1.0f);
             if (success)
             {
-                enemy.Spawn(spawner, position, rotation, 1);
+                enemy.Spawn(spawner, position, rotation, 1, 0);
                 deadZombies.RemoveAt(index);
                 aliveZombies.Add(enemy);
                 currentZombies += 1;

@@ -12,7 +12,7 @@ namespace Abducted
 
         public InfoTarget(GameMgr gameMgr, Level.Entity entity)
         {
-            entityType = EntityType.InfoTarget;
+            entityType = EntityTypes.InfoTarget;
 
             this.gameMgr = gameMgr;
 

@@ -32,7 +32,7 @@ namespace Abducted
 
         private PointViewControl(GameMgr gameMgr, Level.Entity entity)
         {
-            entityType = EntityType.PointView;
+            entityType = EntityTypes.PointViewControl;
 
             this.gameMgr = gameMgr;
 

@@ -104,7 +104,7 @@ namespace Abducted
             Page4[0] = "Thank you for playing";
             Page4[1] = "the demo to Demon House!";
             Page4[2] = "";
-            if (AbductedGame.playerInfo[0].playerController == PlayerIndex.One)
+            if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.KeyBoard)
             {
                 Page4[3] = "Press < to return to main menu";
             }
@@ -273,7 +273,7 @@ namespace Abducted
                     cameraView.Disable();
 
                     gameMgr.Game.SaveCheckpoint();
-                    gameMgr.Game.SetGameState(AbductedGame.GameStates.Finished);
+                    gameMgr.SetGameState(AbductedGame.GameStates.Finished);
 
                     Disabled = false;
                     disableFlag = false;
@@ -296,7 +296,7 @@ namespace Abducted
 
                             // spawn the entities and get a handle to them
                             zombieSpawner = (EnemySpawnPoint)gameMgr.GetEntity("villain1");
-                            zombieSpawner.Action(TriggerAction.TriggerCommand.Spawn);
+                            zombieSpawner.Action(TriggerAction.TriggerCommand.Spawn, null);
 
                             zombiePlayers = zombieSpawner.Enemy;
 

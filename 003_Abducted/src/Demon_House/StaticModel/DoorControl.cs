@@ -54,7 +54,7 @@ namespace Abducted
                                 GameLevel level, Level.Entity entity)
         {
 
-            entityType = EntityType.DoorControl;
+            entityType = EntityTypes.DoorControl;
 
             List<String> value;
             entity.keyvalues.TryGetValue("model", out value);

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using EasyAssetStreaming;
 using BSPLoader;
-using Particle3DSample;
 
 namespace Abducted
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {
@@ -12,7 +12,7 @@ namespace Abducted
         Node node;
         public List<BaseEntity> entities = new List<BaseEntity>();
         public List<BaseMesh> meshes = new List<BaseMesh>();
-        public List<CollisionModel> cmodels;
+        public List<Level.CollisionModel> cmodels;
         public List<GameMgr.LightEntity> lights = new List<GameMgr.LightEntity>();
 
         public BoundingSphere sphere;

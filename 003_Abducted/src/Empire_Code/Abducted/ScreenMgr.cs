@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.GamerServices;
 
 using SkinnedModel;
 using BSPLoader;
-using GameMgr;
+using static Abducted.GameMgr;
 
 namespace Abducted
 {
@@ -180,7 +180,7 @@ namespace Abducted
  
             if (pointViewControl != null)
             {
-                GameMgr.GameMgr.UpdateViewMatrix(camera, null, pointViewControl.Position, pointViewControl.upDownRot, pointViewControl.leftRightRot, Vector3.Zero);
+                GameMgr.UpdateViewMatrix(camera, null, pointViewControl.Position, pointViewControl.upDownRot, pointViewControl.leftRightRot, Vector3.Zero);
             }
             else
             {
@@ -297,7 +297,7 @@ namespace Abducted
             if (mesh.meshType == BaseMesh.MeshType.Brush)
             {
                 BrushMesh brushMesh = (BrushMesh)mesh;
-                GameMgr.GameMgr.drawPrimitivesCount++;
+                GameMgr.drawPrimitivesCount++;
                 graphics.DrawUserIndexedPrimitives<BrushVertex>(PrimitiveType.TriangleList, brushMesh.Vertices, 0, brushMesh.Vertices.Length, brushMesh.Indicies, 0, brushMesh.Indicies.Length / 3);
             }
            
@@ -307,7 +307,7 @@ namespace Abducted
  
             if (pointViewControl != null)
             {
-                GameMgr.GameMgr.UpdateViewMatrix(camera, null, pointViewControl.Position, pointViewControl.upDownRot, pointViewControl.leftRightRot, Vector3.Zero);
+                GameMgr.UpdateViewMatrix(camera, null, pointViewControl.Position, pointViewControl.upDownRot, pointViewControl.leftRightRot, Vector3.Zero);
             }
             else
             {
@@ -422,7 +422,7 @@ namespace Abducted
         }
         public void Draw(GameTime gameTime)
         {
-            GameMgr.GameMgr.drawPrimitivesCount = 0;
+            GameMgr.drawPrimitivesCount = 0;
             DrawRendered(gameTime);
         }
     }

@@ -1,4 +1,3 @@
-using DeviceInput;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -37,6 +36,8 @@ namespace Abducted
             Load,
             Store
         }
+        // the button indices of Input.CheckButtons and ControllerSettings.ButtonType
+        enum Buttons { None = -1, START, BACK, A, B, X, Y, LEFT_SHOULDER, LEFT_TRIGGER, LEFT_STICK, RIGHT_SHOULDER, RIGHT_TRIGGER, RIGHT_STICK, DPadUp, DPadDown }
 
         int menuOptionsSelect;		// The selected index
 		float incrValue;			// A value for storing time.  For moving the thumb sticks in Level Select.

@@ -2,15 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using Input = DeviceInput;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using BSPLoader;
-using BSPLoader.Debug;
-using BSPLoader.BSPFile;
 using SkinnedModel;
 using System.IO;
 
@@ -53,7 +50,7 @@ namespace Abducted
             : base(gameMgr)
         {
             this.gameMgr = gameMgr;
-            entityType = (int)EntityType.Prop;
+            entityType = EntityTypes.DynamicModelEntity;
         }
 
         public bool SwitchEnabled
@@ -76,7 +73,7 @@ namespace Abducted
 
             string modelName = Path.Combine(Path.GetDirectoryName(value[0]), Path.GetFileNameWithoutExtension(value[0]));
             model = modelContent.Load<Model>(modelName);
-            entityType = (int)EntityType.Switch;
+            entityType = EntityTypes.SwitchEntity;
             SkinningData skinningData = model.Tag as SkinningData;
             model_bbox = skinningData.BoundingBox;
             if (skinningData == null)
@@ -101,7 +98,7 @@ namespace Abducted
             {
                 foreach (Effect effect in mesh.Effects)
                 {
-                    EffectParameterSettings newSettings = new EffectParameterSettings(effect, AbductedGame.RenderPasses.EnvMapToPlanar);
+                    EffectParameterSettings newSettings = new EffectParameterSettings(effect, 20);
                     newSettings.SetEffectParameters(parameters);
                     newSettings.UpdateParameters();
                     settings.Add(newSettings);

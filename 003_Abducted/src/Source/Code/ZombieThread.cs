@@ -14,7 +14,6 @@ using Microsoft.Xna.Framework.Media;
 using GeometricIntersection;
 
 using BSPLoader;
-using Misc;
 
 #endregion
 

@@ -7,13 +7,9 @@ using Microsoft.Xna.Framework.Content;
 using SkinnedModel;
 using BSPLoader;
 using System.IO;
-using DeviceInput;
-using BSPLoader.Core;
 using GeometricIntersection;
-using BSPLoader.Level;
-using EffectColor;
+using static BSPLoader.Level;
 using Particle3D;
-using AbductedState;
 using EasyStorage;
 using Microsoft.Xna.Framework.Audio;
 

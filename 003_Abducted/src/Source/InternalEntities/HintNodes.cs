@@ -4,10 +4,9 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Abducted;
-using DeviceInput;
-using BSPLoader.Core;
+using BSPLoader;
 using GeometricIntersection;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 using Abducted;
 
 namespace Abducted

@@ -2,7 +2,7 @@ using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 using Abducted;
 
 namespace Abducted

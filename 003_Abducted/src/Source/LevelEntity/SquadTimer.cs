@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 using Abducted;
 
 namespace Abducted

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {

@@ -8,10 +8,9 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
-using Framework.Mathematics;
 
 using BSPLoader;
-using GameMgr;
+using static Abducted.GameMgr;
 
 namespace Abducted
 {
@@ -72,7 +71,7 @@ namespace Abducted
             lightDrawCount = 0;
         }
 
-        public void AddModels(int viewIndex, List<BaseEntity> entities, GameMgr.GameMgr gameMgr, Camera camera, TimeSpan ElapsedGameTime)
+        public void AddModels(int viewIndex, List<BaseEntity> entities, GameMgr gameMgr, Camera camera, TimeSpan ElapsedGameTime)
         {
             for (int i = 0; i < entities.Count; i++)
             {
@@ -378,13 +377,13 @@ namespace Abducted
             if (mesh.meshType == BaseMesh.MeshType.Brush)
             {
                 BrushMesh brush = (BrushMesh)mesh;
-                GameMgr.GameMgr.drawPrimitivesCount++;
+                GameMgr.drawPrimitivesCount++;
                 graphics.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, brush.Vertices, 0, brush.Vertices.Length, brush.Indicies, 0, brush.Indicies.Length / 3);
             }
             if (mesh.meshType == BaseMesh.MeshType.Displacement)
             {
                 DisplacementMesh displacement = (DisplacementMesh)mesh;
-                GameMgr.GameMgr.drawPrimitivesCount++;
+                GameMgr.drawPrimitivesCount++;
                 graphics.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, displacement.Vertices, 0, displacement.Vertices.Length, displacement.Indicies, 0, displacement.Indicies.Length / 3);
             }
 
@@ -477,7 +476,7 @@ namespace Abducted
                                 }
                                 graphics.SetVertexBuffer(displacement.vertexBuffer);
                                 graphics.Indices = displacement.indexBuffer;
-                                GameMgr.GameMgr.drawPrimitivesCount++;
+                                GameMgr.drawPrimitivesCount++;
                                 graphics.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, displacement.Vertices.Length, 0, displacement.Indicies.Length / 3);
                             }
                             else
@@ -486,7 +485,7 @@ namespace Abducted
                                 if (IndexListCount + brush.Indicies.Length > IndexList.Length || VertexListCount + brush.Vertices.Length > VertexList.Length)
                                 {
                                     // flush
-                                    GameMgr.GameMgr.drawPrimitivesCount++;
+                                    GameMgr.drawPrimitivesCount++;
                                     graphics.DrawUserIndexedPrimitives<BrushVertex>(PrimitiveType.TriangleList, VertexList, 0, VertexListCount, IndexList, 0, IndexListCount / 3);
                                     VertexListCount = 0;
                                     IndexListCount = 0;
@@ -506,7 +505,7 @@ namespace Abducted
                 if (VertexListCount > 0)
                 {
                     // flush
-                    GameMgr.GameMgr.drawPrimitivesCount++;
+                    GameMgr.drawPrimitivesCount++;
                     graphics.DrawUserIndexedPrimitives<BrushVertex>(PrimitiveType.TriangleList, VertexList, 0, VertexListCount, IndexList, 0, IndexListCount / 3);
                     VertexListCount = 0;
                     IndexListCount = 0;
@@ -631,8 +630,8 @@ namespace Abducted
 
         public void DrawLights(DeferredRenderer renderer, bool splitScreen, GameTime gameTime, Camera camera)
         {
-            Vector3 ambientColor = GameMgr.GameMgr.AmbientColor;
-            Vector3 environmentColor = GameMgr.GameMgr.EnvironmentColor;
+            Vector3 ambientColor = GameMgr.AmbientColor;
+            Vector3 environmentColor = GameMgr.EnvironmentColor;
             renderer.DrawLights(gameTime, camera, LightList3, lightCount3, DynamicLightList3, DynamicLightCount3, splitScreen, ambientColor, environmentColor);
         }
 

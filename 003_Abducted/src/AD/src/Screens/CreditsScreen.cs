@@ -8,8 +8,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
-using Input;
-using AbductedGame;
+using static Abducted.Input;
+using static Abducted.AbductedGame;
 
 namespace Abducted
 {
@@ -39,7 +39,7 @@ namespace Abducted
                 MenuBase.menuChangeSound.Play();
                 return GameStates.MainMenu;
             }
-            if (Controller.CheckButtonToggle(Buttons.Back, 0, AbductedGame.AbductedGame.playerInfo[0].playerController))
+            if (Controller.CheckButtonToggle(Buttons.Back, 0, AbductedGame.playerInfo[0].playerController))
             {
                     MenuBase.menuChangeSound.Play();
                     return GameStates.MainMenu;
@@ -66,7 +66,7 @@ namespace Abducted
 
             MenuBase.DrawBackgroundImage(spriteBatch, 1, credits);
 
-            if (AbductedGame.AbductedGame.playerInfo[0].playerController == PlayerController.KeyboardMouse)
+            if (AbductedGame.playerInfo[0].playerController == PlayerController.KeyboardMouse)
             {
                 position.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int)button.Width / 2, tsa.X);
                 position.Y = tsa.Y + tsa.Height - lineSpacing;

@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
-using Input;
-using AbductedGame;
+using static Abducted.Input;
+using static Abducted.AbductedGame;
 
 namespace Abducted
 {
@@ -24,10 +24,10 @@ namespace Abducted
             timer = 0;
         }
 
-        public bool Update(GameTime gameTime, MenuBase menuBase, GameMgr.GameMgr gameMgr)
+        public bool Update(GameTime gameTime, MenuBase menuBase, GameMgr gameMgr)
         {
             timer += (float)gameTime.ElapsedGameTime.TotalSeconds;
-            if (Controller.CheckKeyToggle(Keys.Escape) || Controller.CheckButtonToggle(Buttons.Back, 0, AbductedGame.AbductedGame.playerInfo[0].playerController))
+            if (Controller.CheckKeyToggle(Keys.Escape) || Controller.CheckButtonToggle(Buttons.Back, 0, AbductedGame.playerInfo[0].playerController))
             {
                 menuBase.menuChangeSound.Play();
                 return true;

@@ -1,6 +1,6 @@
 namespace Abducted
 {
-    using BSPLoader.Level;
+    using static BSPLoader.Level;
     using Microsoft.Xna.Framework;
     using System;
 
@@ -18,7 +18,7 @@ namespace Abducted
             Vector3 a;
             Vector3 b;
             CollisionPlane plane;
-            CollisionModel model;
+            BSPLoader.Level.CollisionModel model;
             CollisionRoutines.CollisionType outWall1 = CollisionRoutines.GetIntersect(ray, level, out a, out plane, out model);
 
             ray = new Ray(zombie.Position, -this.dodgeDirection);

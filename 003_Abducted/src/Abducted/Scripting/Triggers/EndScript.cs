@@ -123,7 +123,7 @@ namespace Abducted
 			Page4[0] = "Thank you for playing";
 			Page4[1] = "Demon House!";
 			Page4[2] = "";
-			if (AbductedGame.playerInfo[0].playerController == PlayerInfo.ControllerType.GamePad)
+			if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.GamePad)
 			{
 				Page4[3] = "Press < to return to main menu";
 			}
@@ -309,7 +309,7 @@ namespace Abducted
 				if (gameMgr.Game.FadeAmount >= 1)
 				{
 					cameraView.Disable();
-					gameMgr.Game.SetGameState(AbductedGame.GameStates.Finished);
+					gameMgr.SetGameState(AbductedGame.GameStates.Finished);
 					SetAchievement();
 					disableFlag = Disabled = false;
 				}
@@ -326,7 +326,7 @@ namespace Abducted
 						gameMgr.Game.FadeAmount = 1;
                         
 						gameMgr.player[0].SetThirdPerson = true;
-						gameMgr.player[0].SetPlayerAction(PlayerModel.PlayerAction.Idle, 0.0f);
+						gameMgr.player[0].SetPlayerAction(PlayerModel.PlayerAction.Idle, 0.0f, false);
 						cameraView.Enable();
                         introState = IntroState.state2;
                         timer = 3.0f;

@@ -26,9 +26,9 @@ namespace Abducted
         GameMgr gameMgr;
 
         private MathCounter(GameMgr gameMgr, BSPLoader.Level.Entity entity)
-            : base(LevelEntity.EntityType.Mathcounter)
         {
             this.gameMgr = gameMgr;
+            entityType = EntityTypes.CounterEntity;
             String origin = entity.keyvalues["origin"].ElementAt(0);
             Position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(origin));
 

@@ -82,7 +82,7 @@ namespace Abducted
         List<TriggerAction> Actions = new List<TriggerAction>();
         public ItemPickup(GameMgr gameMgr, Level.Entity entity)
         {
-            entityType = (int)BaseEntity.EntityType.Pickup;
+            entityType = EntityTypes.GamePickup;
             this.gameMgr = gameMgr;
             
             string Vector3String = entity.keyvalues["origin"][0];

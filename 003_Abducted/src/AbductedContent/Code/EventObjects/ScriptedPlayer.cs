@@ -23,7 +23,7 @@ namespace Abducted
         AbductedGame.GameStates newGameState;
         public ScriptedPlayer(GameMgr gameMgr, ContentManager content, GraphicsDevice graphics, Level.Entity entity)
         {
-            entityType = (int)BaseEntity.EntityType.Scene;
+            entityType = EntityTypes.ScriptedPlayer;
             this.gameMgr = gameMgr;
 
             string Vector3String = entity.keyvalues["origin"][0];

@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 using Microsoft.Xna.Framework;
 using SkinnedModel;
 using System.IO;

@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Input;
+using static Abducted.Input;
 using Microsoft.Xna.Framework.Input;
 
 
@@ -29,7 +29,7 @@ namespace Abducted {
         public AbductedGame.GameStates Update(GameTime gameTime, MenuBase menuBase, int playerIndex) {
             bool isClicked = false;
             if ((int)AbductedGame.playerInfo[playerIndex].playerController == 0) {
-                isClicked = button.Update(gameTime, menuBase, Controller.MouseLocation, Controller.LeftButtonToggle, menuBase.ScreenTextScale);
+                isClicked = button.Update(gameTime, menuBase, Controller.MouseLocation, Controller.LeftButtonToggle, menuBase.ScreenTextScale, true, false);
             }
             AbductedGame.GameStates gameState = AbductedGame.GameStates.Controls;
             fade += (float)gameTime.ElapsedGameTime.TotalSeconds * 2.0f;
@@ -70,7 +70,7 @@ namespace Abducted {
                 position.X = Math.Max((GameSettings.ScreenRect.Width/2) - (int)button.Width/2, rect.X);
                 position.Y = rect.Y + rect.Height - lineSpacing;
                 button.SetPosition(position);
-                button.Draw(gameTime, spriteBatch, menuBase, fontScale, MenuBase.SelectColor, MenuBase.TextColor);
+                button.Draw(gameTime, spriteBatch, menuBase, fontScale, MenuBase.SelectColor, MenuBase.TextColor, true);
             }
             else {
                 string text = "' Return";

@@ -113,7 +113,7 @@ namespace Abducted
             spawnPoint.gameMgr = gameMgr;
 
             string enemyType = "wraith";
-            spawnPoint.entityType = LevelEntity.EntityType.SPAWNPOINT;
+            spawnPoint.entityType = EntityTypes.EnemySpawnPoint;
 
             foreach (string key in entity.keyvalues.Keys)
             {

@@ -353,7 +353,7 @@ namespace Abducted
             {
                 bool waitForLOS = ((this.spawnFlags & (int)SpawnFlags.WaitForLOS) != 0);
                 EnemyZombie zombie = gameMgr.EnemyManager.SpawnEnemy(
-                    spawnType, this, squad, hintGroup, position, rotation, grenadeCount, waitForLOS, targetNode);
+                    spawnType, this, squad, hintGroup, position, rotation, grenadeCount, waitForLOS, targetNode, 1.0f, 1.0f, 0);
                 if (zombie != null)
                 {
                     aliveCount++;

@@ -126,7 +126,7 @@ namespace Abducted
                     this.fireballshotSpriteIndex = -1;
 
                     fireSoundInstanceId = SoundManager.Play(gameMgr, fireSoundId);
-                    WeaponProjectile.AddPlasmaProjectile(WeaponBase.Source.Enemy, 0, (GameObject)null, this.gameMgr, start, fireBallDir * 1000.0f, 0.0f, plasmaDamage, 0, Color.White);
+                    WeaponProjectile.AddPlasmaProjectile(WeaponBase.Source.Enemy, 0, (CollisionModel)null, this.gameMgr, start, fireBallDir * 1000.0f, 0.0f, plasmaDamage, 0, Color.White);
                     zombie.SetDodge(playerPosition);
                     shotDone = true;
                 }

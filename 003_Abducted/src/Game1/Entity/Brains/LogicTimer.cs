@@ -38,7 +38,7 @@ namespace Abducted
         private LogicTimer(GameMgr gameMgr, Level.Entity entity)
         {
             this.gameMgr = gameMgr;
-            entityType = EntityType.LookAtTimer;
+            entityType = EntityTypes.TimerEntity;
             string tmp = entity.keyvalues["origin"][0];
             position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(tmp));
             bool startDisabled = false;

@@ -289,6 +289,8 @@ namespace Abducted
             soundCount1 = 0;
         }
 
+        public static int AddSound(ContentManager content, string name) { return AddSound(content, name, false); }
+
         public static int AddSound(ContentManager content, string name, bool isLooped) { return AddSound(content, name, 4, isLooped); }
 
         public static int AddSound(ContentManager content, string name, int instances, bool isLooped)

@@ -10,7 +10,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using SkinnedModel;
 using EasyStorage;
-using DeviceInput;
 using BSPLoader;
 
 namespace Abducted

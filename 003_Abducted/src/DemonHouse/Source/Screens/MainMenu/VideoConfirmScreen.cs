@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 using Microsoft.Xna.Framework.Content;
-using DeviceInput;
 
 namespace Abducted
 {
@@ -90,7 +89,7 @@ namespace Abducted
 			MenuBase.DrawMenuItem(spriteBatch, string.Format("Reverting in {0} Seconds", (int)Timer), stringPosition, false, fontScale, 0.75f, screenColor, screenColor);
 			stringPosition.Y += LineSpacing;
 
-			if (AbductedGame.playerInfo[0].playerController == PlayerController.Keyboard)
+			if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Keyboard)
 			{
 				stringPosition.X = Math.Max(GameSettings.ScreenRect.Width / 4 - (int)yesButton.Width / 2, titleSafeArea.X);
 				stringPosition.Y += LineSpacing;

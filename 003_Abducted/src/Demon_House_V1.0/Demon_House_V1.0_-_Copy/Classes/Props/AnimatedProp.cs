@@ -32,7 +32,7 @@ namespace Abducted
         {
             this.gameMgr = gameMgr;
 
-            this.entityType = (int)EntityType.ANIMATED_MODEL;
+            this.entityType = EntityTypes.DynamicModelEntity;
         }
 
         public override void LoadContent(Microsoft.Xna.Framework.Content.ContentManager content, GraphicsDevice graphics, GameLevel level, BSPLoader.Level.Entity entity)
@@ -218,8 +218,8 @@ namespace Abducted
                         {
                             effect.CurrentTechnique.Passes[j].Apply();
 
-                            VertexBuffers[0] = meshPart.VertexBuffer;
-                            VertexBuffers[1] = lightMesh[i].VertexBuffer;
+                            VertexBuffers[0] = new VertexBufferBinding(meshPart.VertexBuffer);
+                            VertexBuffers[1] = new VertexBufferBinding(lightMesh[i].VertexBuffer);
                             graphics.SetVertexBuffers(VertexBuffers);
                             graphics.Indices = meshPart.IndexBuffer;
                             GameMgr.drawPrimitivesCount++;

@@ -4,7 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using BSPLoader;
-using BSPLoader.Level;
+using static BSPLoader.Level;
 
 namespace Abducted
 {
@@ -180,7 +180,7 @@ namespace Abducted
 
             if (AddCollision)
             {
-                CollisionModel collisionModel = CollisionRoutines.CreateCollisionModel(ret.bounds);
+                Level.CollisionModel collisionModel = CollisionRoutines.CreateCollisionModel(ret.bounds);
                 collisionModel.owner = ret;
                 ret.cmodel = collisionModel;
                 CollisionRoutines.AddCollisionModel(level, collisionModel, ret.bounds);

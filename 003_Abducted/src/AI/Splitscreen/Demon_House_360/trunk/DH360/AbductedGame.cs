@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Audio;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.GamerServices;
 using EasyPak;
 
@@ -173,7 +172,8 @@ namespace Abducted
         {
 			KeyBoard,
 			GamePad,
-			JoyStick
+			JoyStick,
+			Mouse = KeyBoard, Keyboard = KeyBoard, KeyboardMouse = KeyBoard, controller0 = KeyBoard
         }
 
 	    List<BaseScreen> MenuScreens = new List<BaseScreen>();
@@ -775,7 +775,7 @@ namespace Abducted
 			loadingScreen.LoadLevel(gameTime);
 		}
 
-		protected override void OnExiting(Object sender, EventArgs args)
+		protected override void OnExiting(Object sender, ExitingEventArgs args)
 		{
 			if (gameMgr != null)
 			{
