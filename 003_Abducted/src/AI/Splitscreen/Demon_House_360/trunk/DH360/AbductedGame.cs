@@ -285,6 +285,9 @@ namespace Abducted
                 Components.Add(trialModelCounter = new TrialModeCounter(this));
             }
             counter.Enabled = false;
+
+            SignedInGamer.SignedIn += SignedInGamer_SignedIn;
+            SignedInGamer.SignedOut += SignedInGamer_SignedOut;
         }
         void Reset()
         {
