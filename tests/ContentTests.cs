@@ -78,8 +78,8 @@ namespace Abducted.Tests
                 Assert.Empty(Scan(@"()Parameters\[""(\w+)""\]").Where(p => effect.Parameters[p.Item2] == null));
                 Assert.Empty(Scan(@"()Techniques\[""(\w+)""\]").Where(t => effect.Techniques[t.Item2] == null));
             }
+            // The game is left undisposed: disposing a Game shuts MonoGame's audio down for the tests after it.
             content.Dispose();
-            game.Dispose();
         }
     }
 }
