@@ -21,7 +21,7 @@ namespace Abducted
             Enemy,
             Player,
             Door,
-            Unknown
+            Unknown = None      // the no-hit result under the name WeaponProjectile reads
         }
 
         /// <summary>
