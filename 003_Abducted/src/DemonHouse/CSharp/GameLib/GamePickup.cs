@@ -202,7 +202,7 @@ namespace Abducted {
                         break;
                     }
                 }
-                actions2 = null;
+                if (disabled == true) actions2 = null;   // a refused pickup keeps what it gives
             }
             else {
                 foreach (TriggerAction action in actions) {
