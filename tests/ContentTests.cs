@@ -42,6 +42,11 @@ namespace Abducted.Tests
         [Fact]
         public void ContentStep_HoldsAndLoadsEveryAssetTheCodeNames()
         {
+            GameThread.Run(HoldsAndLoadsEveryAssetTheCodeNames);
+        }
+
+        void HoldsAndLoadsEveryAssetTheCodeNames()
+        {
             List<(string Type, string Name)> loads = Scan(@"\.Load<(\w+)>\(\s*@?""([^""]+)""\s*\)");
             List<(string, string Name)> particles = Scan(@"()""(Particles/\w+)""");
             HashSet<string> entries;
@@ -79,7 +84,6 @@ namespace Abducted.Tests
                 Assert.Empty(Scan(@"()Techniques\[""(\w+)""\]").Where(t => effect.Techniques[t.Item2] == null));
             }
             content.Dispose();
-            game.Dispose();
         }
     }
 }

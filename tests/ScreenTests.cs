@@ -91,6 +91,11 @@ namespace Abducted.Tests
         [Fact]
         public void VideoConfirm_KeepsOrRestoresTheAppliedResolution()
         {
+            GameThread.Run(KeepsOrRestoresTheAppliedResolution);
+        }
+
+        void KeepsOrRestoresTheAppliedResolution()
+        {
             // not disposed: disposing a Game shuts MonoGame's audio down for the other tests
             AbductedGame game = new AbductedGame(null);
             GameSettings.FullScreenResolutions = new[] { new GameSettings.Resolutions(640, 480, false), new GameSettings.Resolutions(800, 600, false) };
