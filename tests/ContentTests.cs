@@ -42,6 +42,11 @@ namespace Abducted.Tests
         [Fact]
         public void ContentStep_HoldsAndLoadsEveryAssetTheCodeNames()
         {
+            GameThread.Run(HoldsAndLoadsEveryAssetTheCodeNames);
+        }
+
+        void HoldsAndLoadsEveryAssetTheCodeNames()
+        {
             List<(string Type, string Name)> loads = Scan(@"\.Load<(\w+)>\(\s*@?""([^""]+)""\s*\)");
             List<(string, string Name)> particles = Scan(@"()""(Particles/\w+)""");
             HashSet<string> entries;
