@@ -144,6 +144,16 @@ namespace ContentBuilder
         }
 
         /// <summary>
+        /// The wave script the arena manager reads from abductedcontent/arena.txt: two waves, one spawner each.
+        /// </summary>
+        public static void WriteArenaScript(string output)
+        {
+            Directory.CreateDirectory(Path.Combine(output, "abductedcontent"));
+            File.WriteAllLines(Path.Combine(output, "abductedcontent", "arena.txt"), new[] { "wave 1 4 1", "message \"Wave 1\"", "spawn spawner1 wraith",
+                "wait 5", "wait done", "wave 2 4 1.5", "message \"Wave 2\"", "spawn spawner2 wraith", "wait 5", "wait done", "message \"Arena cleared\"" });
+        }
+
+        /// <summary>
         /// Each entity's keys and values in pairs (a key given twice has two values).
         /// </summary>
         static List<string[]> Entities(string name)
@@ -173,7 +183,8 @@ namespace ContentBuilder
             }
             else if (name.StartsWith("arena"))
             {
-                list.Add(new[] { "classname", "ai_arena_manager", "targetname", "arena_controller", "OnSpawn", "spawnpoint1,spawn,,0", "OnSpawn", "spawnpoint2,spawn,,0" });
+                list.Add(new[] { "classname", "ai_arena_manager", "targetname", "arena_controller", "script", "arena.txt", "OnSpawn", "spawnpoint1,spawn,,0", "OnSpawn", "spawnpoint2,spawn,,0" });
+                list.Add(new[] { "classname", "trigger_once", "model", "*0", "origin", "0 0 0", "OnStartTouch", "arena_controller,enable,,0" });
                 list.Add(new[] { "classname", "info_npc_spawnpoint", "targetname", "spawnpoint1", "type", "wraith", "spawngroup", "arena", "origin", At(0, 0, -384), "angles", "0 90 0" });
                 list.Add(new[] { "classname", "info_npc_spawnpoint", "targetname", "spawnpoint2", "type", "wraith", "spawngroup", "arena", "origin", At(0, 0, 384), "angles", "0 270 0" });
             }

@@ -147,6 +147,7 @@ namespace ContentBuilder
             }
             CreatePak(Path.Combine(output, "Content", "demonhouse2.pak")).Dispose();
             Xact.Write(Path.Combine(output, "MusicContent", "Audio"));
+            LevelWriter.WriteArenaScript(output);
             return 0;
         }
 

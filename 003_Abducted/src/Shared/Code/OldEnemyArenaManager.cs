@@ -130,7 +130,8 @@ namespace Abducted
 
         public override bool Update(TimeSpan ElapsedGameTime, EnemyArenaManager eam)
         {
-            return false;
+            spawner.Enable();
+            return true;
         }
     }
 
@@ -256,6 +257,7 @@ namespace Abducted
             gameMgr.enemyArenaManager = this;
             if(entity.keyvalues.ContainsKey("targetname"))
                 name = entity.keyvalues["targetname"][0];
+            gameMgr.Entities.Add(this);
             if (entity.keyvalues.ContainsKey("script"))
                 script = entity.keyvalues["script"][0];
 
