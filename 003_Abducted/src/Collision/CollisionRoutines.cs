@@ -21,7 +21,7 @@ namespace Abducted
             Enemy,
             Player,
             Door,
-            Unknown
+            Unknown = None
         }
 
         /// <summary>
