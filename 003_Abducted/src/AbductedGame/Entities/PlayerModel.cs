@@ -3390,7 +3390,7 @@ namespace Abducted {
             } else if (newBreathingVolume <= 0 && breathingInstanceID >= 0) {
                 SoundManager.Stop(gameMgr, breathingId, breathingInstanceID);
                 this.breathingInstanceID = -1;
-            } else if (newBreathingVolume != this.breathingVolume) {
+            } else if (newBreathingVolume != this.breathingVolume && breathingInstanceID >= 0) {
                 this.breathingVolume = newBreathingVolume;
                 SoundManager.SetVolume(gameMgr, breathingId, breathingInstanceID, newBreathingVolume);
             }
