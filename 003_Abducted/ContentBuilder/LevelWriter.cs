@@ -144,13 +144,13 @@ namespace ContentBuilder
         }
 
         /// <summary>
-        /// The wave script the arena manager reads from abductedcontent/arena.txt: two waves, one spawner each.
+        /// The wave script the arena manager reads from abductedcontent/arena.txt: two waves of four, one spawner each, all spawned before the wait for their deaths.
         /// </summary>
         public static void WriteArenaScript(string output)
         {
             Directory.CreateDirectory(Path.Combine(output, "abductedcontent"));
-            File.WriteAllLines(Path.Combine(output, "abductedcontent", "arena.txt"), new[] { "wave 1 4 1", "message \"Wave 1\"", "spawn spawner1 wraith",
-                "wait 5", "wait done", "wave 2 4 1.5", "message \"Wave 2\"", "spawn spawner2 wraith", "wait 5", "wait done", "message \"Arena cleared\"" });
+            File.WriteAllLines(Path.Combine(output, "abductedcontent", "arena.txt"), new[] { "wave 1 4 1", "message \"Wave 1\"", "spawn wave1 wraith",
+                "wait 10", "wait done", "wave 2 4 1.5", "message \"Wave 2\"", "spawn wave2 wraith", "wait 10", "wait done", "message \"Arena cleared\"" });
         }
 
         /// <summary>
@@ -185,6 +185,8 @@ namespace ContentBuilder
             {
                 list.Add(new[] { "classname", "ai_arena_manager", "targetname", "arena_controller", "script", "arena.txt", "OnSpawn", "spawnpoint1,spawn,,0", "OnSpawn", "spawnpoint2,spawn,,0" });
                 list.Add(new[] { "classname", "trigger_once", "model", "*0", "origin", "0 0 0", "OnStartTouch", "arena_controller,enable,,0" });
+                list.Add(new[] { "classname", "npc_spawner", "targetname", "wave1", "type", "wraith", "maxcount", "4", "alivecount", "4", "spawntime", "3", "origin", At(256, 0, -256), "angles", "0 180 0" });
+                list.Add(new[] { "classname", "npc_spawner", "targetname", "wave2", "type", "wraith", "maxcount", "4", "alivecount", "4", "spawntime", "3", "origin", At(256, 0, 256), "angles", "0 180 0" });
                 list.Add(new[] { "classname", "info_npc_spawnpoint", "targetname", "spawnpoint1", "type", "wraith", "spawngroup", "arena", "origin", At(0, 0, -384), "angles", "0 90 0" });
                 list.Add(new[] { "classname", "info_npc_spawnpoint", "targetname", "spawnpoint2", "type", "wraith", "spawngroup", "arena", "origin", At(0, 0, 384), "angles", "0 270 0" });
             }
