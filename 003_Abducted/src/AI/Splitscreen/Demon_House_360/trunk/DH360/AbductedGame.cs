@@ -516,6 +516,7 @@ namespace Abducted
 			
             graphicsManager.PreferredBackBufferHeight = GameSettings.ScreenResolutions[GameSettings.Resolution].Height;
             graphicsManager.PreferredBackBufferWidth = GameSettings.ScreenResolutions[GameSettings.Resolution].Width;
+            GameSettings.Resolution = Math.Min(GameSettings.Resolution, GameSettings.FullScreenResolutions.Length - 1);
 
             IsFixedTimeStep = true;
             TargetElapsedTime = TimeSpan.FromMilliseconds(1000.0 / 60.0);
