@@ -212,7 +212,7 @@ namespace Abducted
                         break;
                     case 7:
                         System.Diagnostics.Process.Start(
-                            "http://store.indiecity.com/game/demon-house");
+                            new System.Diagnostics.ProcessStartInfo("http://store.indiecity.com/game/demon-house") { UseShellExecute = true });
                         break;
                     case 8:
                         if (GameSettings.TrialMode || GameSettings.DemoMode)

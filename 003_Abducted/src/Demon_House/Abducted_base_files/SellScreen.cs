@@ -138,7 +138,7 @@ namespace Abducted
                 (currentSelect == 2 && Input.Controller.CheckKeyToggle(Keys.Enter)))
             {
                 System.Diagnostics.Process.Start(
-                    "http://store.indiecity.com/game/demon-house");
+                    new System.Diagnostics.ProcessStartInfo("http://store.indiecity.com/game/demon-house") { UseShellExecute = true });
                 return AbductedGame.GameStates.Sell;
             }
 
