@@ -37,7 +37,7 @@ namespace Abducted
             Store
         }
         // the button indices of Input.CheckButtons and ControllerSettings.ButtonType
-        enum Buttons { None = -1, START, BACK, A, B, X, Y, LEFT_SHOULDER, LEFT_TRIGGER, LEFT_STICK, RIGHT_SHOULDER, RIGHT_TRIGGER, RIGHT_STICK, DPadUp, DPadDown }
+        enum Buttons { None = -1, START, BACK, A, B, X, Y, LEFT_SHOULDER, LEFT_TRIGGER, LEFT_STICK, RIGHT_SHOULDER, RIGHT_TRIGGER, RIGHT_STICK }
 
         int menuOptionsSelect;		// The selected index
 		float incrValue;			// A value for storing time.  For moving the thumb sticks in Level Select.
@@ -49,6 +49,7 @@ namespace Abducted
         public void LoadContent(GraphicsDevice graphics, ContentManager content)
         {
             this.arrow = content.Load<Texture2D>("graphics/arrow2");
+            Reset();
         }
 
         private bool UseGamePad(int index)
@@ -79,7 +80,7 @@ namespace Abducted
             int incrY = UseGamePad(playerIndex) ? (int)Input.Controller.GetVertThumbStick(AbductedGame.playerInfo[playerIndex].playerIndex, controller:AbductedGame.playerInfo[playerIndex].playerController, elapsed:((float)gameTime.ElapsedGameTime.TotalSeconds)) : 0;
 			Input.Controller.LeftThumbStick(AbductedGame.playerInfo[playerIndex].playerIndex, controller:AbductedGame.playerInfo[playerIndex].playerController);
             if ((UseGamePad(playerIndex) == false && Input.Controller.CheckKeyToggle(Keys.Down) == true) ||
-                (UseGamePad(playerIndex) == true  && (Input.Controller.CheckButtonToggle((int)Buttons.DPadDown, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) == true) || incrY == -1))
+                (UseGamePad(playerIndex) == true  && (Input.Controller.CheckButtonToggle(Microsoft.Xna.Framework.Input.Buttons.DPadDown, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) == true) || incrY == -1))
             {
                 menuOptionsSelect++;
                 if (menuOptionsSelect == ControlNames.Length)       // Limit the ability to change the current configuration if running in trial mode.
@@ -113,7 +114,7 @@ namespace Abducted
                 }
             }
             if ((UseGamePad(playerIndex) == false && Input.Controller.CheckKeyToggle(Keys.Up) == true) ||
-                (UseGamePad(playerIndex) == true  && (Input.Controller.CheckButtonToggle((int)Buttons.DPadUp, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) == true) || incrY == 1))
+                (UseGamePad(playerIndex) == true  && (Input.Controller.CheckButtonToggle(Microsoft.Xna.Framework.Input.Buttons.DPadUp, playerIndex, AbductedGame.playerInfo[playerIndex].playerController) == true) || incrY == 1))
             {
                 menuOptionsSelect--;
                 if (menuOptionsSelect == (ControlNames.Length + 1))
