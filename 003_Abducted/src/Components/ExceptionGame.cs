@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Reflection;
 using EasyPak;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
@@ -25,6 +27,8 @@ namespace Abducted
         public ExceptionGame(Exception e)
         {
             exception = e;
+            // MonoGame deletes the failed game's GL context on this game's first frame, after that context's display was closed (a crash in GLX): forget it
+            ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             graphicsManager = new GraphicsDeviceManager(this);
         }
 
