@@ -181,6 +181,8 @@ namespace ContentBuilder
             else
             {
                 list.Add(new[] { "classname", "trigger_once", "model", "*2", "origin", "0 0 0", "OnStartTouch", "spawner1,enable,,0", "OnStartTouch", "spawner2,enable,,0" });
+                list.Add(new[] { "classname", "prop_animated", "modeltype", "upgradestation", "model", "models/props/upgradestation.mdl", "origin", At(-384, 0, -192), "angles", "0 0 0" });
+                list.Add(new[] { "classname", "item_pickup", "targetname", "money1", "origin", At(-320, 16, -64), "model", "models/cf_models/money.mdl", "OnPickup", "300,addmoney,,0" });
                 list.Add(Next(name) == null
                     ? new[] { "classname", "trigger_once", "model", "*3", "origin", "0 0 0", "OnStartTouch", ",gamecompleted,,0" }
                     : new[] { "classname", "trigger_changelevel", "model", "*3", "map", Next(name), "landmark", "landmark" });

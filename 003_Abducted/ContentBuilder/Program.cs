@@ -145,7 +145,9 @@ namespace ContentBuilder
                 }
                 LevelWriter.AddTo(zip, Mgfx.FlatEffect());
             }
-            CreatePak(Path.Combine(output, "Content", "demonhouse2.pak")).Dispose();
+            using (ZipArchive models = CreatePak(Path.Combine(output, "Content", "demonhouse2.pak")))
+            using (Stream stream = models.CreateEntry("models/props/upgradestation.xnb").Open())
+                stream.Write(skinnedModel, 0, skinnedModel.Length);      // the level's upgrade station
             Xact.Write(Path.Combine(output, "MusicContent", "Audio"));
             return 0;
         }

@@ -1308,7 +1308,7 @@ namespace Abducted {
                         ActionModel = (BaseModel)levelCModel.owner;
                     else
                         ActionModel = null;
-                } else if (owner.EntityType == EntityTypes.SwitchEntity) {
+                } else if (owner.EntityType == EntityTypes.SwitchEntity || owner.EntityType == EntityTypes.UpgradeStation) {
                     ActionModel = (BaseModel)levelCModel.owner;
                 }
             } else if (collision == CollisionRoutines.CollisionType.Enemy && hitModel != null && hitModel.modelType == CollisionModel.ModelType.Enemy && Vector3.DistanceSquared(worldLocationNear, hitLocation) < 1200 * 1200) {
