@@ -114,6 +114,7 @@ namespace ContentBuilder
             foreach (string name in Textures)
                 pak[name] = grey;
             pak["graphics/black"] = Xnb.Texture(0, 0, 0, 255);
+            pak["Graphics/trophy"] = Xnb.Texture(40, 40, 48, 255, 64, 256);   // four 64 x 64 trophies: the achievement message fits its text to one
             byte[] effect = Xnb.Effect(Mgfx.FlatEffect());
             foreach (string name in Effects)
                 pak[name] = effect;

@@ -35,17 +35,17 @@ namespace ContentBuilder
             return body.ToArray();
         }
 
-        public static byte[] Texture(byte r, byte g, byte b, byte a)
+        public static byte[] Texture(byte r, byte g, byte b, byte a, int width = TextureSize, int height = TextureSize)
         {
             return Build(new[] { C + "Texture2DReader" }, 0, w =>
             {
                 w.Write7BitEncodedInt(1);
                 w.Write(0);                 // SurfaceFormat.Color
-                w.Write(TextureSize);
-                w.Write(TextureSize);
+                w.Write(width);
+                w.Write(height);
                 w.Write(1);
-                w.Write(TextureSize * TextureSize * 4);
-                for (int i = 0; i < TextureSize * TextureSize; i++)
+                w.Write(width * height * 4);
+                for (int i = 0; i < width * height; i++)
                     w.Write(new[] { r, g, b, a });
             });
         }
