@@ -178,8 +178,9 @@ namespace ContentBuilder
                 list.Add(new[] { "classname", "scripted_sequence", "targetname", "sequence", "origin", At(0, 0, 0) });
                 list.Add(new[] { "classname", "point_viewcontrol", "targetname", "camera0", "origin", At(-448, 128, 0), "angles", "0 0 0" });
                 list.Add(new[] { "classname", "point_viewcontrol", "targetname", "camera1", "origin", At(-256, 96, 0), "angles", "10 0 0" });
-                for (int i = 1; i <= 6; i++)
-                    list.Add(new[] { "classname", "npc_enemy", "targetname", "spawn" + i, "model", "wraith", "origin", At(i * 64 - 224, 0, i < 6 ? 192 : -64), "angles", "0 0 0" });
+                for (int i = 1; i <= 6; i++)     // five wraiths summon the sixth, a steamjack that roars and walks to path1
+                    list.Add(new[] { "classname", "npc_enemy", "targetname", "spawn" + i, "model", i < 6 ? "wraith" : "steamjack", "origin", At(i * 64 - 224, 0, i < 6 ? 192 : -64), "angles", "0 0 0" });
+                list.Add(new[] { "classname", "path_corner", "targetname", "path1", "origin", At(-256, 0, -64), "angles", "0 0 0" });
             }
             else if (name.StartsWith("arena"))
             {
@@ -193,6 +194,8 @@ namespace ContentBuilder
             else
             {
                 list.Add(new[] { "classname", "trigger_once", "model", "*2", "origin", "0 0 0", "OnStartTouch", "spawner1,enable,,0", "OnStartTouch", "spawner2,enable,,0" });
+                list.Add(new[] { "classname", "prop_animated", "modeltype", "upgradestation", "model", "models/props/upgradestation.mdl", "origin", At(-384, 0, -192), "angles", "0 0 0" });
+                list.Add(new[] { "classname", "item_pickup", "targetname", "money1", "origin", At(-320, 16, -64), "model", "models/cf_models/money.mdl", "OnPickup", "300,addmoney,,0" });
                 list.Add(Next(name) == null
                     ? new[] { "classname", "trigger_once", "model", "*3", "origin", "0 0 0", "OnStartTouch", ",gamecompleted,,0" }
                     : new[] { "classname", "trigger_changelevel", "model", "*3", "map", Next(name), "landmark", "landmark" });

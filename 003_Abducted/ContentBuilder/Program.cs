@@ -114,6 +114,7 @@ namespace ContentBuilder
             foreach (string name in Textures)
                 pak[name] = grey;
             pak["graphics/black"] = Xnb.Texture(0, 0, 0, 255);
+            pak["Graphics/trophy"] = Xnb.Texture(40, 40, 48, 255, 64, 256);   // four 64 x 64 trophies: the achievement message fits its text to one
             byte[] effect = Xnb.Effect(Mgfx.FlatEffect());
             foreach (string name in Effects)
                 pak[name] = effect;
@@ -145,7 +146,9 @@ namespace ContentBuilder
                 }
                 LevelWriter.AddTo(zip, Mgfx.FlatEffect());
             }
-            CreatePak(Path.Combine(output, "Content", "demonhouse2.pak")).Dispose();
+            using (ZipArchive models = CreatePak(Path.Combine(output, "Content", "demonhouse2.pak")))
+            using (Stream stream = models.CreateEntry("models/props/upgradestation.xnb").Open())
+                stream.Write(skinnedModel, 0, skinnedModel.Length);      // the level's upgrade station
             Xact.Write(Path.Combine(output, "MusicContent", "Audio"));
             LevelWriter.WriteArenaScript(output);
             return 0;
