@@ -168,8 +168,9 @@ namespace ContentBuilder
                 list.Add(new[] { "classname", "scripted_sequence", "targetname", "sequence", "origin", At(0, 0, 0) });
                 list.Add(new[] { "classname", "point_viewcontrol", "targetname", "camera0", "origin", At(-448, 128, 0), "angles", "0 0 0" });
                 list.Add(new[] { "classname", "point_viewcontrol", "targetname", "camera1", "origin", At(-256, 96, 0), "angles", "10 0 0" });
-                for (int i = 1; i <= 6; i++)
-                    list.Add(new[] { "classname", "npc_enemy", "targetname", "spawn" + i, "model", "wraith", "origin", At(i * 64 - 224, 0, i < 6 ? 192 : -64), "angles", "0 0 0" });
+                for (int i = 1; i <= 6; i++)     // five wraiths summon the sixth, a steamjack that roars and walks to path1
+                    list.Add(new[] { "classname", "npc_enemy", "targetname", "spawn" + i, "model", i < 6 ? "wraith" : "steamjack", "origin", At(i * 64 - 224, 0, i < 6 ? 192 : -64), "angles", "0 0 0" });
+                list.Add(new[] { "classname", "path_corner", "targetname", "path1", "origin", At(-256, 0, -64), "angles", "0 0 0" });
             }
             else if (name.StartsWith("arena"))
             {
