@@ -156,8 +156,8 @@ namespace ContentBuilder
             };
             if (name == "background")
                 return list;
-            list.Add(new[] { "classname", "info_player_start", "origin", At(-384, 0, 0), "angles", "0 0 0", "spawnflags", "1" });
-            list.Add(new[] { "classname", "info_player_start", "origin", At(-384, 0, 128), "angles", "0 0 0", "spawnflags", "0" });
+            list.Add(new[] { "classname", "info_player_start", "origin", At(-384, 0, 0), "angles", "0 180 0", "spawnflags", "1" });
+            list.Add(new[] { "classname", "info_player_start", "origin", At(-384, 0, 128), "angles", "0 180 0", "spawnflags", "0" });
             list.Add(Spawner("spawner1", 256, -256));
             list.Add(Spawner("spawner2", 256, 256));
             list.Add(new[] { "classname", "item_pickup", "targetname", "pickup1", "origin", At(-256, 16, 0), "model", "models/cf_models/health.mdl" });
