@@ -21,7 +21,7 @@ namespace Abducted
             Enemy,
             Player,
             Door,
-            Unknown
+            Unknown = None      // the projectiles' name for "nothing hit"
         }
 
         /// <summary>
