@@ -3388,6 +3388,7 @@ namespace Abducted {
                 this.breathingVolume = newBreathingVolume;
                 this.breathingInstanceID = SoundManager.Play(gameMgr, breathingId, breathingVolume);
             } else if (newBreathingVolume <= 0 && breathingInstanceID >= 0) {
+                this.breathingVolume = newBreathingVolume;
                 SoundManager.Stop(gameMgr, breathingId, breathingInstanceID);
                 this.breathingInstanceID = -1;
             } else if (newBreathingVolume != this.breathingVolume) {
