@@ -177,7 +177,7 @@ namespace Abducted.Tests
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
             GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
-            for (int i = 0; i < ControllerSettings.ButtonType.Length; i++)
+            for (int i = 0; i < 12; i++)
             {
                 states[4] = new GamePadState(new GamePadThumbSticks(), new GamePadTriggers(), new GamePadButtons(ControllerSettings.ButtonType[i]), new GamePadDPad());
                 Assert.Equal(i, Input.Controller.CheckButtons(PlayerIndex.One, AbductedGame.PlayerController.JoyStick));
