@@ -160,7 +160,7 @@ namespace ContentBuilder
             list.Add(new[] { "classname", "info_player_start", "origin", At(-384, 0, 128), "angles", "0 180 0", "spawnflags", "0" });
             list.Add(Spawner("spawner1", 256, -256));
             list.Add(Spawner("spawner2", 256, 256));
-            list.Add(new[] { "classname", "item_pickup", "targetname", "pickup1", "origin", At(-256, 16, 0), "model", "models/cf_models/money.mdl",
+            list.Add(new[] { "classname", "item_pickup", "targetname", "pickup1", "origin", At(-320, 16, 0), "model", "models/cf_models/money.mdl",
                 "OnPickup", "20,addmoney,,0" });
             list.Add(new[] { "classname", "func_door_rotating", "targetname", "door1", "model", "*1", "origin", At(Door, 0, Door),
                 "angles", "0 0 0", "distance", "90", "spawnflags", "0" });
