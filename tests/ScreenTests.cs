@@ -174,6 +174,17 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void Died_LoadsTheCheckPointOrGoesDownToTheMainMenu()
+        {
+            DiedScreen died = new DiedScreen();
+            died.Reset();
+
+            Assert.Equal(AbductedGame.GameStates.Run, Press(Keys.Enter, () => died.Update(frame, menuBase)));
+            Assert.Equal(AbductedGame.GameStates.Died, Press(Keys.Down, () => died.Update(frame, menuBase)));
+            Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, () => died.Update(frame, menuBase)));
+        }
+
+        [Fact]
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
             GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
