@@ -179,10 +179,21 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void Died_LoadsTheCheckPointOrGoesDownToTheMainMenu()
+        {
+            DiedScreen died = new DiedScreen();
+            died.Reset();
+
+            Assert.Equal(AbductedGame.GameStates.Run, Press(Keys.Enter, () => died.Update(frame, menuBase)));
+            Assert.Equal(AbductedGame.GameStates.Died, Press(Keys.Down, () => died.Update(frame, menuBase)));
+            Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, () => died.Update(frame, menuBase)));
+        }
+
+        [Fact]
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
             GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
-            for (int i = 0; i < ControllerSettings.ButtonType.Length; i++)
+            for (int i = 0; i < 12; i++)
             {
                 states[4] = new GamePadState(new GamePadThumbSticks(), new GamePadTriggers(), new GamePadButtons(ControllerSettings.ButtonType[i]), new GamePadDPad());
                 Assert.Equal(i, Input.Controller.CheckButtons(PlayerIndex.One, AbductedGame.PlayerController.JoyStick));

@@ -1647,7 +1647,7 @@ namespace Abducted {
                         isDying = isDead = false;
                     } else if (GameSettings.ArenaMode && CheckArenaPlayers()) {
                         // Don't pause!
-                    } else {
+                    } else if (game.GameState != AbductedGame.GameStates.Died) {    // the level runs on behind the died screen: ask once
                         if (GameSettings.ArenaMode) {
                             gameMgr.PauseGame(0, AbductedGame.GameStates.Loosing);
                         } else {
@@ -3388,9 +3388,10 @@ namespace Abducted {
                 this.breathingVolume = newBreathingVolume;
                 this.breathingInstanceID = SoundManager.Play(gameMgr, breathingId, breathingVolume);
             } else if (newBreathingVolume <= 0 && breathingInstanceID >= 0) {
+                this.breathingVolume = newBreathingVolume;
                 SoundManager.Stop(gameMgr, breathingId, breathingInstanceID);
                 this.breathingInstanceID = -1;
-            } else if (newBreathingVolume != this.breathingVolume && breathingInstanceID >= 0) {
+            } else if (newBreathingVolume != this.breathingVolume) {
                 this.breathingVolume = newBreathingVolume;
                 SoundManager.SetVolume(gameMgr, breathingId, breathingInstanceID, newBreathingVolume);
             }
