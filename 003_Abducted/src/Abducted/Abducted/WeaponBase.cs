@@ -285,5 +285,53 @@ namespace Abducted
         public virtual void DrawHud(SpriteBatch spriteBatch, Vector2 hudLocation)
         {
         }
+
+        /// <summary>
+        /// Draws a skinned weapon model with the bones stored at drawIndex, reflecting the level's cube map.
+        /// </summary>
+        protected void DrawSkinned(Model skinnedModel, int drawIndex, Camera camera)
+        {
+            Matrix[] bones = DrawInfo.GetDrawInfo(drawIndex);
+            if (bones == null)
+                return;
+            TextureCube cubeMap = gameMgr.Level.GetCubeMap(0);
+            foreach (ModelMesh mesh in skinnedModel.Meshes)
+            {
+                foreach (Effect effect in mesh.Effects)
+                {
+                    if (cubeMap != null)
+                        effect.Parameters["EnvmapTexture"].SetValue(cubeMap);
+                    effect.Parameters["Bones"].SetValue(bones);
+                    effect.Parameters["View"].SetValue(camera.View);
+                    effect.Parameters["Projection"].SetValue(camera.Projection);
+                }
+                GameMgr.drawPrimitivesCount++;
+                mesh.Draw();
+            }
+        }
+
+        /// <summary>
+        /// Draws the first-person view model at the gun bone (slot 3) of the draw info at drawInfoIndex.
+        /// </summary>
+        protected void DrawViewModel(Model viewModel, Camera camera)
+        {
+            if (drawInfoIndex < 0)
+                return;
+            Matrix[] worlds = DrawInfo.GetDrawInfo(drawInfoIndex);
+            if (worlds == null)
+                return;
+            Matrix viewWorld = Matrix.CreateTranslation(new Vector3(1, 2, 5)) * Matrix.CreateRotationX(MathHelper.Pi) * Matrix.CreateRotationY(-MathHelper.PiOver2) * worlds[3];
+            foreach (ModelMesh mesh in viewModel.Meshes)
+            {
+                foreach (Effect effect in mesh.Effects)
+                {
+                    effect.Parameters["World"].SetValue(viewWorld);
+                    effect.Parameters["View"].SetValue(camera.View);
+                    effect.Parameters["Projection"].SetValue(camera.Projection);
+                }
+                GameMgr.drawPrimitivesCount++;
+                mesh.Draw();
+            }
+        }
     }
 }

@@ -345,44 +345,12 @@ namespace Abducted
         {
             if (!drawFlag || drawIndex2 < 0)
                 return;
-            Matrix[] bones = DrawInfo.GetDrawInfo(drawIndex2);
-            if (bones == null)
-                return;
-            TextureCube cubeMap = gameMgr.Level.GetCubeMap(0);
-            foreach (ModelMesh mesh in (Upgrades > 0 ? model2 : model).Meshes)
-            {
-                foreach (Effect effect in mesh.Effects)
-                {
-                    if (cubeMap != null)
-                        effect.Parameters["EnvmapTexture"].SetValue(cubeMap);
-                    effect.Parameters["Bones"].SetValue(bones);
-                    effect.Parameters["View"].SetValue(camera.View);
-                    effect.Parameters["Projection"].SetValue(camera.Projection);
-                }
-                GameMgr.drawPrimitivesCount++;
-                mesh.Draw();
-            }
+            DrawSkinned(Upgrades > 0 ? model2 : model, drawIndex2, camera);
         }
 
         public override void DrawView(GameTime gameTime, Camera camera, Matrix gunLocation)
         {
-            if (drawInfoIndex < 0)
-                return;
-            Matrix[] worlds = DrawInfo.GetDrawInfo(drawInfoIndex);
-            if (worlds == null)
-                return;
-            Matrix viewWorld = Matrix.CreateTranslation(new Vector3(1, 2, 5)) * Matrix.CreateRotationX(MathHelper.Pi) * Matrix.CreateRotationY(-MathHelper.PiOver2) * worlds[3];
-            foreach (ModelMesh mesh in viewModel.Meshes)
-            {
-                foreach (Effect effect in mesh.Effects)
-                {
-                    effect.Parameters["World"].SetValue(viewWorld);
-                    effect.Parameters["View"].SetValue(camera.View);
-                    effect.Parameters["Projection"].SetValue(camera.Projection);
-                }
-                GameMgr.drawPrimitivesCount++;
-                mesh.Draw();
-            }
+            DrawViewModel(viewModel, camera);
         }
 
         /// <summary>
