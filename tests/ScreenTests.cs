@@ -190,6 +190,28 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void SaveScreen_SavesAndLoadsACheckPointInABoughtGame()
+        {
+            EasyStorage.EasyStorageSettings.SaveRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "abducted-" + Guid.NewGuid().ToString("N"));
+            Guide.SimulateTrialMode = false;
+            SaveScreen save = new SaveScreen(null);
+            GameComponentCollection components = new GameComponentCollection();
+            save.Update(frame, menuBase, components, AbductedGame.GameStates.OpenSave, null);
+            ((GameComponent)components[0]).Update(frame);
+            Assert.True(GameSettings.StorageOpen);
+
+            CheckPointData saved = new CheckPointData { levelName = "demonhouse3", players = new[] { new PlayerCheckPointData { valid = true, position = new Vector3(1, 2, 3) } },
+                enemies = new[] { new EnemyCheckPointData { isAlive = true, position = new Vector3(4, 5, 6), startPosition = new Vector3(7, 8, 9) } } };
+            save.SaveCheckPoint(saved);
+            Assert.True(save.TestCheckPoint());
+            CheckPointData loaded = save.LoadCheckPoint();
+            Assert.Equal("demonhouse3", loaded.levelName);
+            Assert.Equal(new Vector3(1, 2, 3), loaded.players[0].position);
+            Assert.Equal(new Vector3(4, 5, 6), loaded.enemies[0].position);
+            Assert.Equal(new Vector3(7, 8, 9), loaded.enemies[0].startPosition);
+        }
+
+        [Fact]
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
             GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);

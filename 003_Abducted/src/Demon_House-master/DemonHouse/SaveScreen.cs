@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.Eventing.Reader;
 using System.IO;
 using EasyStorage;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
@@ -120,9 +121,33 @@ namespace Abducted
             saveDevice = device;
         }
 
+        // XNA's Vector3 was [Serializable], MonoGame's is not: the checkpoints' positions go through this surrogate.
+        private class Vector3Surrogate : ISerializationSurrogate
+        {
+            public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+            {
+                Vector3 v = (Vector3)obj;
+                info.AddValue("X", v.X);
+                info.AddValue("Y", v.Y);
+                info.AddValue("Z", v.Z);
+            }
+
+            public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+            {
+                return new Vector3(info.GetSingle("X"), info.GetSingle("Y"), info.GetSingle("Z"));
+            }
+        }
+
+        private static BinaryFormatter CheckPointFormatter()
+        {
+            SurrogateSelector selector = new SurrogateSelector();
+            selector.AddSurrogate(typeof(Vector3), new StreamingContext(StreamingContextStates.All), new Vector3Surrogate());
+            return new BinaryFormatter { SurrogateSelector = selector };
+        }
+
         private void SerializeTest(Stream stream)
         {
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = CheckPointFormatter();
             bf.Serialize(stream, checkPointData);
             stream.Flush();
             stream.Close();
@@ -130,7 +155,7 @@ namespace Abducted
 
         private void DeserializeTest(Stream stream)
         {
-            BinaryFormatter bf = new BinaryFormatter();
+            BinaryFormatter bf = CheckPointFormatter();
             checkPointData = (CheckPointData)bf.Deserialize(stream);
         }
 
