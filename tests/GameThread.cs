@@ -19,10 +19,13 @@ namespace Abducted.Tests
             public Harness() : base(null) { }
             protected override void Update(GameTime gameTime) { }
             protected override void Draw(GameTime gameTime) { }
+            /// <summary>The game's own Update, for the tests that play a frame of it.</summary>
+            public void GameUpdate(GameTime gameTime) { base.Update(gameTime); }
         }
 
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         static GameMgr gameMgr;
+        static Harness game;
         static ExceptionDispatchInfo loadError;
 
         static GameThread()
@@ -47,16 +50,22 @@ namespace Abducted.Tests
         static GameMgr Load()
         {
             AbductedGame.playerInfo[0] = new AbductedGame.PlayerInfo { playerController = AbductedGame.PlayerController.KeyBoard, playerEnabled = true };
-            AbductedGame game = new Harness();
+            game = new Harness();
             game.RunOneFrame();
             game.LoadGame();
             GameMgr loaded = (GameMgr)typeof(AbductedGame).GetField("gameMgr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+            NewCampaign(loaded);
+            return loaded;
+        }
+
+        /// <summary>A new campaign in demonhouse3 (also what a test that played the level leaves for the others).</summary>
+        public static void NewCampaign(GameMgr loaded)
+        {
             loaded.player[0].Reset(true, true);
             loaded.player[0].StartCampaign(true);
             game.ChangeLevel("demonhouse3", null, 1);
             game.LoadLevel();
             loaded.Init();
-            return loaded;
         }
 
         /// <summary>The loaded game's GameMgr (once the load, the thread's first work, is done).</summary>
@@ -68,6 +77,20 @@ namespace Abducted.Tests
                 loadError?.Throw();
                 return gameMgr;
             }
+        }
+
+        /// <summary>One frame of the loaded game as the program plays it: the game's Update, then the level's update, which its thread runs each frame.</summary>
+        public static void Frame(GameTime gameTime)
+        {
+            // the game's first Draw clears drawWait; the harness draws nothing
+            typeof(AbductedGame).GetField("drawWait", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game, false);
+            game.GameUpdate(gameTime);
+            gameMgr.UpdateGame(gameTime.ElapsedGameTime, gameMgr.camera3);
+        }
+
+        public static AbductedGame Game
+        {
+            get { return game; }
         }
 
         public static void Run(Action action)

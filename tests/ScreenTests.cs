@@ -178,21 +178,60 @@ namespace Abducted.Tests
             Assert.False(GameSettings.InvertY[0]);
         }
 
+        /// <summary>The player dies in the loaded level; the game's Update runs the died screen and its fade with the level behind it.</summary>
         [Fact]
         public void Died_LoadsTheCheckPointOrGoesDownToTheMainMenu()
         {
-            DiedScreen died = new DiedScreen();
-            died.Reset();
+            GameMgr mgr = GameThread.GameMgr;
+            GameThread.Run(() =>
+            {
+                AbductedGame game = GameThread.Game;
+                PlayerModel player = mgr.player[0];
+                Func<AbductedGame.GameStates> play = () =>
+                {
+                    GameThread.Frame(frame);
+                    return game.GameState;
+                };
+                Func<AbductedGame.GameStates> die = () =>
+                {
+                    game.SetGameState(AbductedGame.GameStates.Run, 0, false);
+                    play();
+                    player.Kill();
+                    for (int i = 0; i < 600 && game.GameState != AbductedGame.GameStates.Died; i++)
+                        play();
+                    return game.GameState;
+                };
+                try
+                {
+                    mgr.SetCheckPoint();
+                    Assert.Equal(AbductedGame.GameStates.Died, die());
+                    Assert.Equal(AbductedGame.GameStates.Run, Press(Keys.Enter, play));
+                    for (int i = 0; i < 600 && mgr.RequestRestore; i++)     // the restore waits for the zombie thread to pause
+                    {
+                        Assert.Equal(AbductedGame.GameStates.Run, play());
+                        System.Threading.Thread.Sleep(1);
+                    }
+                    for (int i = 0; i < 120; i++)
+                        Assert.Equal(AbductedGame.GameStates.Run, play());
+                    Assert.True(player.Health > 0);
 
-            Assert.Equal(AbductedGame.GameStates.Run, Press(Keys.Enter, () => died.Update(frame, menuBase)));
-            Assert.Equal(AbductedGame.GameStates.Died, Press(Keys.Down, () => died.Update(frame, menuBase)));
-            Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, () => died.Update(frame, menuBase)));
+                    Assert.Equal(AbductedGame.GameStates.Died, die());
+                    Press(Keys.Down, play);
+                    Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, play));
+                    for (int i = 0; i < 120; i++)
+                        Assert.Equal(AbductedGame.GameStates.MainMenu, play());
+                }
+                finally
+                {
+                    GameThread.NewCampaign(mgr);
+                }
+            });
         }
 
         [Fact]
         public void SaveScreen_SavesAndLoadsACheckPointInABoughtGame()
         {
-            EasyStorage.EasyStorageSettings.SaveRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "abducted-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("ABDUCTED_SAVE_ROOT", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "abducted-" + Guid.NewGuid().ToString("N")));
             Guide.SimulateTrialMode = false;
             SaveScreen save = new SaveScreen(null);
             GameComponentCollection components = new GameComponentCollection();

@@ -1647,7 +1647,7 @@ namespace Abducted {
                         isDying = isDead = false;
                     } else if (GameSettings.ArenaMode && CheckArenaPlayers()) {
                         // Don't pause!
-                    } else if (game.GameState != AbductedGame.GameStates.Died) {    // the level runs on behind the died screen: ask once
+                    } else if (game.GameState == AbductedGame.GameStates.Run) {    // the level runs on behind the died and lost screens and their fades: ask while playing
                         if (GameSettings.ArenaMode) {
                             gameMgr.PauseGame(0, AbductedGame.GameStates.Loosing);
                         } else {
