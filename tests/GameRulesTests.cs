@@ -112,6 +112,27 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void APlayerWhoDiedBreathingQuietlyUpdatesWhenResetIntoANewArena()
+        {
+            GameThread.Run(() =>
+            {
+                player.Health = player.MaxHealth / 4 - 1;     // the breathing starts, quietly
+                player.Update(mgr.Level, 0, mgr.camera1, TimeSpan.FromSeconds(Frame));
+                player.Kill();
+                GameSettings.ArenaMode = true;
+                player.Reset(true, true);
+                try
+                {
+                    player.Update(mgr.Level, 0, mgr.camera1, TimeSpan.FromSeconds(Frame));
+                }
+                finally
+                {
+                    GameSettings.ArenaMode = false;
+                }
+            });
+        }
+
+        [Fact]
         public void TheLevelsHealthPickupStaysForAHealthyPlayerAndThenHealsAWoundedOne()
         {
             GameThread.Run(() =>

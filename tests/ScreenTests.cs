@@ -229,6 +229,21 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void Lost_LoadCheckpointWithNoSaveStaysOnTheLostScreen()
+        {
+            GameThread.Run(() =>
+            {
+                AbductedGame game = GameThread.Game;
+                game.SetGameState(AbductedGame.GameStates.Lost, 0, false);
+                GameThread.Frame(frame);
+                Press(Keys.Escape, () => { GameThread.Frame(frame); return 0; });
+                Assert.Equal(AbductedGame.GameStates.Lost, game.GameState);
+                Press(Keys.Enter, () => { GameThread.Frame(frame); return 0; });
+                Assert.Equal(AbductedGame.GameStates.MainMenu, game.GameState);
+            });
+        }
+
+        [Fact]
         public void SaveScreen_SavesAndLoadsACheckPointInABoughtGame()
         {
             Environment.SetEnvironmentVariable("ABDUCTED_SAVE_ROOT", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "abducted-" + Guid.NewGuid().ToString("N")));

@@ -3391,7 +3391,7 @@ namespace Abducted {
                 this.breathingVolume = newBreathingVolume;
                 SoundManager.Stop(gameMgr, breathingId, breathingInstanceID);
                 this.breathingInstanceID = -1;
-            } else if (newBreathingVolume != this.breathingVolume) {
+            } else if (newBreathingVolume != this.breathingVolume && breathingInstanceID >= 0) {
                 this.breathingVolume = newBreathingVolume;
                 SoundManager.SetVolume(gameMgr, breathingId, breathingInstanceID, newBreathingVolume);
             }

@@ -1663,6 +1663,10 @@ namespace Abducted
 		                    gameMgr.ClearUpgrade ();
 		                    playerInfo [1].playerEnabled = false;
 	                    }
+	                    else if (gameState == GameStates.LoadCheckPoint)
+	                    {
+		                    CheckCampaignRestart(gameState, currentGameState);
+	                    }
 		                break;
                 case GameStates.Finishing :
                     gameMgr.Update(gameTime);
