@@ -67,9 +67,7 @@ namespace Abducted.Tests
             // The rest needs a display (xvfb-run) for the GraphicsDevice, and an audio output (ALSOFT_DRIVERS=null) for the sounds.
             if (Environment.GetEnvironmentVariable("DISPLAY") == null)
                 return;
-            Game game = new Game();
-            new GraphicsDeviceManager(game);
-            game.RunOneFrame();
+            Game game = GameThread.Game;     // the loaded game: a second Game's GL context takes over this thread's GL calls
             content = new PakContentManager(game.Services, "Content/demonhouse1.pak") { RootDirectory = Output };
             MethodInfo load = typeof(ContentManager).GetMethod("Load");
             foreach (var asset in loads)
@@ -83,7 +81,6 @@ namespace Abducted.Tests
                 Assert.Empty(Scan(@"()Parameters\[""(\w+)""\]").Where(p => effect.Parameters[p.Item2] == null));
                 Assert.Empty(Scan(@"()Techniques\[""(\w+)""\]").Where(t => effect.Techniques[t.Item2] == null));
             }
-            // The game is left undisposed: disposing a Game shuts MonoGame's audio down for the tests after it.
             content.Dispose();
         }
     }

@@ -64,6 +64,7 @@ namespace Abducted.Tests
             loaded.player[0].Reset(true, true);
             loaded.player[0].StartCampaign(true);
             game.ChangeLevel("demonhouse3", null, 1);
+            loaded.CloseThreads();      // as the level load (StartLevelLoad) does
             game.LoadLevel();
             loaded.Init();
         }

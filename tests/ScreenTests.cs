@@ -15,7 +15,7 @@ namespace Abducted.Tests
     /// (what Input.Update would read) before a screen's Update.
     /// </summary>
     [Collection("Screens")]
-    public class ScreenTests
+    public partial class ScreenTests
     {
         static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
         static readonly Lazy<SoundEffect> sound = new Lazy<SoundEffect>(() => new SoundEffect(new byte[2], 22050, AudioChannels.Mono));
@@ -91,13 +91,14 @@ namespace Abducted.Tests
         [Fact]
         public void VideoConfirm_KeepsOrRestoresTheAppliedResolution()
         {
+            Assert.NotNull(GameThread.GameMgr);
             GameThread.Run(KeepsOrRestoresTheAppliedResolution);
         }
 
         void KeepsOrRestoresTheAppliedResolution()
         {
-            // not disposed: disposing a Game shuts MonoGame's audio down for the other tests
-            AbductedGame game = new AbductedGame(null);
+            // the loaded game: a second Game's GL context takes over this thread's GL calls
+            AbductedGame game = GameThread.Game;
             GameSettings.FullScreenResolutions = new[] { new GameSettings.Resolutions(640, 480, false), new GameSettings.Resolutions(800, 600, false) };
             GameSettings.Resolution = 0;
             GameSettings.FullScreenSelect = 0;

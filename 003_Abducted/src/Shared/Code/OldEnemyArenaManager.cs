@@ -258,6 +258,7 @@ namespace Abducted
             if(entity.keyvalues.ContainsKey("targetname"))
                 name = entity.keyvalues["targetname"][0];
             gameMgr.Entities.Add(this);
+            gameMgr.CheckPointEntities.Add(name, this);
             if (entity.keyvalues.ContainsKey("script"))
                 script = entity.keyvalues["script"][0];
 
@@ -280,8 +281,11 @@ namespace Abducted
         {
         }
 
+        // the arena's checkpoint is its start: a restart runs the script again from the first wave
         public override void RestoreCheckPoint()
         {
+            commandIndex = 0;
+            spawnCount = 0;
         }
 
         public void ZombieDied()
@@ -326,6 +330,7 @@ namespace Abducted
                     foreach (TriggerAction action in doneActions)
                         action.RunAction(Vector3.Zero, gameMgr);
                     Enabled = false;
+                    gameMgr.Game.SetGameState(AbductedGame.GameStates.ArenaFinished, 0, true);
                 }
             }
             UpdateSpawner(ElapsedGameTime);

@@ -264,6 +264,8 @@ namespace Abducted
         public override void ZombieDied()
         {
             this.aliveCount--;
+            if (gameMgr.enemyArenaManager != null && gameMgr.enemyArenaManager.spawners.Contains(this))
+                gameMgr.enemyArenaManager.ZombieDied();
             if ((aliveCount == 0) && (maxCount == MaxEnemies))
             {
                 if (!done)
