@@ -73,7 +73,7 @@ namespace Abducted.Tests
         {
             InArena((mgr, arena) =>
             {
-                for (int i = 0; i < 50 && !AnEnemyIsUp(mgr); i++)
+                for (int i = 0; i < 120; i++)     // past the first wave's wait 10: the script waits for its enemies
                     PlayTenth();
                 Assert.Equal(AbductedGame.GameStates.Paused, Press(Keys.Escape, () => { PlayTenth(); return PlayTenth(); }));
                 for (int i = 0; i < 5; i++)     // the fade to the pause menu

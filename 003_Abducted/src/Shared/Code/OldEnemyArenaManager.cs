@@ -281,9 +281,14 @@ namespace Abducted
         {
         }
 
-        // the arena's checkpoint is its start: a restart runs the script again from the first wave
+        // the arena's checkpoint is its start: a restart runs the script again, fresh, from the first wave
         public override void RestoreCheckPoint()
         {
+            Commands.Clear();
+            if (script != null)
+            {
+                LoadScript(script);
+            }
             commandIndex = 0;
             spawnCount = 0;
         }
