@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -34,21 +35,20 @@ namespace Abducted.Tests
             return mgr.enemyArenaManager;
         }
 
-        static bool AnEnemyIsUp(GameMgr mgr)
+        static IEnumerable<EnemyZombie> SpawnedEnemies(GameMgr mgr)
         {
-            return mgr.Enemies.OfType<EnemyZombie>().Any(e => e.IsAlive && e.IsSpawned);
+            return mgr.Enemies.OfType<EnemyZombie>().Where(e => e.IsAlive && e.IsSpawned);
         }
 
         static void KillTheSpawnedEnemies(GameMgr mgr)
         {
-            foreach (EnemyZombie enemy in mgr.Enemies.OfType<EnemyZombie>().Where(e => e.IsAlive && e.IsSpawned).ToList())
+            foreach (EnemyZombie enemy in SpawnedEnemies(mgr).ToList())
                 enemy.ExplosionDamage(Vector3.Zero, 10000, enemy.Position);
         }
 
         static AbductedGame.GameStates PlayTenth()
         {
-            GameThread.Frame(tenth);
-            return GameThread.Game.GameState;
+            return GameThread.Frame(tenth);
         }
 
         static void InArena(Action<GameMgr, EnemyArenaManager> play)
@@ -91,7 +91,7 @@ namespace Abducted.Tests
         {
             InArena((mgr, arena) =>
             {
-                for (int i = 0; i < 50 && !AnEnemyIsUp(mgr); i++)
+                for (int i = 0; i < 50 && !SpawnedEnemies(mgr).Any(); i++)
                     PlayTenth();
                 Assert.Equal(4, arena.totalEnemies);
                 KillTheSpawnedEnemies(mgr);

@@ -80,13 +80,17 @@ namespace Abducted.Tests
             }
         }
 
-        /// <summary>One frame of the loaded game as the program plays it: the game's Update, then the level's update, which its thread runs each frame.</summary>
-        public static void Frame(GameTime gameTime)
+        /// <summary>
+        /// One frame of the loaded game as the program plays it: the game's Update, then the level's update, which its thread runs
+        /// each frame. Returns the game's state after it.
+        /// </summary>
+        public static AbductedGame.GameStates Frame(GameTime gameTime)
         {
             // the game's first Draw clears drawWait; the harness draws nothing
             typeof(AbductedGame).GetField("drawWait", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game, false);
             game.GameUpdate(gameTime);
             gameMgr.UpdateGame(gameTime.ElapsedGameTime, gameMgr.camera3);
+            return game.GameState;
         }
 
         public static AbductedGame Game

@@ -188,11 +188,7 @@ namespace Abducted.Tests
             {
                 AbductedGame game = GameThread.Game;
                 PlayerModel player = mgr.player[0];
-                Func<AbductedGame.GameStates> play = () =>
-                {
-                    GameThread.Frame(frame);
-                    return game.GameState;
-                };
+                Func<AbductedGame.GameStates> play = () => GameThread.Frame(frame);
                 Func<AbductedGame.GameStates> die = () =>
                 {
                     game.SetGameState(AbductedGame.GameStates.Run, 0, false);
@@ -237,10 +233,8 @@ namespace Abducted.Tests
                 AbductedGame game = GameThread.Game;
                 game.SetGameState(AbductedGame.GameStates.Lost, 0, false);
                 GameThread.Frame(frame);
-                Press(Keys.Escape, () => { GameThread.Frame(frame); return 0; });
-                Assert.Equal(AbductedGame.GameStates.Lost, game.GameState);
-                Press(Keys.Enter, () => { GameThread.Frame(frame); return 0; });
-                Assert.Equal(AbductedGame.GameStates.MainMenu, game.GameState);
+                Assert.Equal(AbductedGame.GameStates.Lost, Press(Keys.Escape, () => GameThread.Frame(frame)));
+                Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, () => GameThread.Frame(frame)));
             });
         }
 
