@@ -21,6 +21,7 @@ namespace Abducted.Tests
             protected override void Draw(GameTime gameTime) { }
             /// <summary>The game's own Update, for the tests that play a frame of it.</summary>
             public void GameUpdate(GameTime gameTime) { base.Update(gameTime); }
+            public void GameDraw(GameTime gameTime) { base.Draw(gameTime); }
         }
 
         static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
@@ -90,6 +91,19 @@ namespace Abducted.Tests
             typeof(AbductedGame).GetField("drawWait", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game, false);
             game.GameUpdate(gameTime);
             gameMgr.UpdateGame(gameTime.ElapsedGameTime, gameMgr.camera3);
+            return game.GameState;
+        }
+
+        /// <summary>
+        /// One frame as the program's loop plays it while a level loads on the loading screen's thread: the game's Update, its Draw
+        /// (the loading screen counts its background time down as it is drawn), then the GL work that the load thread queued for
+        /// this thread (MonoGame's loop runs Threading.Run after each frame). Returns the game's state after it.
+        /// </summary>
+        public static AbductedGame.GameStates Tick(GameTime gameTime)
+        {
+            game.GameUpdate(gameTime);
+            game.GameDraw(gameTime);
+            typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading").GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, null);
             return game.GameState;
         }
 

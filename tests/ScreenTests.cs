@@ -30,6 +30,7 @@ namespace Abducted.Tests
             menuBase.menuSelectSound = menuBase.menuChangeSound = sound.Value;
             Guide.SimulateTrialMode = true;
             GameSettings.LoadedFlag = false;
+            GameSettings.StorageOpen = false;
         }
 
         static void SetField(object target, string name, object value)
@@ -217,6 +218,55 @@ namespace Abducted.Tests
                     Assert.Equal(AbductedGame.GameStates.MainMenu, Press(Keys.Enter, play));
                     for (int i = 0; i < 120; i++)
                         Assert.Equal(AbductedGame.GameStates.MainMenu, play());
+                }
+                finally
+                {
+                    GameThread.NewCampaign(mgr);
+                }
+            });
+        }
+
+        /// <summary>Runs update with key held down on the keyboard (as SDL's key events leave it), then releases it.</summary>
+        static T Hold<T>(Keys key, Func<T> update)
+        {
+            List<Keys> keys = (List<Keys>)typeof(Keyboard).GetField("_keys", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            keys.Add(key);
+            try { return update(); }
+            finally { keys.Remove(key); }
+        }
+
+        [Fact]
+        public void Intro_EscapeOnNewGamesIntroSkipsToTheFirstLevel()
+        {
+            GameMgr mgr = GameThread.GameMgr;
+            GameThread.Run(() =>
+            {
+                AbductedGame game = GameThread.Game;
+                Func<AbductedGame.GameStates> tick = () => GameThread.Tick(tenth);
+                try
+                {
+                    // the game's own input, past the start's logo and loading screen, on the trial screen that New Game shows
+                    Input.Controller = (Input)typeof(AbductedGame).GetField("inputController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+                    game.menuBase.DrawLogo = game.menuBase.Drawbackground = 0;
+                    game.SetGameState(AbductedGame.GameStates.SkipSave3, 0, true);
+                    for (int i = 0; i < 20 && tick() != AbductedGame.GameStates.SkipSave3; i++) { }
+                    for (int i = 0; i < 10; i++)      // the fade into each screen
+                        Assert.Equal(AbductedGame.GameStates.SkipSave3, tick());
+                    Assert.Equal(AbductedGame.GameStates.StartIntro, Hold(Keys.Enter, tick));
+                    for (int i = 0; i < 300 && tick() != AbductedGame.GameStates.Intro; i++)
+                        System.Threading.Thread.Sleep(10);
+                    PointViewControl introCamera = (PointViewControl)mgr.GetEntity("camera0");
+                    for (int i = 0; i < 300 && !introCamera.Enabled; i++)     // the level's thread shows the intro's first page
+                    {
+                        Assert.Equal(AbductedGame.GameStates.Intro, tick());
+                        System.Threading.Thread.Sleep(10);
+                    }
+                    Assert.Equal(AbductedGame.GameStates.IntroDone, Hold(Keys.Escape, tick));
+                    for (int i = 0; i < 400 && tick() != AbductedGame.GameStates.Run; i++)
+                        System.Threading.Thread.Sleep(10);
+                    Assert.Equal("demonhouse3", game.currentLevelName);
+                    for (int i = 0; i < 10; i++)      // the fade into the level
+                        Assert.Equal(AbductedGame.GameStates.Run, tick());
                 }
                 finally
                 {

@@ -1396,7 +1396,7 @@ namespace Abducted
                     }
                     break;
                 case GameStates.LoadIntro :
-                    if (levelScreenCompleted)
+                    if (levelScreenCompleted && menuBase.DrawLogo <= 0 && menuBase.Drawbackground <= 0)
                     {
                         gameState = GameStates.Intro;
                         gameFade = true;
