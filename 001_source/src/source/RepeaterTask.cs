@@ -25,7 +25,7 @@ namespace BehaviorTrees
 			}
 
             TaskResult result = task.Execute(entity, ElapsedGameTime);
-            if (result == TaskResult.Failure)
+            if (result != TaskResult.Success)
             {
                 return result;
             }
@@ -41,6 +41,7 @@ namespace BehaviorTrees
         /// </summary>
         public override void Reset()
         {
+            counter = 0;
             task.Reset();
         }
 	}
