@@ -419,7 +419,7 @@ namespace Abducted
                 {
                     if (tag.origin != Vector3.Zero)
                     {
-                        DrawBrush(MeshList[i], tag.origin, camera, tag.useOffset, cubeMaps[tag.cubeMap]);
+                        DrawBrush(MeshList[i], tag.origin, camera, tag.useOffset, cubeMaps != null ? cubeMaps[tag.cubeMap] : null);
                         MeshListFlag[i] = true;
                     }
                 }
@@ -536,8 +536,8 @@ namespace Abducted
 
             // second pass - draw rain
             spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearWrap, stencilState1, RasterizerState.CullCounterClockwise);
-            spriteBatch.Draw(rainTexture, new Rectangle(0, rainOffset - view.Width, view.Height, view.Width), Color.White);
-            spriteBatch.Draw(rainTexture, new Rectangle(0, rainOffset, view.Height, view.Width), Color.White);
+            spriteBatch.Draw(rainTexture, new Rectangle(0, rainOffset - view.Height, view.Width, view.Height), Color.White);
+            spriteBatch.Draw(rainTexture, new Rectangle(0, rainOffset, view.Width, view.Height), Color.White);
             spriteBatch.End();
             graphics.DepthStencilState = DepthStencilState.DepthRead;
             graphics.RasterizerState = RasterizerState.CullCounterClockwise;
