@@ -77,6 +77,8 @@ namespace Abducted
                     ("This model does not contain a SkinningData tag.");
 
             animatedModel = new AnimatedModel(skinningData);
+            for (int i = 0; i < MaxGrenades; i++)
+                grenadeModels[i] = new AnimatedModel(skinningData);
 
             worldTransforms = new Matrix[skinningData.BindPose.Count];
             skinTransforms = new Matrix[skinningData.BindPose.Count];
@@ -132,9 +134,9 @@ namespace Abducted
                     grenadeState = GrenadeState.Launched
                 };
 
-            animatedModel.StartClip(idle_clip);
-            animatedModel.loopAnimation = false;
-            animatedModel.Update(TimeSpan.Zero, false);
+            grenadeModels[grenadeIndex].StartClip(idle_clip);
+            grenadeModels[grenadeIndex].loopAnimation = false;
+            grenadeModels[grenadeIndex].Update(TimeSpan.Zero, false);
 
             grenades[grenadeIndex++] = info;
             if (grenadeIndex >= MaxGrenades)
@@ -157,6 +159,7 @@ namespace Abducted
         GameMgr.LightEntity light = new GameMgr.LightEntity();
 
         AnimatedModel animatedModel;
+        AnimatedModel[] grenadeModels = new AnimatedModel[MaxGrenades];
 
         SkinnedModel.AnimationClip idle_clip;
         SkinnedModel.AnimationClip open_clip;
@@ -319,7 +322,7 @@ namespace Abducted
                             }
                             if (rayHit)
                             {
-                                animatedModel.StartClip(open_clip);
+                                grenadeModels[i].StartClip(open_clip);
                                 info.velocity = info.velocity * 0.65f;
                                 info.grenadeState = GrenadeState.Opening;
 
@@ -330,7 +333,7 @@ namespace Abducted
                             info.rotation = 0;
                             info.velocity = info.velocity * 0.65f;
                             gameMgr.GrenadeWarning(info.position);
-                            if (animatedModel.animationDone)
+                            if (grenadeModels[i].animationDone)
                             {
                                 info.grenadeState = GrenadeState.Attacking;
 
@@ -358,8 +361,8 @@ namespace Abducted
                                     info.velocity = Vector3.Normalize(info.velocity);
                                     info.velocity = info.velocity * 30;
 
-                                    animatedModel.StartClip(walk_clip);
-                                    animatedModel.loopAnimation = true;
+                                    grenadeModels[i].StartClip(walk_clip);
+                                    grenadeModels[i].loopAnimation = true;
                                 }
                             }
                             break;
@@ -387,7 +390,7 @@ namespace Abducted
                         info.position = lastPosition;
                     }
 
-                    animatedModel.Update(TimeSpan.FromSeconds(elapsed), true);
+                    grenadeModels[i].Update(TimeSpan.FromSeconds(elapsed), true);
 
                     bool exploded = false;
                     if (info.elapsed > 4)
@@ -449,8 +452,8 @@ namespace Abducted
 
                         RotationMatrix.Translation = grenades[i].position;
 
-                        animatedModel.UpdateWorldTransforms(RotationMatrix, worldTransforms);
-                        animatedModel.UpdateSkinTransforms(worldTransforms, skinTransforms);
+                        grenadeModels[i].UpdateWorldTransforms(RotationMatrix, worldTransforms);
+                        grenadeModels[i].UpdateSkinTransforms(worldTransforms, skinTransforms);
 
                         foreach (Effect effect in mesh.Effects)
                         {
