@@ -21,7 +21,7 @@ namespace Abducted
         {
             get
             {
-                return (this.backgroundThread.ThreadState != System.Threading.ThreadState.Running);
+                return !this.backgroundThread.IsAlive;
             }
         }
 
