@@ -295,6 +295,7 @@ namespace Abducted
             }
 
             viewManager[0].InitDecals(graphics, Decals.Count);
+            viewManager[1].InitDecals(graphics, Decals.Count);
 
             if (copyAll)
             {
