@@ -178,7 +178,7 @@ namespace Abducted
 
         public void Draw(int viewIndex, Camera camera, TimeSpan ElapsedGameTime)
         {
-            if (!Queued && !decal.Queued)
+            if (!Queued)
             {
                 decal.AddDrawList(viewIndex, this);
             }
