@@ -81,8 +81,6 @@ namespace Abducted
 			animatedModel.StartClip(idle_clip);
 			animatedModel.loopAnimation = false;
 
-			cubeMap = level.GetCubeMap(position);
-
 			// Create an array of transforms that will be used to hold the 
 			// absolute transform of every bone in the model.
 			worldTransforms = new Matrix[skinningData.BindPose.Count];
@@ -126,6 +124,8 @@ namespace Abducted
 				position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(keyValues[0]));
 			}
 
+			cubeMap = level.GetCubeMap(position);
+
 			if (entity.keyvalues.TryGetValue("targetname", out keyValues))
 			{
 				name = keyValues[0];
@@ -142,7 +142,7 @@ namespace Abducted
 				lightMesh[meshIndex] = LightMesh.ParseModel(graphics, rotationMatrix, model.Meshes[meshIndex], level, true);
 			}
 
-			rotationMatrix = Matrix.CreateFromYawPitchRoll(-MathHelper.PiOver2 - rotation.Z, rotation.X, rotation.Y);
+			rotationMatrix = Matrix.CreateFromYawPitchRoll(rotation.Z - MathHelper.PiOver2, rotation.X, rotation.Y);
 			rotationMatrix.Translation = position;
 			Vector3 Min = Vector3.Transform(model_bbox.Min, rotationMatrix);
 			Vector3 Max = Vector3.Transform(model_bbox.Max, rotationMatrix);
