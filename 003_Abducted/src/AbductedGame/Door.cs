@@ -399,7 +399,8 @@ namespace Abducted
 
                 foreach (StudioMesh mesh in studioModel.meshes)
                 {
-                    SetEffectsContent(mesh.modelMesh, effectParameterSettings, k++);
+                    SetEffectsContent(mesh.modelMesh, effectParameterSettings, k);
+                    k += mesh.modelMesh.Effects.Count;
                 }
             }
 
@@ -849,6 +850,7 @@ namespace Abducted
                                 doorRotation = 0.0f;
                                 doorState = DoorState.Closed;
                                 collisionModel.enabled = true;
+                                room.SetNearestPoly(position, false);
                                 if (portals != null)
                                 {
                                     foreach (AreaPortal portal in portals)
