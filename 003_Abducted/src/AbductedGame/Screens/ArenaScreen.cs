@@ -238,7 +238,7 @@ namespace Abducted
 
             if (!isTrial)
             {
-                if (Input.Controller.CheckKeyToggle(Keys.Enter) || activateButton || Input.Controller.CheckButtonToggle(Buttons.A, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
+                if (Input.Controller.CheckKeyToggle(Keys.Enter) || activateButton || Input.Controller.CheckButtonToggle(Buttons.A, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController))
                 {
                     GameSettings.DifficultySelect = (GameSettings.Difficulty)currentDifficultySelect;
                     GameSettings.PlayerCount = currentPlayerSelect;
@@ -249,7 +249,7 @@ namespace Abducted
                     menuBase.menuChangeSound.Play();
                 }
             }
-            if (Input.Controller.CheckKeyToggle(Keys.Escape) || backButton || Input.Controller.CheckButtonToggle(Buttons.B, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
+            if (Input.Controller.CheckKeyToggle(Keys.Escape) || backButton || Input.Controller.CheckButtonToggle(Buttons.B, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController))
             {
                 currentDifficultySelect = (int)GameSettings.DifficultySelect;
                 currentPlayerSelect = GameSettings.PlayerCount;
