@@ -105,7 +105,7 @@ namespace Abducted
             if (currentDifficultySelect >= 0)
             {
                 if (Input.Controller.CheckKeyToggle(Microsoft.Xna.Framework.Input.Keys.Enter) ||
-                    (Input.Controller.LeftButtonToggle && (currentDifficultySelect >= 0)) ||
+                    (Input.Controller.LeftButtonToggle && selectRects[currentDifficultySelect].Contains(Input.Controller.MouseLocation)) ||
                     Input.Controller.CheckButtonToggle(Buttons.A, 0, AbductedGame.playerInfo[0].playerController))
                 {
                     GameSettings.DifficultySelect = (GameSettings.Difficulty)currentDifficultySelect;
