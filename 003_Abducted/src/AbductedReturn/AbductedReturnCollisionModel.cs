@@ -416,7 +416,7 @@ namespace Abducted
                             gameMgr, TriggerAction.TriggerMode.Pickup,
                             TriggerAction.FlagOp.FlagIgnore, 0);
 
-                    dieActions[dieActionCount] = trigger;
+                    dieActions[dieActionCount++] = trigger;
                 }
 
                 else if (kv.Key.ToLower() == "ondeploy")
@@ -523,6 +523,10 @@ namespace Abducted
 
             if (SaveKeys != null)
             {
+                dieActionCount = 0;
+                deployActions.Clear();
+                hideActions.Clear();
+                spawnActions.Clear();
                 ParseKeys(SaveKeys);
             }
 
