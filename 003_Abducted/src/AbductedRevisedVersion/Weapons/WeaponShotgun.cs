@@ -660,6 +660,9 @@ using SkinnedModel;
                     {
                         if (needsReloading)
                         {
+                            character.StartClip(idle_clip);
+                            character.loopAnimation = true;
+                            weaponState = WeaponState.Idle;
                             SetReload(ammo);
                             needsReloading = false;
                         }
