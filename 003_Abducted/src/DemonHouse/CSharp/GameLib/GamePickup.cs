@@ -81,7 +81,7 @@ namespace Abducted {
             }
          
             model.Position = position;
-            bbox = new BoundingBox(location + new Vector3(-25.0f, 0.0f, -25.0f), location + new Vector3(25.0f, 50.0f, 25.0f));
+            bbox = new BoundingBox(position + new Vector3(-25.0f, 0.0f, -25.0f), position + new Vector3(25.0f, 50.0f, 25.0f));
         }
         
         public void SetLife(float value) {
