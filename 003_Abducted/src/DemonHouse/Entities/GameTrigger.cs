@@ -275,7 +275,7 @@ namespace Abducted
             if (entity.keyvalues.TryGetValue("OnEndTouch", out keyValueList))
                 trigger.EndTouchCommands = keyValueList;
             if (entity.keyvalues.TryGetValue("OnHurt", out keyValueList))
-                trigger.StartTouchCommands = keyValueList;
+                trigger.HurtCommands = keyValueList;
             if (entity.keyvalues.TryGetValue("OnTrigger", out keyValueList))
                 trigger.TriggerCommands = keyValueList;
             if (entity.keyvalues.TryGetValue("OnTouching", out keyValueList))
