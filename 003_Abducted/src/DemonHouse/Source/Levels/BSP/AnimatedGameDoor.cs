@@ -255,7 +255,7 @@ namespace Abducted
 			collisionModel = CollisionRoutines.CreateCollisionModel(collisionBounds);
 			collisionModel.owner = this;
 			if (openCollision)
-				collisionModel.enabled = false;
+				collisionModel.enabled = doorState == DoorState.Open;
 			CollisionRoutines.AddCollisionModel(level, collisionModel, collisionBounds);
 
 			a = Vector3.Transform(bounds.Min - subBounds, rotationMatrix);
@@ -322,6 +322,8 @@ namespace Abducted
 
 			doorState = DoorState.Closed;
 			SetParameters(entity);
+			if (doorState == DoorState.Open)
+				animatedModel.StartClip(open_clip);
 
 			InitDoor(level, model_bbox);
 
