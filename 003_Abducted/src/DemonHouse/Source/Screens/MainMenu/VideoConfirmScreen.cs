@@ -107,7 +107,7 @@ namespace Abducted
 
 				string menuString = "# Yes     ' No";
 
-				stringPosition = Vector2.Zero;
+				stringPosition = new Vector2(0.0f, stringPosition.Y);
 				stringPosition.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int)MenuBase.MeasureString(menuString).X / 2, titleSafeArea.X);
 				stringPosition.Y += LineSpacing;
 				MenuBase.DrawMenuItem(spriteBatch, menuString, stringPosition, false, fontScale, 0.75f, screenColor, screenColor);
