@@ -244,7 +244,7 @@ namespace Abducted
                         Enabled = false;
                         gameMgr.player[0].ClearPlayerAction();
                         gameMgr.player[0].SetThirdPerson = false;
-                        cameraView2.Disable();
+                        cameraView1.Disable();
                         cameraView2.Position = cameraPosition;  //fixes camera issue where we min it.  only in this case.
                         introState = IntroState.state10;
                     }
