@@ -182,7 +182,8 @@ namespace Abducted
             }
 
             if (Input.Controller.CheckKeyToggle(Keys.Enter) ||
-                (Input.Controller.LeftButtonToggle && menuItemSelect >= 0) ||
+                (Input.Controller.LeftButtonToggle && menuItemSelect >= 0 &&
+                 selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) ||
                 Input.Controller.CheckButtonToggle(Buttons.A,
                 0, AbductedGame.playerInfo[0].playerController))
             {
