@@ -79,6 +79,11 @@ namespace Abducted
             {
                 active = false;
                 done = true;
+
+                foreach (TriggerAction action in doneActions)
+                {
+                    action.RunAction(Vector3.Zero, gameMgr);
+                }
             }
         }
 
