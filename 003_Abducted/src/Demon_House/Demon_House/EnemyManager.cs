@@ -643,6 +643,7 @@ namespace Abducted
             bool success = InitializeEnemy(type, enemy, 1.0f);
             if (success)
             {
+                enemy.MaxHealth = (int)(enemy.MaxHealth * healthScale);
 
                 enemy.Spawn(spawner, position, rotation, 1.0f, spawndelay);
 
@@ -773,6 +774,7 @@ namespace Abducted
         {
 
             Reset();
+            currentZombies = 0;
 
             for (int j = 0; j < enemyCheckPoints.Length; j++)
             {
@@ -804,6 +806,7 @@ namespace Abducted
 
                 deadZombies.Remove(enemy);
                 aliveZombies.Add(enemy);
+                currentZombies += 1;
             }
         }
         #endregion
