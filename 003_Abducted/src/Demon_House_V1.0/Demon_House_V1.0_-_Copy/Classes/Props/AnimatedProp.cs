@@ -118,7 +118,7 @@ namespace Abducted
             }
 
             rotationMatrix = Matrix.CreateFromYawPitchRoll
-                (-(float)(Math.PI / 2) - rotation.Z, rotation.X, rotation.Y);
+                (rotation.Z - (float)(Math.PI / 2), rotation.X, rotation.Y);
             rotationMatrix.Translation = position;
 
             Vector3 vec1 = Vector3.Transform(model_bbox.Min, rotationMatrix);
