@@ -25,6 +25,7 @@ namespace Abducted
         List<string> maxCommands;
         List<string> minCommands;
         GameMgr gameMgr;
+        static Random rng = new Random();
 
         enum ActionType
         {
@@ -75,9 +76,18 @@ namespace Abducted
                         break;
                 }
             }
+            PickRandomRefireTime();
             if (startDisabled)
             {
                 Enabled = false;
+            }
+        }
+
+        private void PickRandomRefireTime()
+        {
+            if (random)
+            {
+                refireTime = lowerRandomBounds + (float)rng.NextDouble() * (upperRandomBounds - lowerRandomBounds);
             }
         }
 
@@ -129,6 +139,7 @@ namespace Abducted
         {
             Enabled = true;
             timerValue = 0;
+            PickRandomRefireTime();
             timerHigh = false;
         }
 
@@ -145,6 +156,7 @@ namespace Abducted
                 if (oscillator)
                 {
                     timerValue -= refireTime;
+                    PickRandomRefireTime();
                 }
                 else
                 {
