@@ -133,7 +133,7 @@ namespace Abducted
             Vector3 vec = new Vector3(light.ambientColor.X, light.ambientColor.Y, light.ambientColor.Z);
             ambient = new Vector3((float)Math.Pow(vec.X, gamma), (float)Math.Pow(vec.Y, gamma), (float)Math.Pow(vec.Z, gamma));
 
-            vec = new Vector3(light.color.X, light.color.X, light.color.X) * 1.5f;
+            vec = new Vector3(light.color.X, light.color.Y, light.color.Z) * 1.5f;
             environment = new Vector3((float)Math.Pow(vec.X, gamma), (float)Math.Pow(vec.Y, gamma), (float)Math.Pow(vec.Z, gamma));
             return light;
         }
