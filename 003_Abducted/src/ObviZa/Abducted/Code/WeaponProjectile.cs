@@ -294,9 +294,6 @@ namespace Abducted
             //Determine If the ballistic has collided with something in the environment
             if (!collide && ((intersectedObject = room.GetShotIntersect(playerSource, playerIndex, startPosition, position, out hitPlane, out intersectVector, out liveObject, out hitDoor)) != CollisionRoutines.CollisionType.Unknown))
             {
-                float Vol = SoundManager.Volume(room.player[0].Position, startPosition, 100.0f, 1200.0f);
-                SoundManager.Play(room, plasmaHitId, Vol);
-
                 bool hitShield = false;
                 float projectileOrientation = (float)Math.Atan2(-velocity.Z, velocity.X);
                 Vector3 shiftHack = (position - startPosition);
@@ -347,6 +344,8 @@ namespace Abducted
                     else if (shieldType == EnemyZombie.HitType.None)
                     {
                         collide = false;
+                        if (projectileType != ProjectileType.Bolt)
+                            particleProjectile = room.ParticleMgr.AddProjectile(position, velocity);
                     }
                     else if (projectileType == ProjectileType.Bolt)
                     {
@@ -401,7 +400,7 @@ namespace Abducted
                     rotationMatrix.Translation = position;
 
                 }
-                if (!hitShield)
+                if (!hitShield && collide)
                 {
                     if (projectileType == ProjectileType.Bolt || isplasma)
                     {
@@ -426,7 +425,12 @@ namespace Abducted
                             room.ParticleMgr.AddPlasmaSparks3((intersectVector - shiftHack * 0.1f), -Vector3.Normalize(velocity) * 20, 1);
                     }
                 }
-                busy = false;
+                if (collide)
+                {
+                    float Vol = SoundManager.Volume(room.player[0].Position, startPosition, 100.0f, 1200.0f);
+                    SoundManager.Play(room, plasmaHitId, Vol);
+                }
+                busy = !collide;
             }
             else
             {
