@@ -1639,11 +1639,11 @@ namespace Abducted
                 velocity *= physicsParams.AirDragFactor;
             float lastY = velocity.Y;
             velocity.Y = 0;
-            position += velocity * elapsed;
+            Vector3 target = position + velocity * elapsed;
             
             attackDelay -= elapsed;
 			
-            Vector3 pos = CollideAndSlide(level, true, position, position + velocity * elapsed);
+            Vector3 pos = CollideAndSlide(level, true, position, target);
 
             Vector3 slideVelocity = pos - position;
 
@@ -3070,7 +3070,7 @@ namespace Abducted
                 Vector3 gun1 = animationPlayer.WorldTransforms[zombieModel.gunBone1].Translation;
                 Vector3 gun2 = animationPlayer.WorldTransforms[zombieModel.gunBone2].Translation;
                 Vector3 gun3 = animationPlayer.WorldTransforms[zombieModel.gunBone3].Translation;
-                if (fireAttack.UpdateBurst(this, true, gun1, gun2, gun3, playerPosition, ElapsedGameTime))
+                if (fireAttack.UpdateBurst(this, enabled, gun1, gun2, gun3, playerPosition, ElapsedGameTime))
                     fired = true;
             }
             if (rangedAttackType == BaseAttack.RangedAttackTypes.Ray && health >= 0)
