@@ -291,6 +291,8 @@ namespace Abducted
             }
             commandIndex = 0;
             spawnCount = 0;
+            aliveEnemies = 0;
+            spawnTime = 0;
         }
 
         public void ZombieDied()
