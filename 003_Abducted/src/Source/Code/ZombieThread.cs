@@ -445,7 +445,7 @@ namespace Abducted
                                 if (pathLocation + 1 < zombiePaths[i].pathCount)
                                 {
                                     pathLocation++;
-                                    thisPos = zombiePaths[i].path[pathLocation + 1];
+                                    thisPos = zombiePaths[i].path[pathLocation];
                                     zombiePaths[i].pathLocation = pathLocation;
                                     distance -= pd;
                                     if (pathLocation >= zombiePaths[i].pathCount - 1)
