@@ -73,6 +73,7 @@ namespace Abducted
             if (entity.keyvalues.TryGetValue("origin", out modelFile))
             {
                 position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(modelFile[0]));
+                aa = level.GetCubeMap(position);
             }
 
             if (entity.keyvalues.TryGetValue("angles", out modelFile))
