@@ -1650,6 +1650,7 @@ namespace Abducted
 				{
 					hit3 = true;
 					minHit3 = distance3;
+					minDistance = distance3;
 				}
 			}
 
@@ -1673,7 +1674,7 @@ namespace Abducted
 			{
 				if (!hit2a || minHit2 < minHit3)
 				{
-					if (!hit3 || minHit < minDistance)
+					if (!hit3 || minHit2 < minDistance)
 					{
 						hit = PositionStart + minHit2 * ray;
 						hitModel = null;
