@@ -83,11 +83,11 @@ namespace Abducted
                     if (light.attenuation0 > 0)
                         attenuation += light.attenuation0;
                     if (light.attenuation1 > 0)
-                        attenuation += light.attenuation1 * distSquared;
+                        attenuation += light.attenuation1 * (float)SMath.Sqrt(distSquared);
                     if (light.attenuation2 > 0)
-                        attenuation += light.attenuation2 * distSquared * distSquared;
+                        attenuation += light.attenuation2 * distSquared;
 
-                    if (attenuation < 10)
+                    if (attenuation <= 0)
                         return result;
 
                     float cosAngle = (transparent) ? 1 : SMath.Max(Vector3.Dot(Vector3.Normalize(lightDir), normal), 0);
