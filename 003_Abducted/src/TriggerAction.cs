@@ -417,6 +417,7 @@ namespace Abducted
                                FlagOp flagop, int flagid)
         {
             health = value;
+            this.mode = mode;
             this.flagop = flagop;
             this.flagid = flagid;
             targetCommand = command;
@@ -440,6 +441,7 @@ namespace Abducted
             {
                 weaponType = value;
             }
+            this.mode = mode;
             this.flagop = flagop;
             this.flagid = flagid;
             targetCommand = command;
@@ -454,6 +456,7 @@ namespace Abducted
                 weaponType = (WeaponBase.WeaponType)value;
             }
             dropValue = value;
+            this.mode = mode;
             this.flagop = flagop;
             this.flagid = flagid;
             targetCommand = command;
@@ -526,6 +529,7 @@ namespace Abducted
                                FlagOp flagop, int flagid)
         {
             targetModel = value;
+            this.mode = mode;
             this.flagop = flagop;
             this.flagid = flagid;
             // Setting model
@@ -538,6 +542,7 @@ namespace Abducted
             targetEnemy = value;
             targetEnemies = new List<CollisionModel>();
             targetEnemies.Add(value);
+            this.mode = mode;
             this.flagop = flagop;
             this.flagid = flagid;
             // Setting model
@@ -705,6 +710,7 @@ namespace Abducted
             }
             else if (targetCommand == TriggerCommand.Teleport)
             {
+                this.targetEntity = room.GetEntity(modelName);
             }
             else if (targetCommand == TriggerCommand.LevelTeleport)
             {
@@ -1033,6 +1039,10 @@ namespace Abducted
                 {
                     ((ScriptedPlayer)targetEntity).Reset();
                 }
+                else if (targetEntity.EntityType == EntityTypes.SwitchEntity)
+                {
+                    ((GameSwitch)targetEntity).Reset();
+                }
                 else
                 {
                     ((EnemySpawner)targetEntity).ResetSpawner();
@@ -1152,7 +1162,14 @@ namespace Abducted
             }
             else if ((targetCommand == TriggerCommand.AddCounter))
             {
-                ((MathCounter)targetEntity).Add();
+                if (targetEntity.EntityType == EntityTypes.CounterEntity)
+                {
+                    ((MathCounter)targetEntity).Add();
+                }
+                if (targetEntity.EntityType == EntityTypes.SquadTimer)
+                {
+                    ((SquadTimer)targetEntity).Add();
+                }
             }
             else if ((targetCommand == TriggerCommand.SubtractCounter))
             {
