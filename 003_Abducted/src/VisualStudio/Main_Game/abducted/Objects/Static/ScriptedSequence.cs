@@ -159,7 +159,7 @@ namespace Abducted
         public override void Disable()
         {
             doStartActions = false;
-            if (!Enabled)
+            if (Enabled)
             {
                 doStopActions = true;
             }
@@ -169,7 +169,7 @@ namespace Abducted
         public virtual void DisableScene()
         {
             doStartActions = false;
-            if (!Enabled)
+            if (Enabled)
             {
                 doStopActions = true;
             }
