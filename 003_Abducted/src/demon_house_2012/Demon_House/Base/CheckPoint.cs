@@ -97,7 +97,10 @@ namespace Abducted
                     {
                         if (option == null)
                         {
-                            enemy.SetState(EnemyZombie.ZombieState.Idle);
+                            if (enemy != null)
+                            {
+                                enemy.SetState(EnemyZombie.ZombieState.Idle);
+                            }
                         }
                         else
                         {
@@ -129,8 +132,9 @@ namespace Abducted
                     }
                 case TriggerAction.TriggerCommand.MoveTo:
                     {
-                        BaseEntity pn = gameMgr.pathNodes[option];
-                        if (pn != null)
+                        PathNode pn;
+                        gameMgr.pathNodes.TryGetValue(option, out pn);
+                        if (pn != null && enemy != null)
                         {
                             enemy.CurrentPathNode = enemy.InitialPathNode = pn as PathNode;
                             enemy.SetState(EnemyZombie.ZombieState.Patroling);
@@ -142,6 +146,10 @@ namespace Abducted
                     }
                 case TriggerAction.TriggerCommand.Wait:
                     {
+                        if (enemy == null)
+                        {
+                            break;
+                        }
                         if (option == null)
                         {
                             enemy.SetTarget(null);
@@ -156,8 +164,9 @@ namespace Abducted
                     }
                 case TriggerAction.TriggerCommand.Move:
                     {
-                        PathNode pn = gameMgr.pathNodes[option] as PathNode;
-                        if (pn != null)
+                        PathNode pn;
+                        gameMgr.pathNodes.TryGetValue(option, out pn);
+                        if (pn != null && enemy != null)
                         {
                             enemy.Position = pn.Position;
                             enemy.InitialPathNode = pn;
@@ -171,7 +180,7 @@ namespace Abducted
                             }
                             enemy.SetState(EnemyZombie.ZombieState.Moving);
                         }
-                        return pn != null;
+                        return pn != null && enemy != null;
                     }
                 case TriggerAction.TriggerCommand.Die:
                     {
