@@ -84,7 +84,7 @@ namespace Abducted
                 {
                     pathState = PathState.Moving;
                 }
-                zombie.direction = endAngle;
+                zombie.direction = startAngle + endAngle;
                 zombie.Velocity = Vector3.Zero;
             }
 
