@@ -100,7 +100,7 @@ namespace Abducted
             cBox.planes[1] = new Plane(Vector3.Backward, -tempMax.Z);
             cBox.planes[2] = new Plane(Vector3.Left, tempMin.X);
             cBox.planes[3] = new Plane(Vector3.Right, -tempMax.X);
-            cBox.planes[4] = new Plane(Vector3.Down, -tempMax.Y);
+            cBox.planes[4] = new Plane(Vector3.Up, -tempMax.Y);
             cBox.material = material;
             cBox.enabled = true;
 
@@ -118,7 +118,7 @@ namespace Abducted
             cBox.planes[1] = new Plane(Vector3.Backward, -tempMax.Z);
             cBox.planes[2] = new Plane(Vector3.Left, tempMin.X);
             cBox.planes[3] = new Plane(Vector3.Right, -tempMax.X);
-            cBox.planes[4] = new Plane(Vector3.Down, -tempMax.Y);
+            cBox.planes[4] = new Plane(Vector3.Up, -tempMax.Y);
             cBox.material = material;
             cBox.enabled = true;
 
