@@ -168,7 +168,7 @@ namespace Abducted
 				nextState = AbductedGame.GameStates.Run;
 			}
 
-			if (Input.Controller.CheckKeyToggle(Keys.Enter) || Input.Controller.LeftButtonToggle || Input.Controller.CheckButtonToggle(Buttons.A, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
+			if (Input.Controller.CheckKeyToggle(Keys.Enter) || (Input.Controller.LeftButtonToggle && menuItemSelect >= 0 && selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) || Input.Controller.CheckButtonToggle(Buttons.A, playerIndex, AbductedGame.playerInfo[playerIndex].playerController))
 			{
                 menuBase.menuChangeSound.Play();
 				switch (menuItemSelect)

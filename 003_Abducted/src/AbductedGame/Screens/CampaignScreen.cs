@@ -136,7 +136,7 @@ namespace Abducted
                 nextState = AbductedGame.GameStates.MainMenu;
 			}
 
-			if (Input.Controller.CheckKeyToggle(Keys.Enter) || ((Input.Controller.LeftButtonToggle && menuItemSelect >= 0) || Input.Controller.CheckButtonToggle(Buttons.A, 0, AbductedGame.playerInfo[0].playerController)))
+			if (Input.Controller.CheckKeyToggle(Keys.Enter) || ((Input.Controller.LeftButtonToggle && menuItemSelect >= 0 && selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) || Input.Controller.CheckButtonToggle(Buttons.A, 0, AbductedGame.playerInfo[0].playerController)))
 			{
                 menuBase.menuChangeSound.Play();
 				switch (menuItemSelect)

@@ -118,7 +118,7 @@ namespace Abducted
                 }
             }
 
-            if (Input.Controller.CheckKeyToggle(Keys.Enter) || (Input.Controller.LeftButtonToggle && (menuItemSelect >= 0)) || Input.Controller.CheckButtonToggle(Buttons.A, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
+            if (Input.Controller.CheckKeyToggle(Keys.Enter) || (Input.Controller.LeftButtonToggle && (menuItemSelect >= 0) && selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) || Input.Controller.CheckButtonToggle(Buttons.A, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
             {
                 menuBase.menuChangeSound.Play();
 

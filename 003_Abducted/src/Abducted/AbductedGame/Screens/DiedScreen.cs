@@ -95,7 +95,7 @@ namespace Abducted
                 }
             }
             if ((((Abducted.Input.Controller.CheckKeyToggle(Keys.Enter) || 
-                (Abducted.Input.Controller.LeftButtonToggle && (this.menuItemSelect >= 0)))
+                (Abducted.Input.Controller.LeftButtonToggle && (this.menuItemSelect >= 0) && this.selectRects[this.menuItemSelect].Contains(Abducted.Input.Controller.MouseLocation)))
                 || (Abducted.Input.Controller.CheckButtonToggle(2, 0, AbductedGame.playerInfo[0].playerController))))) // A Button Pressed
             {
                     menuBase.menuChangeSound.Play();
