@@ -82,7 +82,7 @@ namespace Abducted
 
                 int vert = Input.Controller.GetVertThumbStick(AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController, (float)gameTime.ElapsedGameTime.TotalSeconds);
 
-                if (Input.Controller.CheckKeyToggle(Keys.Down) || Input.Controller.CheckButtonToggle(Buttons.DPadDown, PlayerIndex.One, AbductedGame.playerInfo[0].playerController) || vert == -1)
+                if (Input.Controller.CheckKeyToggle(Keys.Down) || Input.Controller.CheckButtonToggle(Buttons.DPadDown, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController) || vert == -1)
                 {
                     menuItemSelect++;
                     if (GameSettings.TrialMode || GameSettings.DemoMode)
@@ -99,7 +99,7 @@ namespace Abducted
                     else
                         menuBase.menuSelectSound.Play();
                 }
-                if (Input.Controller.CheckKeyToggle(Keys.Up) || Input.Controller.CheckButtonToggle(Buttons.DPadUp, PlayerIndex.One, AbductedGame.playerInfo[0].playerController) || vert == 1)
+                if (Input.Controller.CheckKeyToggle(Keys.Up) || Input.Controller.CheckButtonToggle(Buttons.DPadUp, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController) || vert == 1)
                 {
                     menuItemSelect--;
                     if (GameSettings.TrialMode || GameSettings.DemoMode)
@@ -118,7 +118,7 @@ namespace Abducted
                 }
             }
 
-            if (Input.Controller.CheckKeyToggle(Keys.Enter) || (Input.Controller.LeftButtonToggle && (menuItemSelect >= 0) && selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) || Input.Controller.CheckButtonToggle(Buttons.A, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
+            if (Input.Controller.CheckKeyToggle(Keys.Enter) || (Input.Controller.LeftButtonToggle && (menuItemSelect >= 0) && selectRects[menuItemSelect].Contains(Input.Controller.MouseLocation)) || Input.Controller.CheckButtonToggle(Buttons.A, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController))
             {
                 menuBase.menuChangeSound.Play();
 
@@ -147,7 +147,7 @@ namespace Abducted
                         break;
                 }
             }
-            if (Input.Controller.CheckKeyToggle(Keys.Escape) || Input.Controller.CheckButtonToggle(Buttons.B, PlayerIndex.One, AbductedGame.playerInfo[0].playerController))
+            if (Input.Controller.CheckKeyToggle(Keys.Escape) || Input.Controller.CheckButtonToggle(Buttons.B, AbductedGame.playerInfo[0].playerIndex, AbductedGame.playerInfo[0].playerController))
             {
                 mode = AbductedGame.GameStates.Campaign;
                 menuBase.menuChangeSound.Play();
