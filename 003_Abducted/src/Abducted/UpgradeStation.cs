@@ -144,9 +144,9 @@ namespace Abducted
 
 			rotationMatrix = Matrix.CreateFromYawPitchRoll(rotation.Z - MathHelper.PiOver2, rotation.X, rotation.Y);
 			rotationMatrix.Translation = position;
-			Vector3 Min = Vector3.Transform(model_bbox.Min, rotationMatrix);
-			Vector3 Max = Vector3.Transform(model_bbox.Max, rotationMatrix);
-			bbox = new BoundingBox(Vector3.Min(Min, Max), Vector3.Max(Min, Max));
+			Vector3[] corners = model_bbox.GetCorners();
+			Vector3.Transform(corners, ref rotationMatrix, corners);
+			bbox = BoundingBox.CreateFromPoints(corners);
 
 			gameMgr.Props.Add(this);
 

@@ -139,12 +139,10 @@ namespace Abducted
             rotationMatrix.Translation = position;
 
             // compute bounding box of model
-            Vector3 minBBox = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 maxBBox = Vector3.Transform(model_bbox.Max, rotationMatrix);
-            Vector3 minExtent = Vector3.Min(minBBox, maxBBox);
-            Vector3 maxExtent = Vector3.Max(minBBox, maxBBox);
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
 
-            bbox = new BoundingBox(minExtent, maxExtent);
+            bbox = BoundingBox.CreateFromPoints(corners);
 
             // link to collision system
             CollisionRoutines.AddCollisionEntity(level, 0, bbox, this);
@@ -179,13 +177,10 @@ namespace Abducted
             rotationMatrix.Translation = position;
 
             // recompute bounding box
-            Vector3 minBBox = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 maxBBox = Vector3.Transform(model_bbox.Max, rotationMatrix);
-            Vector3 minExtent = Vector3.Min(minBBox, maxBBox);
-            Vector3 maxExtent = Vector3.Max(minBBox, maxBBox);
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
 
-            bbox.Min = minExtent;
-            bbox.Max = maxExtent;
+            bbox = BoundingBox.CreateFromPoints(corners);
         }
 
 

@@ -146,9 +146,9 @@ namespace Abducted
                 lightMesh[j] = LightMesh.ParseModel(graphics, rotationMatrix, model.Meshes[j], level, true);
             }
             SetPosition();
-            Vector3 min = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 max = Vector3.Transform(model_bbox.Max, rotationMatrix);
-            bbox = new BoundingBox(Vector3.Min(min, max), Vector3.Max(min, max));
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
+            bbox = BoundingBox.CreateFromPoints(corners);
 
 
             gameMgr.Entities.Add(this);

@@ -248,13 +248,10 @@ namespace Abducted
             rotationMatrix = Matrix.CreateRotationY((float)(Math.PI)) * Matrix.CreateRotationY(rotation.Y);
             rotationMatrix.Translation = position;
 
-            Vector3 bbMin = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 bbMax = Vector3.Transform(model_bbox.Max, rotationMatrix);
-            Vector3 min = Vector3.Min(bbMin, bbMax);
-            Vector3 max = Vector3.Max(bbMin, bbMax);
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
 
-            bbox.Min = min;
-            bbox.Max = max;
+            bbox = BoundingBox.CreateFromPoints(corners);
         }
 
         float currentFrame;

@@ -199,12 +199,14 @@ namespace Abducted {
             Quaternion rotator = Quaternion.CreateFromAxisAngle(Vector3.Up, -(float)Math.PI / 2.0f);
             rotator *= Quaternion.CreateFromYawPitchRoll(rotation.Y, rotation.X, -rotation.Z);
 
-            Vector3 corner1 = Vector3.Transform(model_bbox.Min, rotator);
-            Vector3 corner2 = Vector3.Transform(model_bbox.Max, rotator);
-
-
-            Vector3 min = Vector3.Min(corner1, corner2)+position;
-            Vector3 max = Vector3.Max(corner1, corner2)+position;
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3 min = new Vector3(float.MaxValue);
+            Vector3 max = new Vector3(float.MinValue);
+            foreach (Vector3 c in corners) {
+                Vector3 corner = Vector3.Transform(c, rotator)+position;
+                min=Vector3.Min(min,corner);
+                max=Vector3.Max(max,corner);
+            }
 
             BoundingBox bbox = new BoundingBox(min, max);
             return bbox;

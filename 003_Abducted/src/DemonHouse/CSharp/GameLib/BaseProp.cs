@@ -86,14 +86,10 @@ namespace Abducted
             rotationMatrix *= Matrix.CreateRotationY(rotation.Y);
             rotationMatrix.Translation = position;
             
-            Vector3 corner1 = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 corner2 = Vector3.Transform(model_bbox.Max, rotationMatrix);
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
 
-            Vector3 min = Vector3.Min(corner1, corner2);
-            Vector3 max = Vector3.Max(corner1, corner2);
-
-            this.bbox.Min = min;
-            this.bbox.Max = max;
+            this.bbox = BoundingBox.CreateFromPoints(corners);
 
 
         }

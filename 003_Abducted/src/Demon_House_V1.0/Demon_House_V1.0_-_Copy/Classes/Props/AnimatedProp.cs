@@ -121,16 +121,10 @@ namespace Abducted
                 (rotation.Z - (float)(Math.PI / 2), rotation.X, rotation.Y);
             rotationMatrix.Translation = position;
 
-            Vector3 vec1 = Vector3.Transform(model_bbox.Min, rotationMatrix);
-            Vector3 vec2 = Vector3.Transform(model_bbox.Max, rotationMatrix);
+            Vector3[] corners = model_bbox.GetCorners();
+            Vector3.Transform(corners, ref rotationMatrix, corners);
 
-            bbox = new BoundingBox(
-                Vector3.Min(
-                    vec1,
-                    vec2),
-                Vector3.Max(
-                   vec1,
-                  vec2));
+            bbox = BoundingBox.CreateFromPoints(corners);
 
             gameMgr.Props.Add(this);
 
