@@ -89,6 +89,7 @@ namespace Abducted
             if (entity.keyvalues.TryGetValue("origin", out values))
             {
                 position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(values[0]));
+                this.envmapTexture = level.GetCubeMap(position);
             }
             // angles
             if (entity.keyvalues.TryGetValue("angles", out values))

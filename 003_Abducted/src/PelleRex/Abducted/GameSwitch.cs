@@ -114,6 +114,7 @@ namespace Abducted
             if (entity.keyvalues.TryGetValue("origin", out value) == true)
             {
                 position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(value[0]));
+                cubeMap = level.GetCubeMap(position);
             }
             if (entity.keyvalues.TryGetValue("spawnflags", out value) == true)
             {

@@ -46,6 +46,7 @@ namespace Abducted
             
                 if (entity.keyvalues.TryGetValue("origin", out paths) == true) {
                     position = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(paths[0]));
+                    aa = level.GetCubeMap(position);
             }
             if (entity.keyvalues.TryGetValue("angles", out paths) == true) {
                 rotation = BSPConvert.ConvertVector3(BSPConvert.ConvertToVector3(paths[0]));
