@@ -88,7 +88,7 @@ namespace Abducted
                     }
                 case TriggerAction.TriggerCommand.Teleport:
                     {
-                        pathNode = gameMgr.pathNodes[option];
+                        pathNode = gameMgr.pathNodes.GetValueOrDefault(option);
                         return ((pathNode == null)
                             ? false
                             : enemy != null && enemy.Teleport(pathNode.Position, false));
