@@ -68,6 +68,17 @@ namespace Abducted.Tests
                         WeaponProjectile.UpdateProjectiles(mgr, Frame);
                 }
 
+                // a shot towards the door hits the wraith on its way; with none there, the door where it stands
+                BoundingBox leaf = Field<BoundingBox>(mgr.GetEntity("door1"), "bboxClosed");
+                Vector3 door = (leaf.Min + leaf.Max) / 2, at = (wraith.EnemyBoundingBox.Min + wraith.EnemyBoundingBox.Max) / 2;
+                CollisionRoutines.CollisionType ShotAtTheDoor(Vector3 from, out Vector3 hit)
+                {
+                    return mgr.GetShotIntersect(true, 0, from, door + Vector3.Normalize(door - from) * 16, out _, out hit, out _, out _);
+                }
+                Assert.Equal(CollisionRoutines.CollisionType.Enemy, ShotAtTheDoor(2 * at - door, out _));
+                Assert.Equal(CollisionRoutines.CollisionType.Door, ShotAtTheDoor(new Vector3(door.X, door.Y, 0), out Vector3 onTheDoor));
+                Assert.Equal(leaf.Min.Z, onTheDoor.Z, 1f);
+
                 Shoot();
                 Assert.InRange(wraith.Health, 0, wraith.MaxHealth - 1);
                 for (int shot = 1; shot < 10 && wraith.IsAlive; shot++)
@@ -108,6 +119,14 @@ namespace Abducted.Tests
                     Assert.True(Shoot());
                 Assert.False(Shoot());
                 Assert.Equal(0, shotgun.AmmoValue);
+
+                // a reload asked for during the melee throw starts when the throw ends
+                cartridges.SetAmmo(1, 4, 1);
+                Assert.True(shotgun.ThrowAnimation());
+                shotgun.SetReload(cartridges);
+                for (int frame = 0; frame < 300; frame++)
+                    shotgun.Update(Frame, cartridges, gun, Matrix.Identity, 0, mgr, true);
+                Assert.Equal(shotgun.MaxAmmoValue, shotgun.AmmoValue);
             });
         }
 
