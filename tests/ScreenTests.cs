@@ -275,6 +275,52 @@ namespace Abducted.Tests
             });
         }
 
+        /// <summary>Runs update with the left mouse button just pressed at a point in the window, then releases it.</summary>
+        static T Click<T>(Point at, Func<T> update)
+        {
+            SetField(Input.Controller, "oldMouseState", new MouseState(at.X, at.Y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            SetField(Input.Controller, "mouseState", new MouseState(at.X, at.Y, 0, ButtonState.Pressed, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
+            T result = update();
+            SetField(Input.Controller, "oldMouseState", Input.Controller.GetType().GetField("mouseState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller));
+            return result;
+        }
+
+        [Fact]
+        public void MainMenuAndDifficulty_AClickPicksOnlyTheItemUnderTheMouse()
+        {
+            Assert.NotNull(GameThread.GameMgr);
+            GameThread.Run(() =>
+            {
+                AbductedGame game = GameThread.Game;
+                SpriteBatch spriteBatch = new SpriteBatch(game.GraphicsDevice);
+                Func<object, Rectangle> firstRect = screen => ((Rectangle[])screen.GetType().GetField("selectRects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(screen))[0];
+                Point nowhere = new Point(5, 5);
+
+                MenuScreen menu = new MenuScreen();
+                menu.Reset();       // Campaign highlighted, as the main menu opens
+                menu.Draw(frame, spriteBatch, game.menuBase, 1, 1, AbductedGame.GameStates.MainMenu, false);
+                Assert.Equal(AbductedGame.GameStates.MainMenu, Click(nowhere, () => menu.Update(frame, menuBase, false)));
+                Assert.Equal(AbductedGame.GameStates.Campaign, Click(firstRect(menu).Center, () => menu.Update(frame, menuBase, false)));
+
+                DifficultyScreen difficulty = new DifficultyScreen();
+                difficulty.Reset();
+                SetField(Input.Controller, "mouseState", new MouseState());
+                difficulty.Draw(frame, spriteBatch, game.menuBase, 1, 1, AbductedGame.GameStates.Difficulty1);
+                Assert.Equal(AbductedGame.GameStates.Difficulty1, difficulty.Update(frame, menuBase, AbductedGame.GameStates.Difficulty1));     // Normal highlighted
+                Assert.Equal(AbductedGame.GameStates.Difficulty1, Click(nowhere, () => difficulty.Update(frame, menuBase, AbductedGame.GameStates.Difficulty1)));
+                GameSettings.Difficulty chosen = GameSettings.DifficultySelect;
+                try
+                {
+                    Assert.Equal(AbductedGame.GameStates.TrialScreen, Click(firstRect(difficulty).Center, () => difficulty.Update(frame, menuBase, AbductedGame.GameStates.Difficulty1)));
+                    Assert.Equal(GameSettings.Difficulty.Easy, GameSettings.DifficultySelect);
+                }
+                finally
+                {
+                    GameSettings.DifficultySelect = chosen;
+                }
+            });
+        }
+
         [Fact]
         public void Lost_LoadCheckpointWithNoSaveStaysOnTheLostScreen()
         {
