@@ -32,10 +32,10 @@ namespace Abducted
             trophy = content.Load<Texture2D>("graphics/trophy");
 
             button = new Button("Return");
-            Rectangle rectangle = new Rectangle(0, trophy.Height / 2, trophy.Width, trophy.Height / 4);
-            Rectangle rectangle3 = new Rectangle(0, ((trophy.Height * 3) / 4), trophy.Width, trophy.Height / 4);
-            scrollButtons[0] = new Button(rectangle, rectangle, rectangle, Vector2.Zero);
-            scrollButtons[1] = new Button(rectangle3, rectangle3, rectangle3, Vector2.Zero);
+            Rectangle scrollUpRect = new Rectangle(0, trophy.Height / 2, trophy.Width, trophy.Height / 4);
+            Rectangle scrollDownRect = new Rectangle(0, ((trophy.Height * 3) / 4), trophy.Width, trophy.Height / 4);
+            scrollButtons[0] = new Button(scrollUpRect, scrollUpRect, scrollUpRect, Vector2.Zero);
+            scrollButtons[1] = new Button(scrollDownRect, scrollDownRect, scrollDownRect, Vector2.Zero);
             scrollButtons[0].LoadContent(graphics, "graphics/trophy", content);
             scrollButtons[1].LoadContent(graphics, "graphics/trophy", content);
         }
@@ -54,19 +54,19 @@ namespace Abducted
         public AbductedGame.GameStates Update(GameTime gameTime, MenuBase menuBase)
         {
             int index = 0;
-            int num2 = UseGamePad(index) ? Input.Controller.GetVertThumbStick(AbductedGame.playerInfo[index].playerIndex, AbductedGame.playerInfo[index].playerController, (float) gameTime.ElapsedGameTime.TotalSeconds) : 0;
-            float num3 = (int) (((menuBase.LineSpacing * menuBase.ScreenTextScale) * 0.8f) * GameSettings.ScreenScale);
-            bool flag = this.button.Update(gameTime, menuBase, Input.Controller.MouseLocation, Input.Controller.LeftButtonToggle, menuBase.ScreenTextScale, true, false);
-            bool flag2 = this.scrollButtons[0].Update(gameTime, Input.Controller.MouseLocation, Input.Controller.LeftButton == ButtonState.Pressed);
-            bool flag3 = this.scrollButtons[1].Update(gameTime, Input.Controller.MouseLocation, Input.Controller.LeftButton == ButtonState.Pressed);
-            int height = GameSettings.TitleSafeArea.Height - ((int) (2f * num3));
+            int thumbStick = UseGamePad(index) ? Input.Controller.GetVertThumbStick(AbductedGame.playerInfo[index].playerIndex, AbductedGame.playerInfo[index].playerController, (float) gameTime.ElapsedGameTime.TotalSeconds) : 0;
+            float lineSpacing = (int) (((menuBase.LineSpacing * menuBase.ScreenTextScale) * 0.8f) * GameSettings.ScreenScale);
+            bool returnPressed = this.button.Update(gameTime, menuBase, Input.Controller.MouseLocation, Input.Controller.LeftButtonToggle, menuBase.ScreenTextScale, true, false);
+            bool scrollUpHeld = this.scrollButtons[0].Update(gameTime, Input.Controller.MouseLocation, Input.Controller.LeftButton == ButtonState.Pressed);
+            bool scrollDownHeld = this.scrollButtons[1].Update(gameTime, Input.Controller.MouseLocation, Input.Controller.LeftButton == ButtonState.Pressed);
+            int height = GameSettings.TitleSafeArea.Height - ((int) (2f * lineSpacing));
 
             screenLength = (int)(height / (64f * menuBase.ScreenTextScale));
             screenLength -= 2;
             bool  Increment = false;
             bool  Decrement = false;
 
-            if (flag3)
+            if (scrollDownHeld)
             {
                 if (this.incrSpeed == 0f)
                 {
@@ -84,7 +84,7 @@ namespace Abducted
                     Increment = true;
                 }
             }
-            else if (flag2)
+            else if (scrollUpHeld)
             {
                 if (this.incrSpeed == 0f)
                 {
@@ -106,7 +106,7 @@ namespace Abducted
             {
                 this.incrSpeed = 0f;
             }
-            if ((!UseGamePad(index) && Input.Controller.CheckKeyToggle(Keys.Down)) || (Increment || (UseGamePad(index) && (Input.Controller.CheckButtonToggle(13, index, AbductedGame.playerInfo[index].playerController) || (num2 == -1)))))
+            if ((!UseGamePad(index) && Input.Controller.CheckKeyToggle(Keys.Down)) || (Increment || (UseGamePad(index) && (Input.Controller.CheckButtonToggle(13, index, AbductedGame.playerInfo[index].playerController) || (thumbStick == -1)))))
             {
                 this.menuOptionsSelect++;
                 if (this.menuOptionsSelect > (Achievements.AchievementList.Length - this.screenLength - 1))
@@ -118,7 +118,7 @@ namespace Abducted
                     menuBase.menuSelectSound.Play();
                 }
             }
-            if ((!UseGamePad(index) && Input.Controller.CheckKeyToggle(Keys.Up)) || (Decrement || (UseGamePad(index) && (Input.Controller.CheckButtonToggle(12, index, AbductedGame.playerInfo[index].playerController) || (num2 == 1)))))
+            if ((!UseGamePad(index) && Input.Controller.CheckKeyToggle(Keys.Up)) || (Decrement || (UseGamePad(index) && (Input.Controller.CheckButtonToggle(12, index, AbductedGame.playerInfo[index].playerController) || (thumbStick == 1)))))
             {
                 this.menuOptionsSelect--;
                 if (this.menuOptionsSelect < 0)
@@ -131,7 +131,7 @@ namespace Abducted
                 }
             }
 
-            if (Input.Controller.CheckKeyToggle(Keys.Escape) || flag)
+            if (Input.Controller.CheckKeyToggle(Keys.Escape) || returnPressed)
             {
                 this.loaded = false;
                 menuBase.menuChangeSound.Play();
@@ -154,18 +154,18 @@ namespace Abducted
             }
             Color color = (MenuBase.SelectColor * transition);
             Rectangle titleSafeArea = GameSettings.TitleSafeArea;
-            float num = (int) (MenuBase.LineSpacing * fontScale * 0.8f * GameSettings.ScreenScale);
+            float lineSpacing = (int) (MenuBase.LineSpacing * fontScale * 0.8f * GameSettings.ScreenScale);
             Vector2 position = Vector2.Zero;
             spriteBatch.Begin();
             position.Y = titleSafeArea.Y;
             string text = "Achievements";
             position.X = Math.Max((GameSettings.ScreenRect.Width / 2) - (int) MenuBase.MeasureString(text).X / 2, titleSafeArea.X);
             MenuBase.DrawMenuItem(spriteBatch, text, position, false, fontScale, 0.75f, color, color);
-            position.Y += num;
+            position.Y += lineSpacing;
             Rectangle sourceRectangle = new Rectangle(0, 0, this.trophy.Width, this.trophy.Height / 4);
             float scale = (28.8f * fontScale) / MenuBase.LineSpacing;
             
-            int screenHeight = GameSettings.TitleSafeArea.Height - ((int)(2f * num));
+            int screenHeight = GameSettings.TitleSafeArea.Height - ((int)(2f * lineSpacing));
             screenHeight -= (int)(64f * MenuBase.ScreenTextScale * 2);
             if (screenLength > 0)
             {
@@ -181,14 +181,14 @@ namespace Abducted
                     else
                     {
                         position.X = GameSettings.TitleSafeArea.X + ((GameSettings.TitleSafeArea.Width - trophy.Width) / 2);
-                        Rectangle rectangle3 = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
+                        Rectangle upArrowRect = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
                         sourceRectangle.Y = this.trophy.Height / 2;
-                        spriteBatch.Draw(this.trophy, rectangle3, new Rectangle?(sourceRectangle), color);
+                        spriteBatch.Draw(this.trophy, upArrowRect, sourceRectangle, color);
                     }
                 }
                 position.Y += ((int)(64f * fontScale));
                 sourceRectangle.Y = 0;
-                bool flag7 = true;
+                bool moreBelow = true;
                 int screenPosition = 0;
 
 
@@ -210,21 +210,21 @@ namespace Abducted
                     }
                     screenPosition += (int)((1 + Achievements.AchievementList[menuOptionsSelect + i].Description.Length) * 32 * fontScale);
 
-                    Rectangle rectangle4 = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
-                    float num5 = MenuBase.selectFont.MeasureString("0").X * 0.75f;
+                    Rectangle trophyRect = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
+                    float digitWidth = MenuBase.selectFont.MeasureString("0").X * 0.75f;
 
-                    spriteBatch.Draw(this.trophy, rectangle4, new Rectangle?(sourceRectangle), Color.White);
+                    spriteBatch.Draw(this.trophy, trophyRect, sourceRectangle, Color.White);
                     text = Achievements.AchievementList[menuOptionsSelect + i].Name;
                     position.X += ((int)(70f * fontScale));
                     MenuBase.DrawMenuItemLeft(spriteBatch, text, position, false, scale, 1f, color, color);
-                    position.X = (GameSettings.TitleSafeArea.X + GameSettings.TitleSafeArea.Width) - 10f * scale * num5;
+                    position.X = (GameSettings.TitleSafeArea.X + GameSettings.TitleSafeArea.Width) - 10f * scale * digitWidth;
 
                     if (Achievements.MaxAmount[menuOptionsSelect + i] > 1 && !Unlocked)
                     {
                         SpriteBatchExtensions.DrawInt32(spriteBatch, MenuBase.selectFont, GameSettings.Achievements.Count[menuOptionsSelect + i], position, scale, color);
-                        position.X += 1.5f * scale * num5;
+                        position.X += 1.5f * scale * digitWidth;
                         spriteBatch.DrawString(MenuBase.selectFont, " /", position, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
-                        position.X += 2.5f * scale * num5;
+                        position.X += 2.5f * scale * digitWidth;
                         SpriteBatchExtensions.DrawInt32(spriteBatch, MenuBase.selectFont, Achievements.MaxAmount[menuOptionsSelect + i], position, scale, color);
                     }
 
@@ -242,12 +242,12 @@ namespace Abducted
 
                     if (((menuOptionsSelect + i)) == (Achievements.AchievementList.Length - 1))
                     {
-                        flag7 = false;
+                        moreBelow = false;
                         break;
                     }
                 }
 
-                if (flag7)
+                if (moreBelow)
                 {
                     if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
                     {
@@ -258,22 +258,22 @@ namespace Abducted
                     else
                     {
                         position.X = GameSettings.TitleSafeArea.X + ((GameSettings.TitleSafeArea.Width - trophy.Width) / 2);
-                        Rectangle rectangle5 = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
+                        Rectangle downArrowRect = new Rectangle((int)position.X, (int)position.Y, (int)(64f * fontScale), (int)(64f * fontScale));
                         sourceRectangle.Y = (this.trophy.Height * 3) / 4;
-                        spriteBatch.Draw(this.trophy, rectangle5, new Rectangle?(sourceRectangle), color);
+                        spriteBatch.Draw(this.trophy, downArrowRect, sourceRectangle, color);
                     }
                 }
             }
             if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
             {
                 position.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int)button.Width / 2, titleSafeArea.X);
-                position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - num);
+                position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - lineSpacing);
                 button.SetPosition(position);
                 button.Draw(gameTime, spriteBatch, MenuBase, fontScale, MenuBase.SelectColor, MenuBase.TextColor, true);
             }
             else
             {
-                position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - num);
+                position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - lineSpacing);
                 if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.GamePad)
                 {
                     text = "' Return";
