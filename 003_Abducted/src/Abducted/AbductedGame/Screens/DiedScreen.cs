@@ -12,8 +12,8 @@ namespace Abducted
         private const float scale = 0.8f;
         private const int maxSelectItems = 2;
         private int menuItemSelect = -1;
-        private float[] selectItemsScale = new float[2];
-        private Rectangle[] selectRects = new Rectangle[2];
+        private float[] selectItemsScale = new float[maxSelectItems];
+        private Rectangle[] selectRects = new Rectangle[maxSelectItems];
         private Point oldMouseLocation;
 
         public void LoadContent(GraphicsDevice graphics, Microsoft.Xna.Framework.Content.ContentManager content)
@@ -29,16 +29,16 @@ namespace Abducted
 
         public AbductedGame.GameStates Update(GameTime gameTime, MenuBase menuBase)
         {
-            AbductedGame.GameStates nEW_STATE = AbductedGame.GameStates.Died;
-            bool flag = false;
+            AbductedGame.GameStates newState = AbductedGame.GameStates.Died;
+            bool mouseMoved = false;
             if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
             {
                 Point mouseLocation = Abducted.Input.Controller.MouseLocation;
                 if (mouseLocation != this.oldMouseLocation)
                 {
                     this.oldMouseLocation = mouseLocation;
-                    flag = true;
-                    int num = this.menuItemSelect;
+                    mouseMoved = true;
+                    int oldSelect = this.menuItemSelect;
                     for (int i = 0; i < this.selectRects.Length; i++)
                     {
                         if (this.selectRects[i].Contains(mouseLocation))
@@ -47,13 +47,13 @@ namespace Abducted
                             break;
                         }
                     }
-                    if (this.menuItemSelect != num)
+                    if (this.menuItemSelect != oldSelect)
                     {
                         menuBase.menuSelectSound.Play();
                     }
                 }
             }
-            if (!flag)
+            if (!mouseMoved)
             {
                 if (this.menuItemSelect < 0)
                 {
@@ -102,17 +102,17 @@ namespace Abducted
                     switch (this.menuItemSelect)
                     {
                         case 0:
-                            nEW_STATE = AbductedGame.GameStates.Run;
+                            newState = AbductedGame.GameStates.Run;
                             break;
 
                         case 1:
                             GameSettings.LoadedFlag = false;
-                            nEW_STATE = AbductedGame.GameStates.MainMenu;
+                            newState = AbductedGame.GameStates.MainMenu;
                             break;
 
                     }
             }
-            for (int j = 0; j < 2; j++)
+            for (int j = 0; j < maxSelectItems; j++)
             {
                 if (j == this.menuItemSelect)
                 {
@@ -131,35 +131,35 @@ namespace Abducted
                     }
                 }
             }
-            return nEW_STATE;
+            return newState;
         }
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch, MenuBase menuBase, float transition, float fontScale)
         {
             Color color = (MenuBase.SelectColor * transition);
             Rectangle titleSafeArea = GameSettings.TitleSafeArea;
-            float num = (int) (menuBase.LineSpacing * fontScale);
+            float lineSpacing = (int) (menuBase.LineSpacing * fontScale);
             Vector2 position = Vector2.Zero;
             Color textColor = MenuBase.TextColor * transition;
             Color selectedColor = MenuBase.SelectColor * transition;
             Color disableColor = MenuBase.DisableColor * transition;
             spriteBatch.Begin();
             string text = "You Died!";
-            position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - (5f * num));
+            position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - (5f * lineSpacing));
             menuBase.DrawMenuItem(spriteBatch, text, position, false, fontScale, 1f, color, color);
-            position.Y += num * 2f;
+            position.Y += lineSpacing * 2f;
             text = "Load CheckPoint";
             menuBase.DrawMenuItem(spriteBatch, text, position, this.menuItemSelect == 0, fontScale, this.selectItemsScale[0], selectedColor, textColor);
-            Vector2 vector5 = menuBase.MeasureString(text);
-            position.X = (GameSettings.ScreenRect.Width / 2) - vector5.X * fontScale / 2;
-            this.selectRects[0] = new Rectangle((int) position.X, (int) position.Y, (int) (vector5.X * fontScale), (int) (vector5.Y * fontScale));
-            position.Y += num;
+            Vector2 size = menuBase.MeasureString(text);
+            position.X = (GameSettings.ScreenRect.Width / 2) - size.X * fontScale / 2;
+            this.selectRects[0] = new Rectangle((int) position.X, (int) position.Y, (int) (size.X * fontScale), (int) (size.Y * fontScale));
+            position.Y += lineSpacing;
             text = "Return to Main Menu";
             menuBase.DrawMenuItem(spriteBatch, text, position, this.menuItemSelect == 1, fontScale, this.selectItemsScale[1], selectedColor, textColor);
-            vector5 = menuBase.MeasureString(text);
-            position.X = (GameSettings.ScreenRect.Width / 2) - vector5.X * fontScale / 2;
-            this.selectRects[1] = new Rectangle((int) position.X, (int) position.Y, (int) (vector5.X * fontScale), (int) (vector5.Y * fontScale));
-            position.Y += num;
+            size = menuBase.MeasureString(text);
+            position.X = (GameSettings.ScreenRect.Width / 2) - size.X * fontScale / 2;
+            this.selectRects[1] = new Rectangle((int) position.X, (int) position.Y, (int) (size.X * fontScale), (int) (size.Y * fontScale));
+            position.Y += lineSpacing;
 
             if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
             {
@@ -174,21 +174,21 @@ namespace Abducted
             Color textColor = Color.White;
             textColor.A = (byte)(255 * transition);
             Rectangle titleSafeArea = GameSettings.TitleSafeArea;
-            float num = (int)(MenuBase.LineSpacing * fontScale);
+            float lineSpacing = (int)(MenuBase.LineSpacing * fontScale);
             Vector2 position = Vector2.Zero;
             spriteBatch.Begin();
             MenuBase.DrawBackground(spriteBatch, transition, false, fontScale);
             string text = "You Died!";
             position.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int) MenuBase.MeasureString(text).X / 2, titleSafeArea.X);
-            position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - (5f * num));
+            position.Y = ((titleSafeArea.Y + titleSafeArea.Height) - (5f * lineSpacing));
             MenuBase.DrawMenuItem(spriteBatch, text, position, false, fontScale, 0.75f, color, color);
             text = "Load CheckPoint";
             position.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int)MenuBase.MeasureString(text).X / 2, titleSafeArea.X);
-            position.Y += num * 2f;
+            position.Y += lineSpacing * 2f;
             MenuBase.DrawMenuItem(spriteBatch, text, position, false, fontScale, 0.75f, color, color);
             text = "Return to Main Menu";
             position.X = Math.Max(GameSettings.ScreenRect.Width / 2 - (int)MenuBase.MeasureString(text).X / 2, titleSafeArea.X);
-            position.Y += num;
+            position.Y += lineSpacing;
             MenuBase.DrawMenuItem(spriteBatch, text, position, false, fontScale, 0.75f, color, color);
             if (AbductedGame.playerInfo[0].playerController == AbductedGame.PlayerController.Mouse)
             {
