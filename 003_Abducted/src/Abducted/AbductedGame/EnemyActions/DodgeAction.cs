@@ -54,19 +54,17 @@ namespace Abducted
 
         public override EnemyZombie.ZombieState Update(GameLevel level, EnemyZombie zombie, TimeSpan ElapsedGameTime, ref ZombieInfo.ZombieData zInfo)
         {
-            EnemyZombie.ZombieState nEW_STATE = EnemyZombie.ZombieState.Dodging;
+            EnemyZombie.ZombieState newState = EnemyZombie.ZombieState.Dodging;
             this.dodgeTime -= ((float)ElapsedGameTime.TotalSeconds);
             if (this.dodgeTime <= 0f)
             {
-                nEW_STATE = EnemyZombie.ZombieState.Idle;
+                newState = EnemyZombie.ZombieState.Idle;
             }
 
-            Vector3 position = zombie.Position;
-            BoundingBox boundingBox = zombie.GetBoundingBox();
 
             zombie.Velocity = this.dodgeDirection * Vector3.Zero;
             
-            return nEW_STATE;
+            return newState;
         }
 
         private enum DodgeAngle
