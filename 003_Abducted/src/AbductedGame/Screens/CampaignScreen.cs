@@ -20,7 +20,7 @@ namespace Abducted
 		#region Variables
 
 		private const float scale = .8f;
-		private float[] selectItemsScale = new float[4];
+		private float[] selectItemsScale = new float[maxSelectItems];
 
 		private int menuItemSelect = -1;
 

@@ -11,7 +11,7 @@ namespace Abducted
     {
         public int currentDifficultySelect = -1;
         public int difficultySelect = -1;
-        float[] difficultyItemsScale = new float[4];
+        float[] difficultyItemsScale = new float[maxDifficultyItems];
         Rectangle[] selectRects = new Rectangle[maxDifficultyItems];
         const int maxDifficultyItems = 4;
 
