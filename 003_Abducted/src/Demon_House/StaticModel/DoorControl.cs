@@ -140,10 +140,7 @@ namespace Abducted
             rotationMatrix.Translation = position;
 
             // compute bounding box of model
-            Vector3[] corners = model_bbox.GetCorners();
-            Vector3.Transform(corners, ref rotationMatrix, corners);
-
-            bbox = BoundingBox.CreateFromPoints(corners);
+            bbox = PlacedBoundingBox();
 
             // link to collision system
             CollisionRoutines.AddCollisionEntity(level, 0, bbox, this);
@@ -178,10 +175,7 @@ namespace Abducted
             rotationMatrix.Translation = position;
 
             // recompute bounding box
-            Vector3[] corners = model_bbox.GetCorners();
-            Vector3.Transform(corners, ref rotationMatrix, corners);
-
-            bbox = BoundingBox.CreateFromPoints(corners);
+            bbox = PlacedBoundingBox();
         }
 
 

@@ -248,10 +248,7 @@ namespace Abducted
             rotationMatrix = Matrix.CreateRotationY((float)(Math.PI)) * Matrix.CreateRotationY(rotation.Y);
             rotationMatrix.Translation = position;
 
-            Vector3[] corners = model_bbox.GetCorners();
-            Vector3.Transform(corners, ref rotationMatrix, corners);
-
-            bbox = BoundingBox.CreateFromPoints(corners);
+            bbox = PlacedBoundingBox();
         }
 
         float currentFrame;

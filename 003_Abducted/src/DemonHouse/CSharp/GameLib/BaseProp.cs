@@ -81,16 +81,22 @@ namespace Abducted
             gameMgr.Props.Add(this);
         }
 
+        Vector3[] corners = new Vector3[BoundingBox.CornerCount];
+
+        /// <summary>The box around the model's eight corners as rotationMatrix places them.</summary>
+        protected BoundingBox PlacedBoundingBox() {
+            model_bbox.GetCorners(corners);
+            Vector3.Transform(corners, ref rotationMatrix, corners);
+            return BoundingBox.CreateFromPoints(corners);
+        }
+
         public void UpdatePropModel(TimeSpan ElapsedGameTime) {
             float elapsed=(float)ElapsedGameTime.TotalSeconds;
             rotationMatrix = Matrix.CreateRotationY((float)Math.PI);
             rotationMatrix *= Matrix.CreateRotationY(rotation.Y);
             rotationMatrix.Translation = position;
             
-            Vector3[] corners = model_bbox.GetCorners();
-            Vector3.Transform(corners, ref rotationMatrix, corners);
-
-            this.bbox = BoundingBox.CreateFromPoints(corners);
+            this.bbox = PlacedBoundingBox();
 
 
         }
