@@ -171,25 +171,7 @@ namespace Abducted {
         }
 
         public BoundingBox UpdateBoundingBox(Vector3 rotation) {
-            // Create bounding box
-            rotation *= (float)Math.PI / 180.0f;
-            
-            Quaternion rotator = Quaternion.CreateFromAxisAngle(Vector3.Up, -(float)Math.PI / 2.0f);
-
-            rotator *= Quaternion.CreateFromYawPitchRoll(rotation.Y, rotation.X, -rotation.Z);
-            
-            Vector3[] corners = model_bbox.GetCorners();
-            Vector3 min = new Vector3(float.MaxValue);
-            Vector3 max = new Vector3(float.MinValue);
-            foreach (Vector3 c in corners) {
-                Vector3 corner = Vector3.Transform(c, rotator)+position;
-                min=Vector3.Min(min,corner);
-                max=Vector3.Max(max,corner);
-            }
-
-            BoundingBox bbox = new BoundingBox(min, max);
-
-            return bbox;
+            return UpdateBoundingBox(position, rotation);
         }
 
         public BoundingBox UpdateBoundingBox(Vector3 position,Vector3 rotation) {
