@@ -357,6 +357,31 @@ namespace Abducted.Tests
         }
 
         [Fact]
+        public void Sell_TheStickPushedRightSelectsExit()
+        {
+            GameThread.Run(() =>
+            {
+                MenuBase gameMenu = GameThread.Game.menuBase;   // its fonts measure the buttons
+                SellScreen sell = new SellScreen();
+                sell.LoadContent(null, null);
+                AbductedGame.playerInfo[0].playerController = AbductedGame.PlayerController.GamePad;
+                GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
+                try
+                {
+                    states[0] = new GamePadState(new GamePadThumbSticks(Vector2.UnitX, Vector2.Zero), new GamePadTriggers(), new GamePadButtons(), new GamePadDPad());
+                    Assert.Equal(AbductedGame.GameStates.Sell, sell.Update(frame, gameMenu));
+                    states[0] = new GamePadState();
+                    Assert.Equal(AbductedGame.GameStates.Exit, Press(Keys.Enter, () => sell.Update(frame, gameMenu)));
+                }
+                finally
+                {
+                    states[0] = new GamePadState();
+                    AbductedGame.playerInfo[0].playerController = AbductedGame.PlayerController.KeyBoard;
+                }
+            });
+        }
+
+        [Fact]
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
             GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);

@@ -234,7 +234,7 @@ namespace Abducted
 
 		  if( Input.Controller.CheckKeyToggle( Keys.Right )
 			  || Input.Controller.CheckButtonToggle( Buttons.DPadRight, index, controller )
-			  || ( result == -1 ) )
+			  || ( result == 1 ) )
 		  {
 			select++;
 			if( select > ( max - 1 ) )
@@ -246,7 +246,7 @@ namespace Abducted
 		  }
 		  if( Input.Controller.CheckKeyToggle( Keys.Left )
 			  || Input.Controller.CheckButtonToggle( Buttons.DPadLeft, index, controller )
-			  || ( result == 1 ) )
+			  || ( result == -1 ) )
 		  {
 			select = select - 1;
 			if( select < 0 )
