@@ -671,12 +671,12 @@ namespace Abducted
             }
             else
             {
+                if (worldspace == null)
+                    return;
+
                 Matrix viewRef = viewModel.Bones[viewModel.Bones.Count - 2].Transform;
                 Matrix worldOffset = Matrix.CreateScale(0.2f) * Matrix.CreateTranslation(viewOffset) *
                     Matrix.CreateRotationY(MathHelper.PiOver2) * worldspace[3];
-
-                if (worldspace == null)
-                    return;
 
                 ModelMesh mesh = viewModel.Meshes[1];
                 foreach (Effect effect in mesh.Effects)
