@@ -8,7 +8,7 @@ namespace Abducted.Tests
     public class InputTests
     {
         // Input.Update fills gamePadState from the pads (0-3 game pads, 4-7 joysticks); the tests put there what a pad reports.
-        static GamePadState[] PadStates(Input input)
+        internal static GamePadState[] PadStates(Input input)
         {
             return (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(input);
         }

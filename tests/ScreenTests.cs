@@ -365,7 +365,7 @@ namespace Abducted.Tests
                 SellScreen sell = new SellScreen();
                 sell.LoadContent(null, null);
                 AbductedGame.playerInfo[0].playerController = AbductedGame.PlayerController.GamePad;
-                GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
+                GamePadState[] states = InputTests.PadStates(Input.Controller);
                 try
                 {
                     states[0] = new GamePadState(new GamePadThumbSticks(Vector2.UnitX, Vector2.Zero), new GamePadTriggers(), new GamePadButtons(), new GamePadDPad());
@@ -384,7 +384,7 @@ namespace Abducted.Tests
         [Fact]
         public void ControllerSettings_ButtonTypeFollowsTheOrderInputReportsButtons()
         {
-            GamePadState[] states = (GamePadState[])typeof(Input).GetField("gamePadState", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Input.Controller);
+            GamePadState[] states = InputTests.PadStates(Input.Controller);
             for (int i = 0; i < 12; i++)
             {
                 states[4] = new GamePadState(new GamePadThumbSticks(), new GamePadTriggers(), new GamePadButtons(ControllerSettings.ButtonType[i]), new GamePadDPad());
